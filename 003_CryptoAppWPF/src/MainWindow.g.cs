@@ -1,0 +1,58 @@
+#pragma warning disable 1591
+
+namespace CryptoApp.WPF {
+    using System;
+    using System.CodeDom.Compiler;
+    using System.ComponentModel;
+    using System.Diagnostics;
+    using System.Diagnostics.CodeAnalysis;
+    using System.Windows;
+    using System.Windows.Automation;
+    using System.Windows.Controls;
+    using System.Windows.Controls.Primitives;
+    using System.Windows.Ink;
+    using System.Windows.Markup;
+    using System.Windows.Media.Animation;
+    using System.Windows.Media.Effects;
+    using System.Windows.Media.Media3D;
+    using System.Windows.Media.TextFormatting;
+    using System.Windows.Shell;
+    
+    
+    /// <summary>
+    /// MainWindow
+    /// </summary>
+    [GeneratedCodeAttribute("PresentationBuildTasks", "10.0.11.0")]
+    public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector {
+        
+        private bool _contentLoaded;
+        
+        /// <summary>
+        /// InitializeComponent
+        /// </summary>
+        [DebuggerNonUserCode()]
+        [GeneratedCodeAttribute("PresentationBuildTasks", "10.0.11.0")]
+        public void InitializeComponent() {
+            if (_contentLoaded) {
+                return;
+            }
+            _contentLoaded = true;
+            System.Uri resourceLocater = new System.Uri("/EvneRen;V1.1.94.0;component/mainwindow.xaml", System.UriKind.Relative);
+            
+            #line 1 "..\..\..\..\mainwindow.xaml"
+            System.Windows.Application.LoadComponent(this, resourceLocater);
+            
+            #line default
+            #line hidden
+        }
+        
+        [DebuggerNonUserCode()]
+        [GeneratedCodeAttribute("PresentationBuildTasks", "10.0.11.0")]
+        [EditorBrowsableAttribute(EditorBrowsableState.Never)]
+        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
+            this._contentLoaded = true;
+        }
+    }
+}
+
+#pragma warning restore 1591

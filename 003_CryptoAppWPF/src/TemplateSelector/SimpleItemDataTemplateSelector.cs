@@ -1,0 +1,43 @@
+using System.Windows;
+using System.Windows.Controls;
+using CryptoApp.Core.ViewModels.ObjectViewModel;
+
+
+namespace CryptoApp.WPF.TemplateSelector
+{
+    /// <summary>
+    /// Chooses the row template from the Style string of the item; an unknown or missing style, or
+    /// any other item type, gets the normal template.
+    /// </summary>
+    public class SimpleItemDataTemplateSelector : DataTemplateSelector
+    {
+       
+            public DataTemplate NormalTemplate { get; set; }
+            public DataTemplate TitleTemplate { get; set; }
+
+            public DataTemplate WarningTemplate { get; set; }
+            public DataTemplate StakedHexTemplate { get; set; }
+
+            public override DataTemplate SelectTemplate(object item, DependencyObject container)
+            {
+                if(item is SimpleItemViewModel)
+                {
+                    SimpleItemViewModel tmp = item as SimpleItemViewModel;
+                    if(tmp.Style == "Title")
+                    {
+                        return TitleTemplate;
+                    }
+                    if(tmp.Style == "Warning")
+                    {
+                        return WarningTemplate;
+                    }
+                    if(tmp.Style == "StakedHex")
+                    {
+                        return StakedHexTemplate;
+                    }
+                }
+                return NormalTemplate;
+            }
+        
+    }
+}
