@@ -135,17 +135,17 @@ namespace CryptoApp.Core.ViewModels
                 NavigateToWebLink((obj as NewsData)!.url);
             }
 
-            if (obj is BtcTransactionResponse)
+            if (obj is Transaction)
             {
-                var tx = (BtcTransactionResponse)obj;
+                var tx = (Transaction)obj;
                 // "bitcoinHash" is not a chain. OpenBlockchainAddress maps it to the transaction
                 // explorer.
                 OpenBlockchainAddress("bitcoinHash", tx.Hash);
             }
 
-            if (obj is BtcOutput)
+            if (obj is Output)
             {
-                var tx = (BtcOutput)obj;
+                var tx = (Output)obj;
                 OpenBlockchainAddress("bitcoin", tx.Address);
             }
             if (obj is BtcInput)

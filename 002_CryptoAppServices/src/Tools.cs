@@ -181,11 +181,11 @@ namespace CryptoApp.Services
             return s;
         }
 
-        public static string DecToUsd(decimal value, bool displayPlus = false)
+        public static string DecToUsd(this decimal value, bool withShortApend = false)
         {
             if (value == 0)
                 return "$0";
-            string sign = value > 0 ? displayPlus ? "+" : "" : "-";
+            string sign = value > 0 ? withShortApend ? "+" : "" : "-";
             value = Math.Abs(value);
             if (value >= 1)
                 return sign + $"${value:N}";
@@ -327,7 +327,7 @@ namespace CryptoApp.Services
         /// <param name="loadedFromCacheMessage">Message to send to user when data is loaded from cache</param>
         /// <returns></returns>
         public static async Task<T> ThrottledGetRequest<T>(HttpClient httpClient, string url, int maxRetryCount, TimeSpan retryDelay,
-            TimeSpan? cachingTime = null, string requestMessage = null, string retryMessage = null,
+            TimeSpan? cachingTime = null, string message = null, string retryMessage = null,
             string loadedFromRemoteMessage = null, string loadedFromCacheMessage = null)
         {
             string cacheKey = url;
@@ -355,8 +355,8 @@ namespace CryptoApp.Services
             {
                 try
                 {
-                    if (requestMessage != null)
-                        WeakReferenceMessenger.Default.Send(new UserMessage(requestMessage));
+                    if (message != null)
+                        WeakReferenceMessenger.Default.Send(new UserMessage(message));
 
                     HttpResponseMessage response = await httpClient.GetAsync(url);
 
@@ -384,9 +384,9 @@ namespace CryptoApp.Services
                             break;
                         }
 
-                        var message = retryMessage + $"  {response.ReasonPhrase}, retrying in {retryDelay.TotalSeconds} seconds. Attempt {currentRetry} of {maxRetryCount}. URL = {url}";
-                        WeakReferenceMessenger.Default.Send(new UserMessage(message));
-                        WeakReferenceMessenger.Default.Send(new LogMessage(message));
+                        var retryText = retryMessage + $"  {response.ReasonPhrase}, retrying in {retryDelay.TotalSeconds} seconds. Attempt {currentRetry} of {maxRetryCount}. URL = {url}";
+                        WeakReferenceMessenger.Default.Send(new UserMessage(retryText));
+                        WeakReferenceMessenger.Default.Send(new LogMessage(retryText));
 
                         await Task.Delay(retryDelay);
                         continue;

@@ -4,10 +4,8 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using CryptoApp.Core.ViewModels.ObjectViewModel;
 using CryptoApp.Services.DataObjects;
-using CryptoApp.Services.DataObjects.Wrapper;
 using CryptoApp.Services.Interfaces;
 using CryptoApp.Services.Message;
-using TaltelinApiCaller.Model;
 
 namespace CryptoApp.Core.ViewModels.ControlsViewModel
 {

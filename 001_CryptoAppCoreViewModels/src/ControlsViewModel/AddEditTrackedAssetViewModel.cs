@@ -1,11 +1,7 @@
-using CryptoApp.Helpers;
 using CryptoApp.Services.DataObjects;
 using CryptoApp.Services.Interfaces;
 using CryptoApp.Services.Message;
 using CryptoApp.Services.Services;
-using CryptoApp.Services.Services.CryptographyService.DataObjects;
-using CryptoApp.Services.Services.CryptographyService.EvneRenWebApp;
-using CryptographyService.DataObjects;
 using CommunityToolkit.Mvvm.Messaging;
 using System;
 using System.Linq;

@@ -1,9 +1,7 @@
 using CryptoApp.Services.DataObjects;
-using CryptoApp.Services.Helpers;
 using CryptoApp.Services.Interfaces;
 using CryptoApp.Services.Message;
 using CryptoApp.Services.Services;
-using CryptoApp.Services.Services.CryptographyService.EvneRenWebApp;
 using CommunityToolkit.Mvvm.Messaging;
 using System;
 using System.Linq;

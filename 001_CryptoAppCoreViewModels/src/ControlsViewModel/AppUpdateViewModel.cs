@@ -2,7 +2,6 @@ using CryptoApp.Services;
 using CryptoApp.Services.DataObjects;
 using CryptoApp.Services.Interfaces;
 using CryptoApp.Services.Message;
-using PelmeTra.Client.Models;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;

@@ -2,13 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using CryptoApp.Helpers;
 using CryptoApp.Services.DataObjects;
 using CryptoApp.Services.Interfaces;
 using CryptoApp.Services.Message;
 using CryptoApp.Services.Services;
-using CryptoApp.Services.Services.CryptographyService.DataObjects;
-using CryptographyService.DataObjects;
 using CommunityToolkit.Mvvm.Messaging;
 
 namespace CryptoApp.Core.ViewModels.ControlsViewModel

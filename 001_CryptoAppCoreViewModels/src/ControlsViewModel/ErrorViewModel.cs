@@ -1,6 +1,4 @@
-using CryptoApp.Services.Database;
 using CryptoApp.Services.Interfaces;
-using CryptoApp.Services.Helpers;
 using System.Collections.Generic;
 using System.Text.Json;
 

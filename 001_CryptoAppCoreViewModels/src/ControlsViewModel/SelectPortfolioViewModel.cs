@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Messaging;
-using CryptoApp.Services.Code;
 using CryptoApp.Services.Interfaces;
 using CryptoApp.Services.Message;
 using Newtonsoft.Json;

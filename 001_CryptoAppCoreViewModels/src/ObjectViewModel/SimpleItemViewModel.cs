@@ -42,7 +42,17 @@ public class SimpleItemViewModel
         Icon = icon;
     }
 
+    public SimpleItemViewModel(string name, decimal value, string formatedValue, string type = null)
+    {
+        Name = name;
+        ValueNumeric = value;
+        FormatedValue = formatedValue;
+        Type = type;
+    }
+
     public string Name { get; set; }
+
+    public string Type { get; set; }
 
     public string Comment { get; set; }
 

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CryptoApp.Core.Tools;
 using CryptoApp.Core.ViewModels.ControlsViewModel;
 using CryptoApp.Core.ViewModels.ObjectViewModel;
 using CryptoApp.Services.DataObjects;

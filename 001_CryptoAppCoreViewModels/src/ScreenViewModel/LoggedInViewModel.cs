@@ -124,6 +124,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                 AIAgentViewModel = Ioc.Default.GetService<AIAgentViewModel>();
                 KrakenViewModel = Ioc.Default.GetService<KrakenViewModel>();
                 MarginTradingViewModel = Ioc.Default.GetService<MarginTradingViewModel>();
+                BankTransactionsViewModel = Ioc.Default.GetService<BankTransactionsViewModel>();
 
 
                 // The handler is an async lambda. Awaited steps such as SwitchPortfolio run

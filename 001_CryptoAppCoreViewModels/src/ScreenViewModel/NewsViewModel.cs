@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CryptoApp.Base;
 using CryptoApp.Services.Interfaces;
 using CryptoApp.Services.Models.CryptoCompare;
 

@@ -5,18 +5,13 @@ using CryptoApp.Core.ViewModels.ControlsViewModel;
 using CryptoApp.Core.ViewModels.ObjectViewModel;
 using CryptoApp.Services;
 using CryptoApp.Services.DataObjects;
-using CryptoApp.Services.Exchanges;
-using CryptoApp.Services.Icons;
 using CryptoApp.Services.Interfaces;
 using CryptoApp.Services.LocalDatabase;
 using CryptoApp.Services.Services;
 using CryptoApp.Services.Services.BlockchainService;
-using CryptoApp.Services.Services.ExchangeService;
-using CryptoApp.Services.Windows;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics;
-using CryptoApp.Services.Image;
 using CryptoApp.Services.Helper;
 
 namespace CryptoApp.Core.ViewModels.ScreenViewModel
@@ -594,15 +589,15 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                 BaseMvxViewModel.Log.Debug($"PortfolioViewModel.Load: TrackedAssets read ({trackedIds.Length} ids)");
 
                 coinMarketlist = await coinGeckoService.GetCoinMarkets(
-                    convertCurrency: "usd",
+                    vsCurrency: "usd",
                     order: "market_cap_desc",
-                    nrOfResults: 250,
-                    currentPage: 1,
-                    additionalValues: false,
-                    ids: trackedIds,
+                    perPage: 250,
+                    page: 1,
+                    sparkline: false,
+                    shortNameList: trackedIds,
                     category: null,
                     priceChange: "24h,7d,30d",
-                    cacheDuration: TimeSpan.FromSeconds(61));
+                    cachingTime: TimeSpan.FromSeconds(61));
                 BaseMvxViewModel.Log.Debug($"PortfolioViewModel.Load: GetCoinMarkets done (count={coinMarketlist?.Count ?? -1})");
 
                 // Returns early with the previous totals and lists still in place. Only the empty

@@ -1,4 +1,3 @@
-using CryptoApp.Core.DataObjects;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CryptoApp.Core.ViewModels.ControlsViewModel;

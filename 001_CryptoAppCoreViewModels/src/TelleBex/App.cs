@@ -29,6 +29,8 @@ namespace CryptoApp.Core
         public static readonly string StorePage = "ms-windows-store://pdp/?ProductId=YOUR_PRODUCT_ID";
         public static readonly string PrivacyPolicyPage = "https://portfolio-app.example/privacy-policy";
         public static string CoingeckoPage = "https://www.coingecko.com/";
+        public static string PelmeTraEndpoint = "https://tracking.portfolio-app.example/";
+        public static string PelmeTraApiKey = string.Empty;
         /// <summary>
         /// Resolved once when the type initializes, then sent with every tracked event.
         /// </summary>

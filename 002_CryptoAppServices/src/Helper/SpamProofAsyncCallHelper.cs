@@ -14,7 +14,7 @@ namespace CryptoApp.Services.Helper
         private DateTime _lastActionTime = DateTime.MinValue;
         private CancellationTokenSource _cancellationTokenSource;
 
-        public async Task CallSpamProofAsyncAction(Action<CancellationTokenSource> action, int minSeconds)
+        public async Task CallSpamProofAsyncAction(Action<CancellationTokenSource> action, int minSeconds = 0)
         {
             // If a call is still delaying, it sees the cancellation and returns without running
             // its action.
@@ -47,7 +47,7 @@ namespace CryptoApp.Services.Helper
         /// This overload works the same way, but awaits the action, so an
         /// OperationCanceledException thrown inside the action is swallowed too.
         /// </summary>
-        public async Task CallSpamProofAsyncAction(Func<CancellationTokenSource, Task> action, int minSeconds)
+        public async Task CallSpamProofAsyncAction(Func<CancellationTokenSource, Task> action, int minSeconds = 0)
         {
             _cancellationTokenSource?.Cancel();
             _cancellationTokenSource = new CancellationTokenSource();

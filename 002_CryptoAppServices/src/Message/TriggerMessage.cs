@@ -15,4 +15,10 @@ namespace CryptoApp.Services.Message
 			this.Object = obj;
 		}
 	}
+
+	public enum TriggerMessageType
+	{
+		ReloadPortfolio,
+		ReloadWallet
+	}
 }

@@ -3,7 +3,6 @@ using CryptoApp.Services.DataObjects;
 using CryptoApp.Services.Interfaces;
 using CryptoApp.Services.Message;
 using CryptoApp.Services.Services.BlockchainService;
-using CryptoApp.Services.Tools;
 using System.Collections.Concurrent;
 
 namespace CryptoApp.Services.Services

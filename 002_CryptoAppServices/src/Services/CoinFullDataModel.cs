@@ -291,3 +291,63 @@ public class CoinFullDataModel : CoinFullDataById
         }
     }
 }
+
+public class CoinFullDataById : CoinFullDataWithOutMarketData
+{
+    [JsonPropertyName("market_data")] public MarketData MarketData { get; set; }
+
+    [JsonPropertyName("categories")] public string[] Categories { get; set; }
+
+    [JsonPropertyName("description")] public Dictionary<string, string> Description { get; set; }
+
+    [JsonPropertyName("genesis_date")] public DateTime? GenesisDate { get; set; }
+
+    [JsonPropertyName("liquidity_score")] public double? LiquidityScore { get; set; }
+
+    [JsonPropertyName("block_time_in_minutes")] public double? BlockTimeInMinutes { get; set; }
+
+    [JsonPropertyName("community_score")] public double? CommunityScore { get; set; }
+
+    [JsonPropertyName("developer_score")] public double? DeveloperScore { get; set; }
+
+    [JsonPropertyName("links")] public Links Links { get; set; }
+}
+
+public class MarketData
+{
+    [JsonPropertyName("current_price")] public Dictionary<string, decimal?> CurrentPrice { get; set; }
+
+    [JsonPropertyName("price_change_percentage_24h_in_currency")]
+    public Dictionary<string, decimal?> PriceChangePercentage24HInCurrency { get; set; }
+
+    [JsonPropertyName("market_cap")] public Dictionary<string, decimal?> MarketCap { get; set; }
+
+    [JsonPropertyName("total_volume")] public Dictionary<string, decimal?> TotalVolume { get; set; }
+
+    [JsonPropertyName("total_supply")] public decimal? TotalSupply { get; set; }
+}
+
+public class Links
+{
+    [JsonPropertyName("homepage")] public string[] Homepage { get; set; }
+
+    [JsonPropertyName("blockchain_site")] public string[] BlockchainSite { get; set; }
+
+    [JsonPropertyName("official_forum_url")] public string[] OfficialForumUrl { get; set; }
+
+    [JsonPropertyName("announcement_url")] public string[] AnnouncementUrl { get; set; }
+
+    [JsonPropertyName("chat_url")] public string[] ChatUrl { get; set; }
+
+    [JsonPropertyName("repos_url")] public ReposUrl ReposUrl { get; set; }
+
+    [JsonPropertyName("facebook_username")] public string FacebookUsername { get; set; }
+
+    [JsonPropertyName("telegram_channel_identifier")] public string TelegramChannelIdentifier { get; set; }
+
+    [JsonPropertyName("twitter_screen_name")] public string TwitterScreenName { get; set; }
+
+    [JsonPropertyName("bitcointalk_thread_identifier")] public object BitcointalkThreadIdentifier { get; set; }
+
+    [JsonPropertyName("subreddit_url")] public string SubredditUrl { get; set; }
+}

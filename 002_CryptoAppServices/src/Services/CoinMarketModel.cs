@@ -1,4 +1,5 @@
 using System;
+using System.Text.Json.Serialization;
 
 namespace CryptoApp.Services.Services;
 
@@ -35,4 +36,34 @@ public class CoinMarketModel : CoinMarkets
             return "Unknown ATH";
         }
     }
+}
+
+public class CoinMarkets
+{
+    [JsonPropertyName("id")]
+    public string Id { get; set; }
+
+    [JsonPropertyName("name")]
+    public string Name { get; set; }
+
+    [JsonPropertyName("image")]
+    public string Image { get; set; }
+
+    [JsonPropertyName("current_price")]
+    public decimal? CurrentPrice { get; set; }
+
+    [JsonPropertyName("market_cap")]
+    public decimal? MarketCap { get; set; }
+
+    [JsonPropertyName("total_volume")]
+    public decimal? TotalVolume { get; set; }
+
+    [JsonPropertyName("ath_date")]
+    public DateTime? AthDate { get; set; }
+
+    [JsonPropertyName("price_change_percentage_24h_in_currency")]
+    public decimal? PriceChangePercentage24HInCurrency { get; set; }
+
+    [JsonPropertyName("price_change_percentage_7d_in_currency")]
+    public decimal? PriceChangePercentage7DInCurrency { get; set; }
 }

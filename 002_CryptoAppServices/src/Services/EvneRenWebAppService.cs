@@ -4,7 +4,7 @@ using CryptoApp.Services.Interfaces;
 using CryptoApp.Services.Message;
 using Newtonsoft.Json;
 using System.Text;
-using static CryptoApp.Services.Services.BlockchainService;
+using CryptoApp.Services.Services.BlockchainService;
 
 namespace CryptoApp.Services.Services
 {
@@ -14,6 +14,7 @@ namespace CryptoApp.Services.Services
     /// </summary>
     public class EvneRenWebAppService : ServiceBase, IEvneRenWebAppService
     {
+        private const string WebServiceBaseAddress = urlBase;
         /// <summary>
         /// Lowercase property names; the login and Google login calls deserialize the success body
         /// into this type.

@@ -7,3 +7,10 @@ public class GlobalData
     /// </summary>
     public Global data { get; set; }
 }
+
+public class Global
+{
+    public Dictionary<string, decimal> total_market_cap { get; set; }
+
+    public Dictionary<string, decimal> market_cap_percentage { get; set; }
+}

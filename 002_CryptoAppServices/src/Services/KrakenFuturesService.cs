@@ -13,11 +13,9 @@ using System.Collections;
 using System.Web;
 using Kraken.Net;
 using Kraken.Net.Clients;
-using Kraken.Net.Objects.Options;
 using Kraken.Net.Objects.Models.Socket.Futures;
 using Kraken.Net.Enums;
 using CryptoExchange.Net.Authentication;
-using CryptoExchange.Net.Objects;
 using CryptoExchange.Net.Objects.Sockets;
 
 namespace CryptoApp.Services.Services;

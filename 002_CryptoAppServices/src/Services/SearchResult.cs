@@ -14,3 +14,33 @@ public class SearchResult
     [JsonPropertyName("categories")]
     public List<Category> Categories { get; set; }
 }
+
+public class SearchCoin
+{
+    [JsonPropertyName("id")]
+    public string Id { get; set; }
+
+    [JsonPropertyName("name")]
+    public string Name { get; set; }
+
+    [JsonPropertyName("symbol")]
+    public string Symbol { get; set; }
+
+    [JsonPropertyName("api_symbol")]
+    public string ApiSymbol { get; set; }
+
+    [JsonPropertyName("market_cap_rank")]
+    public long? Market_cap_rank { get; set; }
+
+    [JsonPropertyName("thumb")]
+    public string Picture { get; set; }
+}
+
+public class Category
+{
+    [JsonPropertyName("category_id")]
+    public string Category_id { get; set; }
+
+    [JsonPropertyName("name")]
+    public string Name { get; set; }
+}

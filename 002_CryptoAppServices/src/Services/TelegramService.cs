@@ -2,8 +2,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using CryptoApp.Services.DataObjects;
 using CryptoApp.Services.Interfaces;
 using CryptoApp.Services.Message;
-using CryptoExchange.Net.CommonObjects;
-using Kraken.Net.Objects.Options;
 using NLog;
 using System;
 using System.Collections.Concurrent;

@@ -16,4 +16,13 @@ namespace CryptoApp.Services.Services
         [JsonPropertyName("item")]
         public TrendingCoin Item { get; set; }
     }
+
+    public class TrendingCoin
+    {
+        [JsonPropertyName("id")]
+        public string Id { get; set; }
+
+        [JsonPropertyName("score")]
+        public int Score { get; set; }
+    }
 }

@@ -5,7 +5,6 @@ using CryptoApp.Services.Message;
 using GraphQL;
 using GraphQL.Client.Http;
 using GraphQL.Client.Serializer.Newtonsoft;
-using Kraken.Net.Objects.Options;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

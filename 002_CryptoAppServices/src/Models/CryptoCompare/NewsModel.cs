@@ -24,4 +24,18 @@ namespace CryptoApp.Services.Models.CryptoCompare
         public List<string> excludedPhrases { get; set; }
         public List<string> includedPhrases { get; set; }
     }
+    /// <summary>
+    /// One news article; tags is pipe-separated and published_on is in Unix seconds.
+    /// </summary>
+    public class NewsData
+    {
+        public string title { get; set; }
+        public string body { get; set; }
+        public string url { get; set; }
+        public string tags { get; set; }
+        public long published_on { get; set; }
+        public List<string> categorylist { get; set; }
+        public DateTime PublishedOn { get; set; }
+        public string PublishedAgo { get; set; }
+    }
 }

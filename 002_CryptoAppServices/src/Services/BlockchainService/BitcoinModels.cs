@@ -76,3 +76,27 @@ public class Input
     public bool IsTheAddress { get; internal set; }
     public string FormattedValue { get; internal set; }
 }
+
+public class Output
+{
+    [JsonPropertyName("addr")]
+    public string Address { get; set; }
+
+    /// <summary>
+    /// In satoshis.
+    /// </summary>
+    [JsonPropertyName("value")]
+    public long Value { get; set; }
+
+    public bool IsTheAddress { get; internal set; }
+    public string FormattedValue { get; internal set; }
+}
+
+public class PrevOut
+{
+    [JsonPropertyName("addr")]
+    public string Address { get; set; }
+
+    [JsonPropertyName("value")]
+    public long Value { get; set; }
+}

@@ -28,3 +28,17 @@ public class BtcInput
     public long Value { get; internal set; }
     public string FormattedValue { get; internal set; }
 }
+
+public class BtcPrevout
+{
+}
+
+public class BtcCoin
+{
+}
+
+public class BtcTransactionResponse
+{
+    [JsonPropertyName("hash")]
+    public string Hash { get; set; }
+}

@@ -237,4 +237,16 @@ namespace CryptoApp.Services.Services.BlockchainService
             public string TokenLogo { get; set; }
         }
     }
+
+    public class EthTransactionResponse
+    {
+        [JsonPropertyName("pageSize")]
+        public int PageSize { get; set; }
+
+        [JsonPropertyName("limit")]
+        public int Limit { get; set; }
+
+        [JsonPropertyName("result")]
+        public List<TransactionResult> Result { get; set; }
+    }
 }

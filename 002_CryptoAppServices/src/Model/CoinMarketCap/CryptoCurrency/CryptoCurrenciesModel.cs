@@ -34,4 +34,12 @@ namespace CryptoApp.Services.Model.CoinMarketCap.CryptoCurrency
         public Quote quote { get; set; }
 
     }
+
+    public class USD
+    {
+    }
+
+    public class Platform
+    {
+    }
 }

@@ -1,0 +1,45 @@
+using CryptoApp.Core;
+using CryptoApp.Core.ViewModels.ScreenViewModel;
+using CryptoApp.Services.Interfaces;
+using Microsoft.Extensions.DependencyInjection;
+using WebStub;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CryptoApp.Tests;
+
+/// <summary>
+/// The program's own start, once per test run, as the example does it: a fresh DbFolder, a
+/// synchronous dispatcher and the stand-in of the outside servers.
+/// </summary>
+public static class TestApp
+{
+    public static readonly OutsideServersHandler Web = new();
+    private static readonly Lazy<IServiceProvider> provider = new(() =>
+    {
+        App.DbFolder = Path.Combine(Path.GetTempPath(), "cryptoapp-tests-" + Guid.NewGuid().ToString("N"));
+        var services = Startup.ConfigureServices(new SyncDispatcher(), Web);
+        var vm = services.GetRequiredService<LoggedInViewModel>();
+        WaitFor(() => !vm.PortfolioViewModel.IsInitialising && vm.GlobalDataInfos?.Count == 4);
+        return services;
+    });
+
+    public static T Get<T>() => provider.Value.GetRequiredService<T>();
+
+    public static void WaitFor(Func<bool> condition, int seconds = 30)
+    {
+        var end = DateTime.Now.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.Now > end) throw new TimeoutException("Condition not met in time");
+            Thread.Sleep(50);
+        }
+    }
+
+    private class SyncDispatcher : IDispatcherHelper
+    {
+        public bool IsSynchronized => true;
+        public void Invoke(Action action) => action();
+        public void BeginInvoke(Action action) => action();
+    }
+}
