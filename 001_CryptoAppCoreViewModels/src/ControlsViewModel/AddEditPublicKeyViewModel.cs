@@ -87,6 +87,7 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
                 Title = $"Edit public key";
             }
             this.DbPublicKeyEntry = publicKeyEntry;
+            this.selectedBlockchain = publicKeyEntry.Blockchain;
             // These identifiers are stored as the entry's Blockchain and compared against saved
             // assets, so changing their spelling breaks matching of existing rows.
             this.BlockchainList = new List<string>() {"bitcoin","ethereum", "bitcoin-cash", "neo", "litecoin", "qtum", "stellar", "bnb","pulsechain","arbitrum","polygon" };

@@ -87,12 +87,12 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
                 if (string.IsNullOrEmpty(DbTrackedAsset.ShortName))
                 {
                     // A "$" in the symbol is stripped before it is stored as the short name.
-                    DbTrackedAsset.ShortName = SearchViewModel.SelectedCrypto.Symbol.Replace("$", "");
+                    DbTrackedAsset.ShortName = SearchViewModel.SelectedCrypto?.Symbol.Replace("$", "");
                 }
 
                 if (string.IsNullOrEmpty(DbTrackedAsset.CoingeckoApiId))
                 {
-                    DbTrackedAsset.CoingeckoApiId = SearchViewModel.SelectedCrypto.ApiSymbol;
+                    DbTrackedAsset.CoingeckoApiId = SearchViewModel.SelectedCrypto?.Id;
                 }
 
                 // The blockchain comes from the coin's asset platform. When there is none, as for

@@ -74,7 +74,7 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
 
             // The coin id and logo are always overwritten from the current search selection, in
             // both modes.
-            DbAsset.CoingeckoApiId = SearchViewModel.SelectedCrypto.ApiSymbol;
+            DbAsset.CoingeckoApiId = SearchViewModel.SelectedCrypto.Id;
             DbAsset.Logo = SearchViewModel.SelectedCrypto.Picture;
 
 

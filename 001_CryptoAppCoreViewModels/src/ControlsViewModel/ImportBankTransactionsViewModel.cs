@@ -44,11 +44,12 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
             {
                 var categories = Database.RunExclusive(() => Database.Instance.BankTransactionCategories.ToList());
                 var p = SelectedProfile;
-                int line = 1;
-                foreach (var row in File.ReadAllLines(CsvFilePath).Skip(1).Where(l => !string.IsNullOrWhiteSpace(l)))
+                var rows = File.ReadAllLines(CsvFilePath);
+                for (int line = 2; line <= rows.Length; line++)
                 {
-                    line++;
-                    var cells = row.Split(p.Separator);
+                    if (string.IsNullOrWhiteSpace(rows[line - 1]))
+                        continue;
+                    var cells = rows[line - 1].Split(p.Separator);
                     if (cells.Length <= new[] { p.DateColumn, p.DescriptionColumn, p.AmountColumn, p.CategoryColumn, p.NotesColumn, p.BankColumn, p.CurrencyColumn }.Max())
                         throw new FormatException($"Line {line} has {cells.Length} columns, the profile {p.Name} needs more.");
                     transactions.Add(new DbBankTransaction

@@ -20,6 +20,7 @@ public partial class PaginatedCollection<T> : ObservableObject
 	int currentPosition = 0;
 	int chunkSize = 10;
 	IEnumerable<T> source;
+	public IEnumerable<T> Source => source;
 
 	public PaginatedCollection(IEnumerable<T> source)
 	{

@@ -35,6 +35,8 @@ public partial class BankTransactionsViewModel : BaseMvxViewModel
     DateTime startDateFilter;
     [ObservableProperty]
     DateTime endDateFilter;
+    partial void OnStartDateFilterChanged(DateTime value) => LoadTransactions();
+    partial void OnEndDateFilterChanged(DateTime value) => LoadTransactions();
     DateFilter dateFilter;
     public DateFilter DateFilter
     {
@@ -130,10 +132,8 @@ public partial class BankTransactionsViewModel : BaseMvxViewModel
     private void PopupClose(object sender, bool e)
     {
         MainPopupViewModel.HidePopup();
-        LoadTransactions();
-        // Categories are reloaded after the transactions. The load that was just started may still
-        // compare against the old category objects.
         SetCategoriesFilter(); //reload as categories may have changed
+        LoadTransactions();
     }
     private void MainPopupViewModel_OpenPopupRequested(object? sender, string view)
     {
@@ -202,7 +202,7 @@ public partial class BankTransactionsViewModel : BaseMvxViewModel
                 bankTransactions = bankTransactions.Where(t => t.Date >= new DateTime(DateTime.Now.Year, 1, 1) && t.Date <= DateTime.Now)
                     .OrderByDescending(t => t.Date).ToList();
             }
-            if (DateFilter == DateFilter.All)
+            if (DateFilter == DateFilter.All || DateFilter == DateFilter.SinceBegining)
             {
                 bankTransactions = bankTransactions.OrderByDescending(t => t.Date).ToList();
             }

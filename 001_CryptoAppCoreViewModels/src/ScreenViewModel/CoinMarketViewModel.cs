@@ -146,9 +146,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                 OnPropertyChanged(nameof(IsInPortfolio));
                 PortfolioViewModel.ActivityLog.Clear();
                 PortfolioViewModel.Isloading = true;
-
-                // The continuation clears this view model's Isloading flag, not the portfolio's.
-                PortfolioViewModel.Load(true).ContinueWith(a=> Isloading = false);
+                PortfolioViewModel.Load(true).ContinueWith(a=> PortfolioViewModel.Isloading = false);
             }
         }
                 

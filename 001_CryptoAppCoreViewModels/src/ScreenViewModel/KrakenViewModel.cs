@@ -106,8 +106,8 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
         /// </summary>
         private void BuildSummary(List<KrakenLedgerEntry> entries)
         {
-            var deposits = entries.Where(e => e.Type == LedgerEntryType.Trade).ToList();
-            var withdrawals = entries.Where(e => e.Type == LedgerEntryType.Deposit).ToList();
+            var deposits = entries.Where(e => e.Type == LedgerEntryType.Deposit).ToList();
+            var withdrawals = entries.Where(e => e.Type == LedgerEntryType.Withdrawal).ToList();
 
             decimal totalDeposited = deposits.Sum(e => e.Quantity);
             decimal totalWithdrawn = withdrawals.Sum(e => e.Quantity);
@@ -153,8 +153,8 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                        .Select(g => new KrakenYearlyFlow
                        {
                            Year = g.Key,
-                           Deposits = g.Where(e => e.Type == LedgerEntryType.Trade).Sum(e => e.Quantity),
-                           Withdrawals = g.Where(e => e.Type == LedgerEntryType.Deposit).Sum(e => e.Quantity),
+                           Deposits = g.Where(e => e.Type == LedgerEntryType.Deposit).Sum(e => e.Quantity),
+                           Withdrawals = g.Where(e => e.Type == LedgerEntryType.Withdrawal).Sum(e => e.Quantity),
                            Net = g.Sum(e => e.Quantity)
                        }));
         }

@@ -683,6 +683,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
 
             // Stablecoin ids are appended to the tracked-asset ids.
             coinGeckoIdList.AddRange(Tools.StableCoinList);
+            List<DbAsset> newAssets = new List<DbAsset>();
 
             await Task.Run(async () =>
             {
@@ -806,6 +807,11 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
 
 
                     await Task.WhenAll(tasks.ToArray());
+                    // Found assets whose short name is neither tracked nor a stablecoin are offered
+                    // in the NewAssetsFound popup below.
+                    newAssets = blockchainAssetsFounds.Concat<DbAsset>(exchangesService.Assets)
+                        .Where(a => a?.ShortName != null && !coinGeckoIdList.Contains(a.ShortName.ToLowerInvariant()))
+                        .DistinctBy(a => a.ShortName.ToLowerInvariant()).ToList();
 
                     //Save the exchange data and refresh the portfolio
                     Dispatcher.BeginInvoke((Action)(async () =>
@@ -920,6 +926,10 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                         MainPopupViewModel.HidePopup();
                     });
                     MainPopupViewModel.DisplayPopup(popUpVM);
+                }
+                else if (newAssets.Count > 0)
+                {
+                    MainPopupViewModel.DisplayPopup(new NewAssetsFoundViewModel(database, newAssets, coinGeckoService));
                 }
             });
         }

@@ -55,6 +55,6 @@ public partial class NewsViewModel : BaseMvxViewModel
 
         // The event records the keyword count and the result count. The result count falls back to
         // 0 when the service returns null.
-        Tracking.Track("news_refreshed", (filterList.Count, communityNews?.Count ?? 0));
+        Tracking.Track("news_refreshed", new { filters = filterList.Count, results = communityNews?.Count ?? 0 });
     }
 }

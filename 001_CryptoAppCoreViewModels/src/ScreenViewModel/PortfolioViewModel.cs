@@ -55,6 +55,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
         }
         [ObservableProperty] private List<string>? orderSymbolFilterList;
         [ObservableProperty] private string? selectedOrderSymbolFilter;
+        partial void OnSelectedOrderSymbolFilterChanged(string? value) => LoadOrderList();
         [ObservableProperty] private string? lastPriceUpdate;
         private bool orderFilterUserAddedOnly;
         public bool OrderFilterUserAddedOnly
@@ -187,8 +188,8 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                     // those.
                     if (OrderFilterBySelectedInvest && SelectedInvestment != null)
                     {
-                        pending = SelectedInvestment.PendingOrders.Collection;
-                        historic = SelectedInvestment.HistoricOrders.Collection;
+                        pending = SelectedInvestment.PendingOrders.Source;
+                        historic = SelectedInvestment.HistoricOrders.Source;
                         historicTitle = $"Historic orders between {SelectedInvestment.ShortName} and USD";
                         pendingTitle = $"Pending orders for {SelectedInvestment.ShortName}";
                     } else
@@ -642,6 +643,8 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
             });
             BaseMvxViewModel.Log.Debug("PortfolioViewModel.Load: SyncDbAssetList + orders read done");
 
+            // Set before the category list, which appends TotalCash as its cash entry.
+            TotalCash = cashList.Sum(i => i.ValueInUsd);
             AssetCategoryAllocation = GetPortfolioAllocByCatList(Investments.ToList());
             AssetStorageAllocation = GetPortfolioAllocByStorageList(Investments.ToList());
             AssetAllocation =
@@ -656,7 +659,6 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                 PortfolioValueInBTC = decimal.Round(PortfolioValue / (decimal)bitcoinPrice, 2);
             }
 
-            TotalCash = cashList.Sum(i => i.ValueInUsd);
             TotalInvestments = Investments.Sum(i => i.CurrentValue);
 
             // Starts the what-if cash from the real cash, rounded to cents. This also recalculates

@@ -57,6 +57,7 @@ namespace CryptoApp.Services.LocalDatabase
             // Directory.Exists then returns false, so a path with no folder part reaches
             // CreateDirectory.
             string folder = Path.GetDirectoryName(DbPath);
+            DbFolder = folder;
             if (!Directory.Exists(folder))
             {
                 Directory.CreateDirectory(folder);

@@ -26,9 +26,6 @@ public class SearchCoin
     [JsonPropertyName("symbol")]
     public string Symbol { get; set; }
 
-    [JsonPropertyName("api_symbol")]
-    public string ApiSymbol { get; set; }
-
     [JsonPropertyName("market_cap_rank")]
     public long? Market_cap_rank { get; set; }
 
