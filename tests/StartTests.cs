@@ -30,6 +30,7 @@ public class StartTests
             vm.MarginTradingViewModel, vm.BankTransactionsViewModel, vm.AboutViewModel, vm.MainPopupViewModel, vm.Navigator, vm.Dispatcher }, Assert.NotNull);
         Assert.Equal(new[] { "Total market cap", "BTC dominance", "ETH dominance" }, vm.GlobalDataInfos.Take(3).Select(i => i.Name));
         Assert.EndsWith("%", vm.GlobalDataInfos[1].FormatedValue);
+        Assert.Same(vm.SelectPortfolioViewModel, TestApp.FirstPopup);
 
         Tracking.Track("test_event", new { value = 42 });
         TestApp.WaitFor(() => TestApp.Web.Tracked.Any(t => t.EventName == "test_event"));

@@ -20,9 +20,13 @@ public static class TestApp
         App.DbFolder = Path.Combine(Path.GetTempPath(), "cryptoapp-tests-" + Guid.NewGuid().ToString("N"));
         var services = Startup.ConfigureServices(new SyncDispatcher(), Web);
         var vm = services.GetRequiredService<LoggedInViewModel>();
-        WaitFor(() => !vm.PortfolioViewModel.IsInitialising && vm.GlobalDataInfos?.Count == 4);
+        WaitFor(() => !vm.PortfolioViewModel.IsInitialising && vm.GlobalDataInfos?.Count == 4 && vm.MainPopupViewModel.IsOpen);
+        FirstPopup = vm.MainPopupViewModel.PopupDataContext;
         return services;
     });
+
+    /// <summary>The popup the start showed first.</summary>
+    public static object FirstPopup { get; private set; }
 
     public static T Get<T>() => provider.Value.GetRequiredService<T>();
 
