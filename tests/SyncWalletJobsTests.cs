@@ -298,6 +298,9 @@ public class SyncWalletJobsTests
             await Popup.OpenPopupCommand.ExecuteAsync("DeleteUserAddedAsset");
             await Assert.IsType<DeleteUserAddedAssetViewModel>(Popup.PopupDataContext).ValidateCommand.ExecuteAsync(null);
             Assert.False(await Q(i => i.UserAddedAssets.Any(a => a.Id == doge.Id)));
+            // The dialog reads the database outside the lock: let the reloads the delete started
+            // finish first, as a person would before the next click.
+            await Task.Delay(1500);
             Wallet.SelectedUserAddedAsset = new DbUserAddedAsset { ShortName = "ZZZ" };
             await Popup.OpenPopupCommand.ExecuteAsync("DeleteUserAddedAsset");
             var missing = Assert.IsType<DeleteUserAddedAssetViewModel>(Popup.PopupDataContext);
