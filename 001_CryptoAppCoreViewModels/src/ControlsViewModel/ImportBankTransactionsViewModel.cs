@@ -45,12 +45,13 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
                 var categories = Database.RunExclusive(() => Database.Instance.BankTransactionCategories.ToList());
                 var p = SelectedProfile;
                 var rows = File.ReadAllLines(CsvFilePath);
+                int lastColumn = new[] { p.DateColumn, p.DescriptionColumn, p.AmountColumn, p.CategoryColumn, p.NotesColumn, p.BankColumn, p.CurrencyColumn }.Max();
                 for (int line = 2; line <= rows.Length; line++)
                 {
                     if (string.IsNullOrWhiteSpace(rows[line - 1]))
                         continue;
                     var cells = rows[line - 1].Split(p.Separator);
-                    if (cells.Length <= new[] { p.DateColumn, p.DescriptionColumn, p.AmountColumn, p.CategoryColumn, p.NotesColumn, p.BankColumn, p.CurrencyColumn }.Max())
+                    if (cells.Length <= lastColumn)
                         throw new FormatException($"Line {line} has {cells.Length} columns, the profile {p.Name} needs more.");
                     transactions.Add(new DbBankTransaction
                     {

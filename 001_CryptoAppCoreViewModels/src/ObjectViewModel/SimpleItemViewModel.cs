@@ -43,10 +43,8 @@ public class SimpleItemViewModel
     }
 
     public SimpleItemViewModel(string name, decimal value, string formatedValue, string type = null)
+        : this(name, value, formatedValue, null, null)
     {
-        Name = name;
-        ValueNumeric = value;
-        FormatedValue = formatedValue;
         Type = type;
     }
 
