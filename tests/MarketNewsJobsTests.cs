@@ -16,7 +16,7 @@ namespace CryptoApp.Tests;
 /// <summary>Jobs M1–M5, N1 and A1: the market screen, search, news and the AI review.</summary>
 public class MarketNewsJobsTests
 {
-    static readonly string[] AllCoins = { "bitcoin", "ethereum", "tether", "solana", "usd-coin", "ripple", "dogecoin", "cardano", "polkadot", "chainlink", "litecoin", "uniswap" };
+    static readonly string[] AllCoins = { "bitcoin", "ethereum", "tether", "solana", "usd-coin", "ripple", "dogecoin", "cardano", "polkadot", "chainlink", "litecoin", "uniswap", "euro-coin", "terrausd" };
 
     /// <summary>A request made with a caching time leaves its URL as the cache key.</summary>
     static bool Requested(string url) => Cache.TryGet<JsonElement>(url, out _);
@@ -32,7 +32,7 @@ public class MarketNewsJobsTests
         await cm.RefreshCategoryList();
         cm.SelectedCategory = null;
         await cm.RefreshCoinList();
-        TestApp.WaitFor(() => !cm.Isloading && cm.Coins?.Count >= 12);
+        TestApp.WaitFor(() => !cm.Isloading && cm.Coins?.Count >= 14);
         return cm;
     }
 
@@ -46,16 +46,16 @@ public class MarketNewsJobsTests
     public async Task M1_TopCoinsPageOneThenNextPageOnlyAfterAFullPage()
     {
         var cm = await Market();
-        Assert.Equal(AllCoins, cm.Coins.Select(c => c.Id).Take(12));
+        Assert.Equal(AllCoins, cm.Coins.Select(c => c.Id));
         var btc = cm.Coins[0];
         Assert.Equal(("Bitcoin", 67250m), (btc.Name, btc.CurrentPrice.Value));
         Assert.True(btc.MarketCap > 0 && btc.TotalVolume > 0 && btc.AthDate.HasValue && btc.PriceChangePercentage7DInCurrency.HasValue);
         Assert.True(Requested(MarketsUrl(1)));   // currency, order, 250 a page, page 1 and the caching time reach the URL
 
-        // A short page (12 < 250) has no next page: nothing is asked and the list stays.
+        // A short page (14 < 250) has no next page: nothing is asked and the list stays.
         await cm.LoadNextPageCommand.ExecuteAsync(null);
         Assert.False(Requested(MarketsUrl(2)));
-        Assert.Equal(12, cm.Coins.Count);
+        Assert.Equal(14, cm.Coins.Count);
 
         // After a full page the next page is asked for page 2 and replaces the list.
         typeof(CoinMarketViewModel).GetField("canLoadNextPage", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(cm, true);
@@ -65,7 +65,7 @@ public class MarketNewsJobsTests
 
         cm.SelectedCategory = cm.Categories.First();   // a category change restarts at page 1
         cm.SelectedCategory = null;
-        TestApp.WaitFor(() => !cm.Isloading && cm.Coins.Count == 12);
+        TestApp.WaitFor(() => !cm.Isloading && cm.Coins.Count == 14);
     }
 
     [Fact]
@@ -78,7 +78,7 @@ public class MarketNewsJobsTests
         Assert.Equal(new[] { "solana", "dogecoin", "bitcoin" }, cm.TrendingCoins.Take(3).Select(t => t.Id));
         try
         {
-            foreach (var (id, coins) in new[] { ("stablecoins", new[] { "tether", "usd-coin" }), ("meme-token", new[] { "dogecoin" }) })
+            foreach (var (id, coins) in new[] { ("stablecoins", new[] { "tether", "usd-coin", "euro-coin", "terrausd" }), ("meme-token", new[] { "dogecoin" }) })
             {
                 var category = cm.Categories.Single(c => c.Category_id == id);
                 cm.SelectedCategory = category;
@@ -90,7 +90,7 @@ public class MarketNewsJobsTests
         finally
         {
             cm.SelectedCategory = null;
-            TestApp.WaitFor(() => !cm.Isloading && cm.Coins.Count == 12);
+            TestApp.WaitFor(() => !cm.Isloading && cm.Coins.Count == 14);
         }
         Assert.Equal("Top 250 coins listed on Coingecko", cm.CurrentCategoryText);
     }
@@ -141,6 +141,11 @@ public class MarketNewsJobsTests
         ShowDetails(cm, () => cm.SelectedCoin = coin, coin.Id);
         Assert.False(cm.IsInPortfolio);
         DbTrackedAsset added = null;
+        // Solana is already held when the coin is added.
+        var solana = new DbTrackedAsset { CoingeckoApiId = "solana", ShortName = "sol", Name = "Solana", Blockchain = "solana" };
+        var held = new DbUserAddedAsset { CoingeckoApiId = "solana", ShortName = "SOL", CoinCount = 10, Blockchain = "solana", Storage = "stub" };
+        var solanaTracked = tracked.Contains("sol");
+        db.RunExclusive(() => { if (!solanaTracked) db.Instance.TrackedAssets.Add(solana); db.Instance.UserAddedAssets.Add(held); db.Instance.SaveChanges(); });
         try
         {
             await popup.OpenPopupCommand.ExecuteAsync("AddNewInvestmentFromCoinMarketView");
@@ -159,6 +164,10 @@ public class MarketNewsJobsTests
             TestApp.WaitFor(() => !portfolio.Isloading);
             Assert.True(Requested(MarketsUrl(1, "&ids=" + string.Join(",", ids))));
             Assert.Contains(portfolio.Investments, i => i.DbTrackedAsset.CoingeckoApiId == coin.Id);
+            // The dialog's reload and the market's reload run one after the other: each holding is listed once.
+            await Task.Delay(1000);
+            var listed = portfolio.Investments.Select(i => i.DbTrackedAsset.CoingeckoApiId).ToList();
+            Assert.Equal(listed.Distinct(), listed);
 
             // Adding the same coin again is refused and the popup stays open until cancelled.
             await popup.OpenPopupCommand.ExecuteAsync("AddNewInvestmentFromCoinMarketView");
@@ -173,6 +182,7 @@ public class MarketNewsJobsTests
         finally
         {
             if (added?.Id > 0) db.RunExclusive(() => { db.Instance.TrackedAssets.Remove(added); db.Instance.SaveChanges(); });
+            db.RunExclusive(() => { db.Instance.UserAddedAssets.Remove(held); if (!solanaTracked) db.Instance.TrackedAssets.Remove(solana); db.Instance.SaveChanges(); });
             await portfolio.Load(true);
             portfolio.Isloading = false;
         }
@@ -257,7 +267,7 @@ public class MarketNewsJobsTests
         // The day's review is recorded as this temp file; one left by an earlier run is set aside and put back.
         var record = Path.Combine(Path.GetTempPath(), "EvneRen", $"temp_{name}_{DateTime.Now:yyyyMMdd}.html");
         var earlier = File.Exists(record) ? File.ReadAllText(record) : null;
-        File.Delete(record);
+        if (earlier != null) File.Delete(record);
         var trackedAsset = new DbTrackedAsset { CoingeckoApiId = "polkadot", ShortName = "dot", Name = "Polkadot", Blockchain = "polkadot" };
         var held = new DbUserAddedAsset { CoingeckoApiId = "polkadot", ShortName = "DOT", CoinCount = 40, Blockchain = "polkadot", Storage = "stub" };
         var alreadyTracked = db.RunExclusive(() => db.Instance.TrackedAssets.Any(t => t.CoingeckoApiId == "polkadot"));
@@ -284,7 +294,7 @@ public class MarketNewsJobsTests
         }
         finally
         {
-            File.Delete(record);
+            if (File.Exists(record)) File.Delete(record);
             if (earlier != null) File.WriteAllText(record, earlier);
             db.RunExclusive(() => { db.Instance.UserAddedAssets.Remove(held); if (!alreadyTracked) db.Instance.TrackedAssets.Remove(trackedAsset); db.Instance.SaveChanges(); });
             await portfolio.Load(true);

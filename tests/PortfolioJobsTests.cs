@@ -438,10 +438,21 @@ public class PortfolioJobsTests
             Assert.Equal(new[] { "BTC", "ETH" }, Pvm.Investments.Select(i => i.ShortName).OrderBy(s => s));
             Assert.Equal(Pvm.Investments.Sum(i => i.CurrentValue), Pvm.PortfolioValue);
 
+            // From a portfolio just updated to one never updated: the update time is not carried over.
+            Db.RunExclusive(() =>
+            {
+                var row = Db.Instance.UserDatas.Find("lastUpdate");
+                if (row == null) Db.Instance.UserDatas.Add(row = new DbUserData { Name = "lastUpdate" });
+                row.Value = DateTime.Now.ToString();
+                Db.Instance.SaveChanges();
+            });
+            await Shell.LoadPortfolioLastUpdate();
+            Assert.Equal("Recently", Shell.TimeSinceLastUpdate);
             sp.PortfolioConfig.SelectedPortfolio = created;
             await Reloaded(() => sp.ValidateCommand.ExecuteAsync(null));
             Assert.Equal((created.DBPath, true), (Db.Instance.DbPath, Pvm.IsPortfolioEmpty));
             Assert.Empty(Pvm.Investments);
+            Assert.Equal(("Never", false), (Shell.TimeSinceLastUpdate, Shell.IsRecentlyUpdated));
         }
         finally
         {
@@ -465,6 +476,24 @@ public class PortfolioJobsTests
         var saved = Newtonsoft.Json.JsonConvert.DeserializeObject<PortfolioConfig>(File.ReadAllText(Path.Join(App.DbFolder, "PortfolioConfig")));
         Assert.DoesNotContain(saved.Portfolios, p => p.DBPath == created.DBPath);
         Assert.Equal(original.DBPath, saved.SelectedPortfolio.DBPath);
+
+        // A row that cannot be opened: the program goes on with the portfolio it had, and the next start opens that one.
+        var broken = new PortfolioItemViewModel { Name = "" };
+        sp.PortfolioConfig.Portfolios.Add(broken);
+        try
+        {
+            sp.PortfolioConfig.SelectedPortfolio = broken;
+            await sp.ValidateCommand.ExecuteAsync(null);
+            Assert.Equal(("This file is not a database.", original, originalPath), (sp.ErrorMessage, sp.CurrentPortfolio, Db.Instance.DbPath));
+            _ = Run(c => c.TrackedAssets.ToList());   // the open database still answers
+            Assert.Equal(originalPath, new SelectPortfolioViewModel().CurrentPortfolio.DBPath);
+        }
+        finally
+        {
+            sp.PortfolioConfig.Portfolios.Remove(broken);
+            sp.PortfolioConfig.SelectedPortfolio = original;
+            await sp.ValidateCommand.ExecuteAsync(null);
+        }
     }
 
     [Fact]

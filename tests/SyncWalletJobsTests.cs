@@ -27,6 +27,7 @@ public class SyncWalletJobsTests
         {
             await Add(new DbExchangeConnection { Name = "Binance", Key = "binance-demo-key-1", Secret = "binance-demo-secret-1" },
                 new DbExchangeConnection { Name = "Mexc", Key = "mexc-demo-key-2", Secret = "mexc-demo-secret-2" },
+                new DbExchangeConnection { Name = "Bitfinex", Key = "bitfinex-demo-key-1", Secret = "bitfinex-demo-secret-1" },
                 new DbPublicKeyEntry { Blockchain = "ethereum", Address = Eth, Storage = "Metamask" },
                 new DbPublicKeyEntry { Blockchain = "bitcoin", Address = Btc, Storage = "Ledger" });
             var tracked = await Q(i => i.TrackedAssets.Select(t => t.ShortName.ToLower()).ToList());
@@ -51,8 +52,8 @@ public class SyncWalletJobsTests
             Assert.Equal(0, Shell.SaveProgress);
             Assert.Empty(Shell.ErrorMessages);
 
-            // Untracked found assets are offered once each; tracked ones and stablecoins (USDT, USDC) are not.
-            var expected = new[] { "BTC", "DOT", "ETH", "SOL", "UNI" }.Where(s => !tracked.Contains(s.ToLower())).ToList();
+            // Untracked found assets are offered once each; tracked ones and stablecoins (USDT, USDC, UST) are not.
+            var expected = new[] { "BTC", "DOT", "ETH", "SOL", "UNI", "USD" }.Where(s => !tracked.Contains(s.ToLower())).ToList();
             if (expected.Count > 0)
             {
                 var found = Assert.IsType<NewAssetsFoundViewModel>(Popup.PopupDataContext);
@@ -60,10 +61,11 @@ public class SyncWalletJobsTests
                 Assert.Equal(expected, found.NewAssets.Select(a => a.Model.ShortName).Order());
                 await found.ValidateCommand.ExecuteAsync(null);
                 Assert.Equal("Select at least one asset.", found.ErrorMessage);
-                found.NewAssets.Single(a => a.Model.ShortName == expected[0]).IsSelected = true;
+                foreach (var a in found.NewAssets) a.IsSelected = true;
                 await found.ValidateCommand.ExecuteAsync(null);
                 Assert.False(Popup.IsOpen);
-                Assert.True(await Q(i => i.TrackedAssets.Any(t => t.ShortName == expected[0])));
+                var trackedNow = await Q(i => i.TrackedAssets.Where(t => t.Blockchain != "").Select(t => t.ShortName).ToList());
+                Assert.All(expected, s => Assert.Contains(s, trackedNow));
             }
 
             // A wrong API key: the other connections still sync, and the error popup quotes the exchange.
@@ -183,6 +185,13 @@ public class SyncWalletJobsTests
                 Assert.Contains(i.TrackedAssets, t => t.CoingeckoApiId == "cardano");
             });
 
+            // Bitfinex key 1 holds BTC and USD in two wallets each: one save tracks each coin once,
+            // and the wallet lists each found asset once.
+            var bitfinex = await AddConnection("Bitfinex", "bitfinex-demo-key-1", "bitfinex-demo-secret-1", new[] { "BTC", "ETH", "USD", "UST", "BTC", "USD" });
+            await Task.Delay(1500);
+            Assert.Equal(6, Wallet.SelectedItemAssets.Count);
+            await Q(i => Assert.All(new[] { "btc", "usd", "ust" }, s => Assert.Single(i.TrackedAssets.Where(t => t.ShortName.ToLower() == s))));
+
             var wrong = await OpenAddConnection("Binance", "binance-demo-key-9", "binance-demo-secret-9");
             await wrong.LoadAssetsCommand.ExecuteAsync(null);
             Assert.StartsWith("Cannot load this exchange. Error message: ", wrong.ErrorMessage);
@@ -229,6 +238,8 @@ public class SyncWalletJobsTests
             await btc.LoadAssetsCommand.ExecuteAsync(null);
             btc.Assets.Single().IsSelected = true;
             await btc.ValidateCommand.ExecuteAsync(null);
+            await Task.Delay(1500);
+            Assert.Single(Wallet.SelectedItemAssets);   // the key's one asset, listed once
             await Q(i =>
             {
                 Assert.Equal(new[] { "ETH", "UNI" }, i.BlockchainAssets.Where(a => a.Address == Eth).Select(a => a.ShortName).OrderBy(s => s));

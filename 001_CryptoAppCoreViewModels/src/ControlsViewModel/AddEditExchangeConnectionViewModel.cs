@@ -183,7 +183,8 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
 
                         // Tracked assets are matched by short name ignoring case, so one tracked
                         // entry serves every exchange holding that coin.
-                        if (db.Instance.TrackedAssets.FirstOrDefault(t => t.ShortName.ToLower() == item.Model.ShortName.ToLower()) is null)
+                        if (db.Instance.TrackedAssets.FirstOrDefault(t => t.ShortName.ToLower() == item.Model.ShortName.ToLower()) is null
+                            && db.Instance.TrackedAssets.Local.FirstOrDefault(t => t.ShortName?.ToLower() == item.Model.ShortName.ToLower()) is null)
                         {
                             // Without a CoinGecko ID the coin is not tracked and the user is asked
                             // to set it by hand; the exchange asset is still saved.

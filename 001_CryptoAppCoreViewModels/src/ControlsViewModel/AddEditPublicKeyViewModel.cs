@@ -122,7 +122,7 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
                 IsLoading = false;
                 return;
             }
-            WeakReferenceMessenger.Default.Send(new UserMessage($"Loading {this.DbPublicKeyEntry}: Success"));
+            WeakReferenceMessenger.Default.Send(new UserMessage($"Loading {this.DbPublicKeyEntry.Address}: Success"));
             foreach (var item in assets)
             {
                 // Items without a blockchain are skipped and only logged.
@@ -200,7 +200,8 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
                         db.Instance.BlockchainAssets.Add(item.Model as DbBlockchainAsset);
                         // Price tracking is added once per ticker, compared case-insensitively,
                         // regardless of chain.
-                        if (db.Instance.TrackedAssets.FirstOrDefault(t => t.ShortName.ToLower() == item.Model.ShortName.ToLower()) == null)
+                        if (db.Instance.TrackedAssets.FirstOrDefault(t => t.ShortName.ToLower() == item.Model.ShortName.ToLower()) == null
+                            && db.Instance.TrackedAssets.Local.FirstOrDefault(t => t.ShortName?.ToLower() == item.Model.ShortName.ToLower()) == null)
                         {
                             // Without a CoinGecko id no tracked asset is created and the user is
                             // asked to supply it manually.

@@ -192,8 +192,9 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
 
             IsLoading = true;
 
-            // CurrentPortfolio is updated and the list saved before loading, so both already point
-            // at the new file when loading fails.
+            // CurrentPortfolio is updated before loading and put back when loading fails; the list
+            // is saved only after a good load.
+            var previousPortfolio = CurrentPortfolio;
             CurrentPortfolio = PortfolioConfig.SelectedPortfolio;
 
             if (string.IsNullOrEmpty(PortfolioConfig.SelectedPortfolio.DBPath))
@@ -203,8 +204,6 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
                 PortfolioConfig.SelectedPortfolio.DBPath = System.IO.Path.Join(App.DbFolder, PortfolioConfig.SelectedPortfolio.Name);
             }
 
-            SavePortfolioList();
-
             try
             {
                 // Any exception from loading is reported as a non-database file; the popup stays
@@ -213,10 +212,13 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
             }
             catch (System.Exception)
             {
+                CurrentPortfolio = previousPortfolio;
                 ErrorMessage = "This file is not a database.";
                 IsLoading = false;
                 return;
             }
+
+            SavePortfolioList();
 
             // Other views are told to reload only after the new database has loaded.
             WeakReferenceMessenger.Default.Send(new TriggerMessage(this, "SwitchPortfolio"));

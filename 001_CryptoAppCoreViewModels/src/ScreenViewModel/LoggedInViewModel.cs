@@ -236,6 +236,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
             WalletViewModel.Clear();
             await WalletViewModel.Load();
             IsRecentlyUpdated = false;
+            LastUpdate = null;
             await LoadPortfolioLastUpdate();
 
             //6)Load BackGround worker

@@ -28,6 +28,8 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
         private readonly ICoinGeckoService coinGeckoService;
         private readonly BTCService btcService;
         private readonly IDBContextWrapper db;
+        /// <summary>Loads run one at a time, so two refills of Investments never interleave.</summary>
+        private readonly SemaphoreSlim loadLock = new(1, 1);
         /// <summary>
         /// Filled during Load and used only to build the symbol filter list. The displayed order
         /// lists are queried again in LoadOrderList.
@@ -577,209 +579,217 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
 
         public async Task Load(bool reloadPrice = true)
         {
-            var sw = Stopwatch.StartNew();
-            BaseMvxViewModel.Log.Debug($"PortfolioViewModel.Load start (reloadPrice={reloadPrice})");
-            // Without a price reload, the market list and bitcoin price from the previous load are
-            // reused.
-            if (reloadPrice)
+            await loadLock.WaitAsync();
+            try
             {
-                var trackedIds = await db.RunExclusiveAsync(() =>
-                    db.Instance.TrackedAssets
-                        .Select(t => t.CoingeckoApiId)
-                        .ToArray());
-                BaseMvxViewModel.Log.Debug($"PortfolioViewModel.Load: TrackedAssets read ({trackedIds.Length} ids)");
-
-                coinMarketlist = await coinGeckoService.GetCoinMarkets(
-                    vsCurrency: "usd",
-                    order: "market_cap_desc",
-                    perPage: 250,
-                    page: 1,
-                    sparkline: false,
-                    shortNameList: trackedIds,
-                    category: null,
-                    priceChange: "24h,7d,30d",
-                    cachingTime: TimeSpan.FromSeconds(61));
-                BaseMvxViewModel.Log.Debug($"PortfolioViewModel.Load: GetCoinMarkets done (count={coinMarketlist?.Count ?? -1})");
-
-                // Returns early with the previous totals and lists still in place. Only the empty
-                // flag changes.
-                if (coinMarketlist == null || coinMarketlist.Count == 0)
+                var sw = Stopwatch.StartNew();
+                BaseMvxViewModel.Log.Debug($"PortfolioViewModel.Load start (reloadPrice={reloadPrice})");
+                // Without a price reload, the market list and bitcoin price from the previous load are
+                // reused.
+                if (reloadPrice)
                 {
-                    PortfolioEmpty = true;
-                    return;
-                }
+                    var trackedIds = await db.RunExclusiveAsync(() =>
+                        db.Instance.TrackedAssets
+                            .Select(t => t.CoingeckoApiId)
+                            .ToArray());
+                    BaseMvxViewModel.Log.Debug($"PortfolioViewModel.Load: TrackedAssets read ({trackedIds.Length} ids)");
 
-                // The market list's own bitcoin entry is preferred. The separate price service is
-                // asked only when that entry is missing or has no positive price.
-                var bitcoin = coinMarketlist?.FirstOrDefault(b => b.Id == "bitcoin");
-                if (bitcoin != null && bitcoin.CurrentPrice > 0)
-                {
-                    bitcoinPrice = bitcoin.CurrentPrice;
-                } else
-                {
-                    bitcoinPrice = await btcService.GetBitcoinPrice();
-                }
-            }
+                    coinMarketlist = await coinGeckoService.GetCoinMarkets(
+                        vsCurrency: "usd",
+                        order: "market_cap_desc",
+                        perPage: 250,
+                        page: 1,
+                        sparkline: false,
+                        shortNameList: trackedIds,
+                        category: null,
+                        priceChange: "24h,7d,30d",
+                        cachingTime: TimeSpan.FromSeconds(61));
+                    BaseMvxViewModel.Log.Debug($"PortfolioViewModel.Load: GetCoinMarkets done (count={coinMarketlist?.Count ?? -1})");
 
-            BaseMvxViewModel.Log.Debug("PortfolioViewModel.Load: SyncInvestmentList starting");
-            await SyncInvestmentList(coinMarketlist);
-            BaseMvxViewModel.Log.Debug($"PortfolioViewModel.Load: SyncInvestmentList done ({Investments?.Count ?? -1} investments)");
-
-            List<CashItemViewModel>? cashList = null;
-
-            // Asset prices, cash items and both order lists are read in one exclusive section, so
-            // they come from the same database state.
-            await db.RunExclusiveAsync(() =>
-            {
-                SyncDbAssetList(coinMarketlist);
-                cashList = GetCashList();
-
-                allHistoricOrders = db.Instance.HistoricOrders.ToList()
-                    .OrderByDescending(o => o.ExecutedTime)
-                    .Where(o => o.Context == "Exchange").ToList();
-
-                allPendingOrders = db.Instance.PendingOrders.ToList().OrderBy(o => o.Price)
-                    .Where(o => o.Context == "Exchange").ToList();
-            });
-            BaseMvxViewModel.Log.Debug("PortfolioViewModel.Load: SyncDbAssetList + orders read done");
-
-            // Set before the category list, which appends TotalCash as its cash entry.
-            TotalCash = cashList.Sum(i => i.ValueInUsd);
-            AssetCategoryAllocation = GetPortfolioAllocByCatList(Investments.ToList());
-            AssetStorageAllocation = GetPortfolioAllocByStorageList(Investments.ToList());
-            AssetAllocation =
-                GetPortfolioAllocByAssetList(Investments.ToList(), cashList);
-
-            // Portfolio value is the coin value plus the USD value of every cash item.
-            PortfolioValue = Investments.Sum(i => i.CurrentValue) + cashList.Sum(i => i.ValueInUsd);
-
-            if (PortfolioValue != 0 && bitcoinPrice != 0)
-            {
-                // For example, 50,000 USD at a bitcoin price of 25,000 gives 2.00 BTC.
-                PortfolioValueInBTC = decimal.Round(PortfolioValue / (decimal)bitcoinPrice, 2);
-            }
-
-            TotalInvestments = Investments.Sum(i => i.CurrentValue);
-
-            // Starts the what-if cash from the real cash, rounded to cents. This also recalculates
-            // the what-if totals.
-            WhatIfCash = decimal.Round(TotalCash, 2);
-
-            if (TotalCash != 0 && PortfolioValue != 0)
-            {
-                // For example, 2,500 cash in a 10,000 portfolio gives 25.00%. When either value is
-                // zero, the previous percentage is kept.
-                CashPercent = decimal.Round(TotalCash / PortfolioValue * 100, 2);
-            }
-
-            if (TotalInvestments != 0 && PortfolioValue != 0)
-            {
-                InvestmentPercent = decimal.Round(TotalInvestments / PortfolioValue * 100, 2);
-            }
-
-            foreach (var investment in Investments)
-            {
-                if (PortfolioValue != 0)
-                {
-                    // Rounded to one decimal place. For example, 1,234 of 10,000 gives 12.3.
-                    investment.PercentOfPortfolio =
-                        Math.Round(investment.CurrentValue / (PortfolioValue) * 100, 1);
-                } else
-                {
-                    investment.PercentOfPortfolio = 0;
-                }
-            }
-
-            CashItems = [.. cashList];
-
-            // Raised again even when the values are equal, because SetProperty sends no
-            // notification for an unchanged value.
-            OnPropertyChanged("PortfolioValue");
-            OnPropertyChanged("PortfolioValueInBTC");
-            OnPropertyChanged("TotalCash");
-            OnPropertyChanged("TotalInvestments");
-            OnPropertyChanged("CashPercent");
-            OnPropertyChanged("InvestmentPercent");
-            OnPropertyChanged("AssetCategoryAllocation");
-            OnPropertyChanged("AssetStorageAllocation");
-            OnPropertyChanged("AssetAllocation");
-
-            BaseMvxViewModel.Log.Debug("PortfolioViewModel.Load: AddOrUpdateDailySnapshotEntry + AddCoinHistoryEntries starting");
-            // The keys are taken before entering the exclusive section, so the observable
-            // collection is not read inside it.
-            var investmentKeys = Investments.Select(i => i.DbTrackedAsset.CoingeckoApiId).ToList();
-
-            var result = await db.RunExclusiveAsync(() =>
-            {
-                // Must run after the totals above, because the snapshot stores PortfolioValue,
-                // TotalCash, CashPercent and PortfolioValueInBTC, and it also sets Difference for
-                // the performance list.
-                AddOrUpdateDailySnapshotEntry(bitcoinPrice);
-                AddCoinHistoryEntries();
-
-                var recentChanges = new List<SimpleItemViewModel>();
-
-                foreach (var key in investmentKeys)
-                {
-                    // Only the latest change per coin is shown. Coins with no recorded change add
-                    // nothing.
-                    var last = db.Instance.GetCoinChangesForCrypto(key).LastOrDefault();
-                    if (last is not null)
+                    // Returns early with the previous totals and lists still in place. Only the empty
+                    // flag changes.
+                    if (coinMarketlist == null || coinMarketlist.Count == 0)
                     {
-                        var sign    = last.AmountChanged > 0 ? "+" : "";
-                        var content = $"{last.Date}: {sign}{last.AmountChanged} {last.CoingeckoApiId}";
+                        PortfolioEmpty = true;
+                        return;
+                    }
 
-                        recentChanges.Add(new SimpleItemViewModel
-                        {
-                            FormatedValue = content,
-                            Icon          = last.AmountChanged > 0 ? "ArrowUp" : "ArrowDown",
-                            ValueNumeric  = last.AmountChanged,
-                            Date          = last.Date
-                        });
+                    // The market list's own bitcoin entry is preferred. The separate price service is
+                    // asked only when that entry is missing or has no positive price.
+                    var bitcoin = coinMarketlist?.FirstOrDefault(b => b.Id == "bitcoin");
+                    if (bitcoin != null && bitcoin.CurrentPrice > 0)
+                    {
+                        bitcoinPrice = bitcoin.CurrentPrice;
+                    } else
+                    {
+                        bitcoinPrice = await btcService.GetBitcoinPrice();
                     }
                 }
 
-                // Newest change first, across all coins.
-                return recentChanges.OrderByDescending(r => r.Date).ToList();
-            });
+                BaseMvxViewModel.Log.Debug("PortfolioViewModel.Load: SyncInvestmentList starting");
+                await SyncInvestmentList(coinMarketlist);
+                BaseMvxViewModel.Log.Debug($"PortfolioViewModel.Load: SyncInvestmentList done ({Investments?.Count ?? -1} investments)");
 
-            RecentCoinChanges = new ObservableCollection<SimpleItemViewModel>(result);
-            BaseMvxViewModel.Log.Debug("PortfolioViewModel.Load: RecentCoinChanges populated");
+                List<CashItemViewModel>? cashList = null;
 
-            // Counts cash, so a portfolio holding only cash is not empty here. PortfolioEmpty
-            // below looks only at coin counts.
-            IsPortfolioEmpty = Investments.Count == 0 && TotalCash == 0;
+                // Asset prices, cash items and both order lists are read in one exclusive section, so
+                // they come from the same database state.
+                await db.RunExclusiveAsync(() =>
+                {
+                    SyncDbAssetList(coinMarketlist);
+                    cashList = GetCashList();
 
-            LastPriceUpdateTime = DateTime.Now;
-            // Read after today's snapshot was written, so the history and the performance figures
-            // include it.
-            var snapshotEntries = await db.RunExclusiveAsync(() => db.Instance.SnapshotEntries.ToList());
-            LoadSnapShotHistoryFromList(snapshotEntries);
-            CalculatePortfolioProjections();
-            RecalculateWhatIfTotals();
-            CalculatePastPerformancesFromList(snapshotEntries);
+                    allHistoricOrders = db.Instance.HistoricOrders.ToList()
+                        .OrderByDescending(o => o.ExecutedTime)
+                        .Where(o => o.Context == "Exchange").ToList();
 
-            PortfolioEmpty = Investments.Sum(i => i.TotalCoinCount) == 0;
+                    allPendingOrders = db.Instance.PendingOrders.ToList().OrderBy(o => o.Price)
+                        .Where(o => o.Context == "Exchange").ToList();
+                });
+                BaseMvxViewModel.Log.Debug("PortfolioViewModel.Load: SyncDbAssetList + orders read done");
 
-            var allDbOrderSymbols = allHistoricOrders
-                   .Select(o => o.Symbol).ToList();
-            allDbOrderSymbols.AddRange(allPendingOrders.Select(o => o.Symbol));
+                // Set before the category list, which appends TotalCash as its cash entry.
+                TotalCash = cashList.Sum(i => i.ValueInUsd);
+                AssetCategoryAllocation = GetPortfolioAllocByCatList(Investments.ToList());
+                AssetStorageAllocation = GetPortfolioAllocByStorageList(Investments.ToList());
+                AssetAllocation =
+                    GetPortfolioAllocByAssetList(Investments.ToList(), cashList);
 
-            OrderSymbolFilterList = [.. allDbOrderSymbols.Distinct()];
+                // Portfolio value is the coin value plus the USD value of every cash item.
+                PortfolioValue = Investments.Sum(i => i.CurrentValue) + cashList.Sum(i => i.ValueInUsd);
 
-            // Both lists are cleared so the next LoadOrderList(CancellationTokenSource) call
-            // rebuilds them even when not filtering by investment.
-            PendingOrders = null;
-            HistoricOrders = null;
+                if (PortfolioValue != 0 && bitcoinPrice != 0)
+                {
+                    // For example, 50,000 USD at a bitcoin price of 25,000 gives 2.00 BTC.
+                    PortfolioValueInBTC = decimal.Round(PortfolioValue / (decimal)bitcoinPrice, 2);
+                }
 
-            BaseMvxViewModel.Log.Debug("PortfolioViewModel.Load: tail — assigning SelectedInvestment");
-            // The first assignment loads orders and the chart through the setter. The else branch
-            // reloads orders directly. With no investments, the order lists stay null.
-            if (SelectedInvestment == null) SelectedInvestment = Investments.FirstOrDefault();
-            else LoadOrderList();
+                TotalInvestments = Investments.Sum(i => i.CurrentValue);
 
-            RefreshLastPriceUpdate();
-            BaseMvxViewModel.Log.Info($"PortfolioViewModel.Load done (markets={coinMarketlist?.Count ?? 0}, investments={Investments?.Count ?? 0}, {sw.ElapsedMilliseconds}ms, reloadPrice={reloadPrice})");
+                // Starts the what-if cash from the real cash, rounded to cents. This also recalculates
+                // the what-if totals.
+                WhatIfCash = decimal.Round(TotalCash, 2);
+
+                if (TotalCash != 0 && PortfolioValue != 0)
+                {
+                    // For example, 2,500 cash in a 10,000 portfolio gives 25.00%. When either value is
+                    // zero, the previous percentage is kept.
+                    CashPercent = decimal.Round(TotalCash / PortfolioValue * 100, 2);
+                }
+
+                if (TotalInvestments != 0 && PortfolioValue != 0)
+                {
+                    InvestmentPercent = decimal.Round(TotalInvestments / PortfolioValue * 100, 2);
+                }
+
+                foreach (var investment in Investments)
+                {
+                    if (PortfolioValue != 0)
+                    {
+                        // Rounded to one decimal place. For example, 1,234 of 10,000 gives 12.3.
+                        investment.PercentOfPortfolio =
+                            Math.Round(investment.CurrentValue / (PortfolioValue) * 100, 1);
+                    } else
+                    {
+                        investment.PercentOfPortfolio = 0;
+                    }
+                }
+
+                CashItems = [.. cashList];
+
+                // Raised again even when the values are equal, because SetProperty sends no
+                // notification for an unchanged value.
+                OnPropertyChanged("PortfolioValue");
+                OnPropertyChanged("PortfolioValueInBTC");
+                OnPropertyChanged("TotalCash");
+                OnPropertyChanged("TotalInvestments");
+                OnPropertyChanged("CashPercent");
+                OnPropertyChanged("InvestmentPercent");
+                OnPropertyChanged("AssetCategoryAllocation");
+                OnPropertyChanged("AssetStorageAllocation");
+                OnPropertyChanged("AssetAllocation");
+
+                BaseMvxViewModel.Log.Debug("PortfolioViewModel.Load: AddOrUpdateDailySnapshotEntry + AddCoinHistoryEntries starting");
+                // The keys are taken before entering the exclusive section, so the observable
+                // collection is not read inside it.
+                var investmentKeys = Investments.Select(i => i.DbTrackedAsset.CoingeckoApiId).ToList();
+
+                var result = await db.RunExclusiveAsync(() =>
+                {
+                    // Must run after the totals above, because the snapshot stores PortfolioValue,
+                    // TotalCash, CashPercent and PortfolioValueInBTC, and it also sets Difference for
+                    // the performance list.
+                    AddOrUpdateDailySnapshotEntry(bitcoinPrice);
+                    AddCoinHistoryEntries();
+
+                    var recentChanges = new List<SimpleItemViewModel>();
+
+                    foreach (var key in investmentKeys)
+                    {
+                        // Only the latest change per coin is shown. Coins with no recorded change add
+                        // nothing.
+                        var last = db.Instance.GetCoinChangesForCrypto(key).LastOrDefault();
+                        if (last is not null)
+                        {
+                            var sign    = last.AmountChanged > 0 ? "+" : "";
+                            var content = $"{last.Date}: {sign}{last.AmountChanged} {last.CoingeckoApiId}";
+
+                            recentChanges.Add(new SimpleItemViewModel
+                            {
+                                FormatedValue = content,
+                                Icon          = last.AmountChanged > 0 ? "ArrowUp" : "ArrowDown",
+                                ValueNumeric  = last.AmountChanged,
+                                Date          = last.Date
+                            });
+                        }
+                    }
+
+                    // Newest change first, across all coins.
+                    return recentChanges.OrderByDescending(r => r.Date).ToList();
+                });
+
+                RecentCoinChanges = new ObservableCollection<SimpleItemViewModel>(result);
+                BaseMvxViewModel.Log.Debug("PortfolioViewModel.Load: RecentCoinChanges populated");
+
+                // Counts cash, so a portfolio holding only cash is not empty here. PortfolioEmpty
+                // below looks only at coin counts.
+                IsPortfolioEmpty = Investments.Count == 0 && TotalCash == 0;
+
+                LastPriceUpdateTime = DateTime.Now;
+                // Read after today's snapshot was written, so the history and the performance figures
+                // include it.
+                var snapshotEntries = await db.RunExclusiveAsync(() => db.Instance.SnapshotEntries.ToList());
+                LoadSnapShotHistoryFromList(snapshotEntries);
+                CalculatePortfolioProjections();
+                RecalculateWhatIfTotals();
+                CalculatePastPerformancesFromList(snapshotEntries);
+
+                PortfolioEmpty = Investments.Sum(i => i.TotalCoinCount) == 0;
+
+                var allDbOrderSymbols = allHistoricOrders
+                       .Select(o => o.Symbol).ToList();
+                allDbOrderSymbols.AddRange(allPendingOrders.Select(o => o.Symbol));
+
+                OrderSymbolFilterList = [.. allDbOrderSymbols.Distinct()];
+
+                // Both lists are cleared so the next LoadOrderList(CancellationTokenSource) call
+                // rebuilds them even when not filtering by investment.
+                PendingOrders = null;
+                HistoricOrders = null;
+
+                BaseMvxViewModel.Log.Debug("PortfolioViewModel.Load: tail — assigning SelectedInvestment");
+                // The first assignment loads orders and the chart through the setter. The else branch
+                // reloads orders directly. With no investments, the order lists stay null.
+                if (SelectedInvestment == null) SelectedInvestment = Investments.FirstOrDefault();
+                else LoadOrderList();
+
+                RefreshLastPriceUpdate();
+                BaseMvxViewModel.Log.Info($"PortfolioViewModel.Load done (markets={coinMarketlist?.Count ?? 0}, investments={Investments?.Count ?? 0}, {sw.ElapsedMilliseconds}ms, reloadPrice={reloadPrice})");
+            }
+            finally
+            {
+                loadLock.Release();
+            }
         }
 
         /// <summary>

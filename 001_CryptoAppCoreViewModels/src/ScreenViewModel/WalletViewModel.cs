@@ -189,8 +189,8 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
             this.PublicKeys = new ObservableCollection<DbPublicKeyEntry>(publicKeys);
             this.ExchangeConnections = new ObservableCollection<DbExchangeConnection>(exchangeConnections);
 
-            // A fresh collection has to exist before the load below, because that load clears and
-            // fills it in place.
+            // A fresh collection has to exist before the load below, because that load clears it
+            // before it reads the rows.
             this.SelectedItemAssets = new ObservableCollection<DbAsset>();
 
             await LoadSelectedItemAssets();
@@ -237,10 +237,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                         .ToList();
                     });
 
-                    foreach (var dbExchangeAsset in dbExchangeAssets)
-                    {
-                        this.SelectedItemAssets.Add(dbExchangeAsset);
-                    }
+                    this.SelectedItemAssets = new ObservableCollection<DbAsset>(dbExchangeAssets);
 
                     // Two assets worth 100 and 50.5 give "Total value for 2 assets: $150.50".
                     this.SelectedItemAssetListTitle = $"Asset for exchange {exchangeName} - Total value for {dbExchangeAssets.Count} assets: ${dbExchangeAssets.Sum(a => a.CurrentUSDValue):N2}";
@@ -316,10 +313,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                 .ToList();
             });
 
-            foreach (var blockchainAsset in blockchainAssets)
-            {
-                this.SelectedItemAssets.Add(blockchainAsset);
-            }
+            this.SelectedItemAssets = new ObservableCollection<DbAsset>(blockchainAssets);
 
             // This is the same total as for exchanges, but it is summed over CurrentValue.
             this.SelectedItemAssetListTitle = $"Asset for selected public key - Total value for {blockchainAssets.Count} assets: ${blockchainAssets.Sum(a => a.CurrentValue):N2}";

@@ -38,12 +38,14 @@ namespace CryptoApp.Services.LocalDatabase
 
         /// <summary>
         /// The swap is made outside the gate, so it should only be called while no exclusive
-        /// operation is running.
+        /// operation is running. The new context is opened first, so a file that cannot be
+        /// opened leaves the current one in use.
         /// </summary>
         public void LoadNewDB(string path)
         {
+            var newInstance = new CryptoDBContext(path);
             this.Instance.Dispose();
-            this.Instance = new CryptoDBContext(path);
+            this.Instance = newInstance;
         }
 
         public Task<T> RunExclusiveAsync<T>(Func<T> operation)
