@@ -105,8 +105,8 @@ public class SyncWalletJobsTests
             Assert.Contains(xpub, Wallet.PublicKeys);
 
             Wallet.SelectedItem = bitfinex;
-            TestApp.WaitFor(() => Wallet.BitfinexMovementsSummary?.StartsWith("6 movements") == true);
-            Assert.Equal($"Asset for exchange Bitfinex - Total value for 2 assets: ${17280.5m:N2}", Wallet.SelectedItemAssetListTitle);
+            var title = $"Asset for exchange Bitfinex - Total value for 2 assets: ${17280.5m:N2}";
+            TestApp.WaitFor(() => Wallet.SelectedItemAssetListTitle == title && Wallet.BitfinexMovementsSummary?.StartsWith("6 movements") == true);
             Assert.StartsWith("6 movements · 4 deposits · 2 withdrawals", Wallet.BitfinexMovementsSummary);
             var usd = Wallet.BitfinexAssetFlows.Single(f => f.Asset == "USD");
             Assert.Equal((9500m, -1000m, 8500m, 29.5m, 2), (usd.Deposited, usd.Withdrawn, usd.Net, usd.Fees, usd.Count));
