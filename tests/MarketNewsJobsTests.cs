@@ -36,6 +36,16 @@ public class MarketNewsJobsTests
         return cm;
     }
 
+    /// <summary>Holds a coin in the wallet, tracking it unless it is already tracked; the returned action removes both again.</summary>
+    static Action Hold(IDBContextWrapper db, string id, string symbol, string name, decimal count)
+    {
+        var trackedAsset = new DbTrackedAsset { CoingeckoApiId = id, ShortName = symbol.ToLower(), Name = name, Blockchain = id };
+        var held = new DbUserAddedAsset { CoingeckoApiId = id, ShortName = symbol, CoinCount = count, Blockchain = id, Storage = "stub" };
+        var alreadyTracked = db.RunExclusive(() => db.Instance.TrackedAssets.Any(t => t.CoingeckoApiId == id));
+        db.RunExclusive(() => { if (!alreadyTracked) db.Instance.TrackedAssets.Add(trackedAsset); db.Instance.UserAddedAssets.Add(held); db.Instance.SaveChanges(); });
+        return () => db.RunExclusive(() => { db.Instance.UserAddedAssets.Remove(held); if (!alreadyTracked) db.Instance.TrackedAssets.Remove(trackedAsset); db.Instance.SaveChanges(); });
+    }
+
     static void ShowDetails(CoinMarketViewModel cm, Action select, string id)
     {
         select();
@@ -141,11 +151,7 @@ public class MarketNewsJobsTests
         ShowDetails(cm, () => cm.SelectedCoin = coin, coin.Id);
         Assert.False(cm.IsInPortfolio);
         DbTrackedAsset added = null;
-        // Solana is already held when the coin is added.
-        var solana = new DbTrackedAsset { CoingeckoApiId = "solana", ShortName = "sol", Name = "Solana", Blockchain = "solana" };
-        var held = new DbUserAddedAsset { CoingeckoApiId = "solana", ShortName = "SOL", CoinCount = 10, Blockchain = "solana", Storage = "stub" };
-        var solanaTracked = tracked.Contains("sol");
-        db.RunExclusive(() => { if (!solanaTracked) db.Instance.TrackedAssets.Add(solana); db.Instance.UserAddedAssets.Add(held); db.Instance.SaveChanges(); });
+        var unholdSolana = Hold(db, "solana", "SOL", "Solana", 10);   // already held when the coin is added
         try
         {
             await popup.OpenPopupCommand.ExecuteAsync("AddNewInvestmentFromCoinMarketView");
@@ -182,7 +188,7 @@ public class MarketNewsJobsTests
         finally
         {
             if (added?.Id > 0) db.RunExclusive(() => { db.Instance.TrackedAssets.Remove(added); db.Instance.SaveChanges(); });
-            db.RunExclusive(() => { db.Instance.UserAddedAssets.Remove(held); if (!solanaTracked) db.Instance.TrackedAssets.Remove(solana); db.Instance.SaveChanges(); });
+            unholdSolana();
             await portfolio.Load(true);
             portfolio.Isloading = false;
         }
@@ -268,10 +274,7 @@ public class MarketNewsJobsTests
         var record = Path.Combine(Path.GetTempPath(), "EvneRen", $"temp_{name}_{DateTime.Now:yyyyMMdd}.html");
         var earlier = File.Exists(record) ? File.ReadAllText(record) : null;
         if (earlier != null) File.Delete(record);
-        var trackedAsset = new DbTrackedAsset { CoingeckoApiId = "polkadot", ShortName = "dot", Name = "Polkadot", Blockchain = "polkadot" };
-        var held = new DbUserAddedAsset { CoingeckoApiId = "polkadot", ShortName = "DOT", CoinCount = 40, Blockchain = "polkadot", Storage = "stub" };
-        var alreadyTracked = db.RunExclusive(() => db.Instance.TrackedAssets.Any(t => t.CoingeckoApiId == "polkadot"));
-        db.RunExclusive(() => { if (!alreadyTracked) db.Instance.TrackedAssets.Add(trackedAsset); db.Instance.UserAddedAssets.Add(held); db.Instance.SaveChanges(); });
+        var unholdPolkadot = Hold(db, "polkadot", "DOT", "Polkadot", 40);
         try
         {
             await portfolio.Load(true);
@@ -296,7 +299,7 @@ public class MarketNewsJobsTests
         {
             if (File.Exists(record)) File.Delete(record);
             if (earlier != null) File.WriteAllText(record, earlier);
-            db.RunExclusive(() => { db.Instance.UserAddedAssets.Remove(held); if (!alreadyTracked) db.Instance.TrackedAssets.Remove(trackedAsset); db.Instance.SaveChanges(); });
+            unholdPolkadot();
             await portfolio.Load(true);
             portfolio.Isloading = false;
         }
