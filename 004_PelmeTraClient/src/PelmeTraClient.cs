@@ -21,10 +21,12 @@ public sealed class PelmeTraClient : IAsyncDisposable
     private readonly Channel<TrackPayload> _queue;
     private readonly Task _worker;
     private readonly CancellationTokenSource _cts = new();
+    private readonly bool _ownsHttp;
 
     public PelmeTraClient(PelmeTraOptions opts, HttpClient? http = null)
     {
         _opts = opts;
+        _ownsHttp = http is null;
         _http = http ?? new HttpClient { BaseAddress = new Uri(opts.Endpoint) };
         // Removing first keeps a supplied client from sending the key header twice.
         _http.DefaultRequestHeaders.Remove("X-Api-Key");
@@ -53,14 +55,14 @@ public sealed class PelmeTraClient : IAsyncDisposable
             {
                 try
                 {
-                    var resp = await _http.PostAsJsonAsync("track", payload, _cts.Token);
+                    using var resp = await _http.PostAsJsonAsync("track", payload, _cts.Token);
                     if (resp.IsSuccessStatusCode) break;
                     var code = (int)resp.StatusCode;
                     // Client errors other than 429 are dropped without retry; 429, 5xx and thrown
                     // exceptions are retried.
                     if (code >= 400 && code < 500 && resp.StatusCode != System.Net.HttpStatusCode.TooManyRequests) break;
                 }
-                catch (OperationCanceledException) { return; }
+                catch (OperationCanceledException) when (_cts.IsCancellationRequested) { return; }
                 catch { /* retry */ }
                 if (attempt == _opts.MaxRetries) break;
                 // Delay doubles per attempt: with the default 2 s base, waits run 2, 4, 8, 16 and
@@ -78,6 +80,6 @@ public sealed class PelmeTraClient : IAsyncDisposable
         _cts.CancelAfter(TimeSpan.FromSeconds(3));
         try { await _worker; } catch { }
         _cts.Dispose();
-        _http.Dispose();
+        if (_ownsHttp) _http.Dispose();
     }
 }
