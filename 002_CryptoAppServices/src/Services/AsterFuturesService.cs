@@ -51,6 +51,7 @@ namespace CryptoApp.Services.Services
 
         // Market data WebSocket for mark prices
         private ClientWebSocket? _marketDataWebSocket;
+        private readonly SemaphoreSlim _marketDataLock = new(1, 1);
 
         // Background task tracking for cleanup
         private readonly List<Task> _backgroundTasks = new();
@@ -118,8 +119,8 @@ namespace CryptoApp.Services.Services
         public async Task<bool> ConnectAsync()
         {
             // Each step throws into the catch below only if it rethrows. LoadSymbolsAsync and
-            // InitializeWebSocketAsync log and swallow their own errors, so "Live" can be reported
-            // without symbols or a socket.
+            // InitializeWebSocketAsync log and rethrow their errors; only the early returns of
+            // ConnectWebSocketAsync (no listen key) still let "Live" be reported without a socket.
             try
             {
                 _connectionStatus = "Connecting...";
@@ -1151,13 +1152,13 @@ namespace CryptoApp.Services.Services
 
                         // Position transitions are classified from the running net quantity (buys
                         // add, sells subtract). A fill that flips sign, for example +2 then SELL 5
-                        // giving -3, sets isReducing but neither isClosing nor isOpening. So the
-                        // flip is logged as one reduce of 2, and the new -3 leg is never opened as
-                        // a trade.
+                        // giving -3, sets isReducing and isFlipping: the flip is logged as a close
+                        // of 2, and the rest opens a new -3 leg at the fill's price.
                         bool isOpening = (prevPosition == 0 && currentPosition != 0);
                         bool isAdding = (prevPosition > 0 && netQty > 0) || (prevPosition < 0 && netQty < 0);
                         bool isReducing = (prevPosition > 0 && netQty < 0) || (prevPosition < 0 && netQty > 0);
                         bool isClosing = (prevPosition != 0 && currentPosition == 0);
+                        bool isFlipping = prevPosition * currentPosition < 0;
 
                         Console.WriteLine($"    {trade.Side} {trade.Qty:F8} @ ${trade.Price:F2} | Pos: {prevPosition:F8} → {currentPosition:F8} | {(isOpening ? "OPEN" : isAdding ? "ADD" : isReducing ? "REDUCE" : isClosing ? "CLOSE" : "?")} | API PnL: ${trade.RealizedPnl:F4}");
 
@@ -1240,6 +1241,21 @@ namespace CryptoApp.Services.Services
                             {
                                 inPosition = false;
                                 positionWeightedEntryNotional = 0m;
+                            }
+                            else if (isFlipping)
+                            {
+                                positionWeightedEntryNotional = currentPosition * trade.Price;
+                                openTrade = new TradeHistoryEntry
+                                {
+                                    Symbol = trade.Symbol,
+                                    Side = currentPosition > 0 ? "Long" : "Short",
+                                    EntryPrice = trade.Price,
+                                    Quantity = Math.Abs(currentPosition),
+                                    CommissionAsset = trade.CommissionAsset,
+                                    EntryTime = DateTimeOffset.FromUnixTimeMilliseconds(trade.Time).UtcDateTime,
+                                    TradeId = trade.Id,
+                                    OrderId = trade.OrderId
+                                };
                             }
                             else
                             {
@@ -1350,6 +1366,7 @@ namespace CryptoApp.Services.Services
             catch (Exception ex)
             {
                 Console.WriteLine($"Failed to load symbols: {ex.Message}");
+                throw;
             }
         }
 
@@ -1419,6 +1436,7 @@ namespace CryptoApp.Services.Services
             catch (Exception ex)
             {
                 Console.WriteLine($"❌ WebSocket init failed: {ex.Message}");
+                throw;
             }
         }
 
@@ -1473,8 +1491,8 @@ namespace CryptoApp.Services.Services
                         await _webSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "Reconnecting", System.Threading.CancellationToken.None);
                     }
                     catch { }
-                    _webSocket?.Dispose();
                 }
+                _webSocket?.Dispose();
                 
                 // Step 2: Connect to WebSocket with new listen key
                 _webSocket = new ClientWebSocket();
@@ -1686,6 +1704,7 @@ namespace CryptoApp.Services.Services
         /// </summary>
         private void StartListenKeyKeepAlive()
         {
+            _listenKeyRefreshTimer?.Dispose();
             _listenKeyRefreshTimer = new System.Threading.Timer(
                 async _ =>
                 {
@@ -1898,7 +1917,7 @@ namespace CryptoApp.Services.Services
                     {
                         PositionUpdated?.Invoke(positions);
                         // Every account update with open positions reconnects the market-data
-                        // stream, replacing the previous stream.
+                        // stream, replacing the previous stream; reconnects run one at a time.
                         _ = SubscribeToMarketDataAsync(closedPositionDirs.ToList());
                     }
 
@@ -1962,6 +1981,7 @@ namespace CryptoApp.Services.Services
                 return;
             }
 
+            await _marketDataLock.WaitAsync();
             try
             {
                 // Close existing market data WebSocket if any
@@ -1999,6 +2019,10 @@ namespace CryptoApp.Services.Services
                 Console.WriteLine($"❌ Market data WebSocket failed: {ex.Message}");
                 Console.WriteLine($"   Type: {ex.GetType().Name}");
                 Console.WriteLine($"   Stack: {ex.StackTrace}");
+            }
+            finally
+            {
+                _marketDataLock.Release();
             }
         }
 

@@ -53,19 +53,6 @@ namespace CryptoApp.Services.Services
                     return result;
                 }
 
-                // Cancel existing orders for this symbol and side before placing new ones
-                Console.WriteLine($"📋 Canceling existing {preset.Side} orders for {preset.Symbol}...");
-                // Existing orders are cancelled before any filtering or validation of the new
-                // ones, so if every order is then skipped, the symbol and side are left with no
-                // open orders at all.
-                var cancelResult = await _futuresService.CancelOpenOrdersForSymbolAsync(preset.Symbol, preset.Side, ct);
-                // A non-null return from the cancel call is treated as a warning only, and
-                // placement continues.
-                if (cancelResult != null)
-                {
-                    result.Warnings.Add($"Cancel orders warning: {cancelResult}");
-                }
-
                 // Determine if orders are valid relative to current market price
                 bool isBuyOrder = preset.Side.Equals("Buy", StringComparison.OrdinalIgnoreCase);
                 
@@ -120,6 +107,18 @@ namespace CryptoApp.Services.Services
                     return result;
                 }
 
+                // Cancel existing orders for this symbol and side before placing new ones
+                Console.WriteLine($"📋 Canceling existing {preset.Side} orders for {preset.Symbol}...");
+                // Existing orders are cancelled only once there is at least one new order to place,
+                // so a run whose orders are all skipped leaves the working orders in place.
+                var cancelResult = await _futuresService.CancelOpenOrdersForSymbolAsync(preset.Symbol, preset.Side, ct);
+                // A non-null return from the cancel call is treated as a warning only, and
+                // placement continues.
+                if (cancelResult != null)
+                {
+                    result.Warnings.Add($"Cancel orders warning: {cancelResult}");
+                }
+
                 // Sort by price - for BUY descending (closer to market first), for SELL ascending
                 var orderedOrders = isBuyOrder 
                     ? new List<GridOrder>(validOrders.OrderByDescending(o => o.Price))
@@ -145,7 +144,7 @@ namespace CryptoApp.Services.Services
                     {
                         // Only index 0 of the sorted list can go out as a market order; every
                         // other order is placed as a limit.
-                        orderError = await PlaceMarketOrder(preset, order, ct);
+                        orderError = await PlaceMarketOrder(preset, order, currentMarketPrice, ct);
                     }
                     else
                     {
@@ -180,14 +179,14 @@ namespace CryptoApp.Services.Services
             }
         }
 
-        private async Task<string?> PlaceMarketOrder(GridPreset preset, GridOrder order, CancellationToken ct)
+        private async Task<string?> PlaceMarketOrder(GridPreset preset, GridOrder order, decimal currentMarketPrice, CancellationToken ct)
         {
             try
             {
                 var qtyPrecision = _futuresService.GetQuantityPrecision(preset.Symbol);
 
-                // Calculate quantity from USD amount
-                decimal quantity = Math.Round(order.SizeUsd / order.Price, qtyPrecision);
+                // Calculate quantity from USD amount at the live price the market order fills near
+                decimal quantity = Math.Round(order.SizeUsd / currentMarketPrice, qtyPrecision);
 
                 Console.WriteLine($"  → [MARKET] {preset.Side} {quantity} " + 
                                 $"(~${order.SizeUsd}) {(string.IsNullOrWhiteSpace(order.Note) ? "" : $"[{order.Note}]")}");

@@ -71,7 +71,10 @@ public sealed class KrakenFuturesService : IFuturesService, IDisposable
         // Construction fails if symbols cannot be loaded, because order placement and take-profit
         // pricing depend on the cached precision.
         if (!result.Success)
+        {
+            Dispose();
             throw new InvalidOperationException($"Failed to load symbols: {result.Error?.Message}");
+        }
         _cachedSymbols = result.Data.ToList();
     }
     
@@ -335,7 +338,8 @@ public sealed class KrakenFuturesService : IFuturesService, IDisposable
         return result.Data.Select(p => new PositionData
         {
             Symbol = p.Symbol ?? string.Empty,
-            Balance = TryGetDecimalProperty(p, "Balance", "Size", "Quantity") ?? 0m,
+            // The REST size is unsigned; the side gives the sign, negative for a short.
+            Balance = (p.Side == PositionSide.Short ? -1 : 1) * (TryGetDecimalProperty(p, "Balance", "Size", "Quantity") ?? 0m),
             ProfitAndLoss = TryGetDecimalProperty(p, "ProfitAndLoss", "Pnl", "UnrealizedPnl") ?? 0m,
             EntryPrice = TryGetDecimalProperty(p, "Price", "EntryPrice", "AvgEntryPrice") ?? 0m,
             MarkPrice = TryGetDecimalProperty(p, "MarkPrice", "Mark") ?? 0m,
@@ -741,10 +745,10 @@ public sealed class KrakenFuturesService : IFuturesService, IDisposable
                                     if (quantityProp != null)
                                     {
                                         var quantityValue = quantityProp.GetValue(balance);
-                                        // Only currencies whose quantity is a decimal above 1.0
-                                        // are reported. A holding of exactly 1.0 or less is left
-                                        // out of the dictionary.
-                                        if (quantityValue is decimal quantity && quantity > 1.0m)
+                                        // Only currencies whose quantity is a decimal above zero
+                                        // are reported; an empty holding is left out of the
+                                        // dictionary.
+                                        if (quantityValue is decimal quantity && quantity > 0m)
                                         {
                                             accountBalances[currency] = quantity;
                                         }
