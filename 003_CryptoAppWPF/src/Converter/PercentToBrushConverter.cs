@@ -21,7 +21,7 @@ public class PercentToBrushConverter : IValueConverter
   private double GetPercentValue(double min, double max, double value)
   {
     double perc = Math.Abs ( value / ( max - min ) );
-    if (value < min) return 0D;
+    if (value < min) return 1D;
     if (value > max) return 1D;
     return perc;
   }

@@ -104,8 +104,8 @@ namespace CryptoApp.WPF.LoggedInViews
             {
                 newViewModel.PropertyChanged += ViewModel_PropertyChanged;
                 // The URI is applied right away because no PropertyChanged event fires for a value
-                // the view model already holds.
-                this.WebView.Source = newViewModel.HtmlUri;
+                // the view model already holds; a null HtmlUri shows a blank page, as above.
+                this.WebView.Source = newViewModel.HtmlUri ?? new Uri("about:blank");
             }
         }
     }

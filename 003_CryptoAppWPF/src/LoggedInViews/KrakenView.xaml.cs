@@ -38,11 +38,13 @@ namespace CryptoApp.WPF.LoggedInViews
                     totalCashSelected -= ert!.Quantity;
             }
 
-            // When the sum returns to zero, the label is not updated and keeps its last text.
+            // When the sum returns to zero, the label is cleared.
             if (totalCashSelected != 0)
             {
                 TotalCashSelected.DataContext = "Total selected: €" + totalCashSelected.ToString("N2");
             }
+            else
+                TotalCashSelected.DataContext = string.Empty;
         }
     }
 }

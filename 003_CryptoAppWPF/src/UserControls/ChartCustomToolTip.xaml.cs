@@ -35,22 +35,21 @@ namespace CryptoApp.WPF.UserControls
             set
             {
                 _data = value;
-                // Total is rounded to whole dollars before the shares below divide by it, so the
-                // percentages use the rounded sum. For example, amounts 1200.4 and 800.3 give a
-                // Total of 2001, and 1200.4 / 2001 shows 59.99%.
-                Total = Math.Round(value.Points.Sum(p =>(p.ChartPoint.Instance as DateTimePoint).Value),0);
+                // Total is shown rounded to whole dollars, but the shares below divide by the exact
+                // sum. For example, amounts 1200.4 and 800.3 give a Total of 2001 and 60%.
+                double sum = value.Points.Sum(p =>(p.ChartPoint.Instance as DateTimePoint).Value);
+                Total = Math.Round(sum,0);
                 OnPropertyChanged("Data");
 
                 // Point 0 is treated as the crypto series and point 1 as the cash series. Fewer
                 // than two points under the cursor throws here.
                 double Amount = (value.Points[0].ChartPoint.Instance as DateTimePoint).Value;
-                // A Total of zero makes this share division produce NaN or infinity instead of a
-                // number.
-                CryptoText = $"{value.Points[0].Series.Title}: ${Math.Round(Amount,0)} {Math.Round((Amount / Total) * 100,2)}%";
+                // A sum of zero shows shares of 0% instead of NaN.
+                CryptoText = $"{value.Points[0].Series.Title}: ${Math.Round(Amount,0)} {Math.Round((sum == 0 ? 0 : Amount / sum) * 100,2)}%";
                 CryptoColor = value.Points[0].Series.Stroke;
 
                 double Amount2 = (value.Points[1].ChartPoint.Instance as DateTimePoint).Value;
-                CashText = $"{value.Points[1].Series.Title}: ${Math.Round(Amount2,0)} {Math.Round((Amount2 / Total) * 100,2)}%";
+                CashText = $"{value.Points[1].Series.Title}: ${Math.Round(Amount2,0)} {Math.Round((sum == 0 ? 0 : Amount2 / sum) * 100,2)}%";
                 CashColor = value.Points[1].Series.Stroke;
             }
         }

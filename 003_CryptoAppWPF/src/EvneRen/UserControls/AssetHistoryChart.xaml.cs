@@ -39,9 +39,9 @@ namespace EvneRen.UserControls
 		private static void PropertyChangedCallBack(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
 			AssetHistoryChart? ahc = d as AssetHistoryChart;
-			// A null value or missing Prices leaves the chart as it was, so the previous series
-			// stay visible.
-			if (e.NewValue is not AssetChartData assetChartData || assetChartData.Prices == null)
+			// A null value or missing or empty Prices leaves the chart as it was, so the previous
+			// series stay visible.
+			if (e.NewValue is not AssetChartData assetChartData || assetChartData.Prices == null || assetChartData.Prices.Length == 0)
 				return;
 
 			//Price line info
@@ -113,8 +113,7 @@ namespace EvneRen.UserControls
 				priceLineSeries.Values.Add(new DateTimePoint(date, closePrice));
 			}
 
-			// With an empty Prices list FirstOrDefault returns null and the dereference throws, so
-			// at least one price is required.
+			// Prices holds at least one entry here, so FirstOrDefault and LastOrDefault are not null.
 			var firstDate = DateTimeOffset.FromUnixTimeMilliseconds((long)assetChartData.Prices.FirstOrDefault()![0]!);
 			var firstDateUtc = firstDate.UtcDateTime;
 			var lastDate = DateTimeOffset.FromUnixTimeMilliseconds((long)assetChartData.Prices.LastOrDefault()![0]!);
