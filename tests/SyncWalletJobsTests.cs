@@ -47,6 +47,9 @@ public class SyncWalletJobsTests
                 Assert.Contains(i.HistoricOrders, o => o.Exchange == "Binance" && o.Symbol == "ETHUSDT" && o.ExecutedAmount == 2.5m);
                 Assert.Contains(i.HistoricOrders, o => o.Exchange == "Mexc" && o.Symbol == "DOTUSDT");
                 Assert.Equal(3, i.HistoricOrders.Count(o => o.Exchange == "UniswapV3" && (o.Symbol == "USDCWETH" || o.Symbol == "WETHUSDC" || o.Symbol == "USDCUNI")));
+                // Spending 2000 USDC on 0.62 WETH is a buy; selling 0.25 WETH for 870.5 USDC is priced in USDC.
+                Assert.Contains(i.HistoricOrders, o => o.Symbol == "USDCWETH" && o.Direction == "Buy" && o.ExecutedAmount == 0.62m && o.UsdChange == -2000m);
+                Assert.Contains(i.HistoricOrders, o => o.Symbol == "WETHUSDC" && o.Direction == "Sell" && o.AvgExecutedPrice == 3482m);
                 Assert.True(DateTime.Parse(i.UserDatas.First(d => d.Name == "lastUpdate").Value) >= started);
             });
             Assert.Equal(0, Shell.SaveProgress);

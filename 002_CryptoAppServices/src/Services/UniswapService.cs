@@ -50,91 +50,102 @@ namespace CryptoApp.Services.Services
 
                 // request swaps here
                 var escapedAddr = addr?.Replace("\\", "\\\\").Replace("\"", "\\\"");
-                // No first or skip argument is sent, so only the subgraph's default page of swaps
-                // is returned for an address.
-                var swapsv3query = $@"
-                    {{
-                      swaps( where: {{ from: ""{escapedAddr}"" }}) {{
-                       timestamp
-                        hash
-                        pool
+                // Swaps come in pages of 1000 ordered by id; each page asks for the ids after the
+                // last one read, until a page comes back short.
+                string lastId = "";
+                GraphQLResponse<SwapsV3Data> response;
+                do
+                {
+                    var swapsv3query = $@"
                         {{
-                          symbol
-                          name
-                          fees
-                          {{
-                            feePercentage
+                          swaps(first: 1000, orderBy: id, where: {{ from: ""{escapedAddr}"", id_gt: ""{lastId}"" }}) {{
+                            id
+                           timestamp
+                            hash
+                            pool
+                            {{
+                              symbol
+                              name
+                              fees
+                              {{
+                                feePercentage
+                              }}
+                            }}
+                            to
+                            from
+                            amountIn
+                            amountOut
+                            tokenIn
+                            {{
+                              symbol
+                              name
+                              id
+                              decimals
+                            }}
+                            tokenOut
+                            {{
+                              symbol
+                              name
+                              id
+                              decimals
+                            }}
+    
                           }}
                         }}
-                        to
-                        from
-                        amountIn
-                        amountOut
-                        tokenIn
-                        {{
-                          symbol
-                          name
-                          id
-                          decimals
-                        }}
-                        tokenOut
-                        {{
-                          symbol
-                          name
-                          id
-                          decimals
-                        }}
-    
-                      }}
-                    }}
-                ";
-                WeakReferenceMessenger.Default.Send(new UserMessage("Loading uniswap V3 swaps for " + addr));
-                var response = await graphQLClient.SendQueryAsync<SwapsV3Data>(new GraphQLRequest(swapsv3query));
-                if (response != null  && response.Data != null)
-                {
-                    // A null Swaps list throws here and is reported through the error message
-                    // below, as are null tokens or pools.
-                    foreach (var swap in response.Data.Swaps)
+                    ";
+                    WeakReferenceMessenger.Default.Send(new UserMessage("Loading uniswap V3 swaps for " + addr));
+                    response = await graphQLClient.SendQueryAsync<SwapsV3Data>(new GraphQLRequest(swapsv3query));
+                    if (response != null  && response.Data != null)
                     {
-                        DbHistoricOrder newHisto = new();
-                        newHisto.Symbol = swap.TokenIn.Symbol + swap.TokenOut.Symbol;
-                        // FirstOrDefault on an empty fee list returns null and the property access
-                        // then throws, failing the whole load.
-                        newHisto.fees = swap.Pool.Fees.FirstOrDefault().FeePercentage;
-                        // Price is input per unit of output after scaling both by their token
-                        // decimals, e.g. 2000 units in with 6 decimals for 1 unit out with 18
-                        // decimals gives 2000; a zero output amount throws.
-                        newHisto.AvgExecutedPrice = (swap.AmountIn / (decimal)Math.Pow(10, swap.TokenIn.Decimals)) / (swap.AmountOut / (decimal)Math.Pow(10, swap.TokenOut.Decimals));
-                        newHisto.Context = "Exchange";
-                        newHisto.Exchange = "UniswapV3";
-                        // OrderType is always market for swap
-                        newHisto.OrderType = "Market";
-                        // The subgraph returns timestamps as strings of Unix seconds; a
-                        // non-numeric value throws.
-                        DateTimeOffset dto = DateTimeOffset.FromUnixTimeSeconds(long.Parse(swap.Timestamp));
-                        newHisto.ExecutedTime = dto.LocalDateTime;
-                        // The pair is always built as in/out, so the direction check below returns
-                        // "Sell" unless the symbols confuse the three-character prefix match.
-                        newHisto.Direction = ReturnDirection(swap.TokenIn.Symbol + "/" + swap.TokenOut.Symbol, swap.TokenIn.Symbol, swap.TokenOut.Symbol);
-                        if (newHisto.Direction == "Sell")
+                        // A null Swaps list throws here and is reported through the error message
+                        // below, as are null tokens or pools.
+                        foreach (var swap in response.Data.Swaps)
                         {
-                            newHisto.ExecutedAmount = (swap.AmountIn / (decimal)Math.Pow(10, swap.TokenIn.Decimals));
-                            // Only stablecoin or fiat proceeds get a dollar value; any other
-                            // output token records 0.
-                            newHisto.UsdChange = ConvertTokenValueToUsd((swap.AmountOut / (decimal)Math.Pow(10, swap.TokenOut.Decimals)), swap.TokenOut.Symbol);
+                            DbHistoricOrder newHisto = new();
+                            newHisto.Symbol = swap.TokenIn.Symbol + swap.TokenOut.Symbol;
+                            // FirstOrDefault on an empty fee list returns null and the property access
+                            // then throws, failing the whole load.
+                            newHisto.fees = swap.Pool.Fees.FirstOrDefault().FeePercentage;
+                            // Price is input per unit of output after scaling both by their token
+                            // decimals, e.g. 2000 units in with 6 decimals for 1 unit out with 18
+                            // decimals gives 2000; a zero output amount throws. A sell turns it into
+                            // output per unit of input below.
+                            newHisto.AvgExecutedPrice = (swap.AmountIn / (decimal)Math.Pow(10, swap.TokenIn.Decimals)) / (swap.AmountOut / (decimal)Math.Pow(10, swap.TokenOut.Decimals));
+                            newHisto.Context = "Exchange";
+                            newHisto.Exchange = "UniswapV3";
+                            // OrderType is always market for swap
+                            newHisto.OrderType = "Market";
+                            // The subgraph returns timestamps as strings of Unix seconds; a
+                            // non-numeric value throws.
+                            DateTimeOffset dto = DateTimeOffset.FromUnixTimeSeconds(long.Parse(swap.Timestamp));
+                            newHisto.ExecutedTime = dto.LocalDateTime;
+                            // Spending a stablecoin or fiat token buys the output token, so its pair is
+                            // built as out/in and the direction check below returns "Buy"; any other
+                            // swap sells its input token.
+                            bool spendsUsd = Tools.StableCoinList.Contains(swap.TokenIn.Symbol.ToLower()) || Tools.FiatList.Contains(swap.TokenIn.Symbol.ToLower());
+                            newHisto.Direction = ReturnDirection(spendsUsd ? swap.TokenOut.Symbol + "/" + swap.TokenIn.Symbol : swap.TokenIn.Symbol + "/" + swap.TokenOut.Symbol, swap.TokenIn.Symbol, swap.TokenOut.Symbol);
+                            if (newHisto.Direction == "Sell")
+                            {
+                                newHisto.ExecutedAmount = (swap.AmountIn / (decimal)Math.Pow(10, swap.TokenIn.Decimals));
+                                newHisto.AvgExecutedPrice = (swap.AmountOut / (decimal)Math.Pow(10, swap.TokenOut.Decimals)) / newHisto.ExecutedAmount;
+                                // Only stablecoin or fiat proceeds get a dollar value; any other
+                                // output token records 0.
+                                newHisto.UsdChange = ConvertTokenValueToUsd((swap.AmountOut / (decimal)Math.Pow(10, swap.TokenOut.Decimals)), swap.TokenOut.Symbol);
+                            }
+                            if (newHisto.Direction == "Buy")
+                            {
+                                newHisto.ExecutedAmount = (swap.AmountOut / (decimal)Math.Pow(10, swap.TokenOut.Decimals));
+                                // The spent amount is negated so buys reduce the dollar balance while
+                                // sells add to it.
+                                newHisto.UsdChange = -ConvertTokenValueToUsd((swap.AmountIn / (decimal)Math.Pow(10, swap.TokenIn.Decimals)), swap.TokenIn.Symbol);
+                            }
+                            HistoricOrders.Add(newHisto);
+                            lastId = swap.Id;
                         }
-                        if (newHisto.Direction == "Buy")
-                        {
-                            newHisto.ExecutedAmount = (swap.AmountOut / (decimal)Math.Pow(10, swap.TokenOut.Decimals));
-                            // The spent amount is negated so buys reduce the dollar balance while
-                            // sells add to it.
-                            newHisto.UsdChange = -ConvertTokenValueToUsd((swap.AmountIn / (decimal)Math.Pow(10, swap.TokenIn.Decimals)), swap.TokenIn.Symbol);
-                        }
-                        HistoricOrders.Add(newHisto);
+
+
                     }
-
-
-                }
+                } while (response?.Data?.Swaps?.Count == 1000);
                 // Reported as success even when the response or its data was null and nothing was
                 // added.
                 WeakReferenceMessenger.Default.Send(new UserMessage("Loading uniswap V3 swaps for " + addr + ": Success"));
@@ -200,6 +211,9 @@ namespace CryptoApp.Services.Services
     public class Swap
     {
 
+
+        // Swap id, used to page through the swaps
+        public string Id { get; set; }
 
         // Transaction timestamp
         public string Timestamp { get; set; }
