@@ -58,15 +58,14 @@ namespace CryptoApp.Services.Services.BlockchainService
                 }
                 newBCAsset.Address = publicKeyEntry.Address; 
                 newBCAsset.ShortName = "BCH";
-                // Unlike the extended-key branch, Blockchain is not copied here.
                 newBCAsset.Storage = publicKeyEntry.Storage;
+                newBCAsset.Blockchain = publicKeyEntry.Blockchain;
             }
             catch (Exception ex)
             {
                 WeakReferenceMessenger.Default.Send(new ErrorMessage(ex, "Error in BCHService.LoadAddress: " + ex.Message + " Address: " + publicKeyEntry.Address));
+                return newBCAsset;
             }
-            // The success message is also sent after an error was caught, so both messages appear
-            // on failure.
             WeakReferenceMessenger.Default.Send(new UserMessage("Load blockchain assets for BCH: Success"));
             return newBCAsset;
         }

@@ -306,9 +306,8 @@ namespace CryptoApp.Services.Services.BlockchainService
                     
                     addresses.Add(address);
                 }
-                // Change addresses on branch 1 start at 0, not start, so with start 10 and count
-                // 30 this yields 40 change addresses against 30 receiving ones.
-                for (int i = 0; i < start + count; i++)
+                // Change addresses come from branch 1, over the same indices.
+                for (int i = start; i < start + count; i++)
                 {
                     var address = xpubKey.Derive(1, false).Derive((uint)i).PubKey.GetAddress(scriptType, Network.Main).ToString();
                     
@@ -317,9 +316,9 @@ namespace CryptoApp.Services.Services.BlockchainService
             }
             catch (Exception ex)
             {
-                // On a parse or derivation error, any addresses collected so far are still
-                // returned, possibly none.
+                // A parse or derivation error is printed and passed on to the caller.
                 Console.WriteLine("Erreur : " + ex.Message);
+                throw;
             }
 
             return addresses;
@@ -390,12 +389,9 @@ namespace CryptoApp.Services.Services.BlockchainService
             return result;
         }
 
-        /// <summary>
-        /// Blocks on .Result inside an async method, so the wait is synchronous.
-        /// </summary>
         public async Task<BtcMultiAddrResponse> LoadTransactions(DbPublicKeyEntry dbPublicKeyEntry)
         {
-            return GetBalancesAndTransactionsAsync(new List<string>() { dbPublicKeyEntry.Address }).Result;
+            return await GetBalancesAndTransactionsAsync(new List<string>() { dbPublicKeyEntry.Address });
         }
 
     }

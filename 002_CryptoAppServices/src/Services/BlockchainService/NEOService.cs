@@ -33,14 +33,14 @@ namespace CryptoApp.Services.Services.BlockchainService
                     {
                         Address = publicKeyEntry.Address,
                         ShortName = balance.asset_name,
-                        CoinCount = (decimal)balance.balance,
+                        // A balance beyond the decimal range (spam tokens) counts as 0 and is dropped below.
+                        CoinCount = balance.balance < (double)decimal.MaxValue ? (decimal)balance.balance : 0,
                         Storage = publicKeyEntry.Storage,
                         Blockchain = publicKeyEntry.Blockchain
                     };
                     // The native token is reported by contract name; it is renamed so it matches
-                    // the usual ticker. A null asset name throws here and aborts the remaining
-                    // balances.
-                    if (asset.ShortName.ToLowerInvariant() == "neotoken")
+                    // the usual ticker.
+                    if (asset.ShortName?.ToLowerInvariant() == "neotoken")
                     {
                         asset.ShortName = "NEO";
                     }
@@ -51,9 +51,9 @@ namespace CryptoApp.Services.Services.BlockchainService
             catch (Exception ex)
             {
                 WeakReferenceMessenger.Default.Send(new ErrorMessage(ex, $"Error in NEOService.LoadAddress: {ex.Message}"));
+                // The list may then be empty or partial; no success message follows.
+                return list;
             }
-            // Sent after the catch as well, so a success message follows even a reported error;
-            // the returned list may then be empty or partial.
             WeakReferenceMessenger.Default.Send(new UserMessage($"Load blockchain assets for NEO: Success"));
             return list;
         }

@@ -43,11 +43,13 @@ namespace CryptoApp.Services.Services.BlockchainService
                 {
                     foreach (var itemT in itemsT)
                     {
+                        // An amount beyond the decimal range (spam tokens) counts as 0 and is dropped below.
+                        double amount = itemT.Token.Decimals != null ? (double.Parse(itemT.Value) / Math.Pow(10, double.Parse(itemT.Token.Decimals))) : 0;
                         DbBlockchainAsset asset = new DbBlockchainAsset()
                         {
                             Address = publicKeyEntry.Address,
                             ShortName = itemT.Token.Symbol,
-                            CoinCount = (decimal)(itemT.Token.Decimals != null ? (double.Parse(itemT.Value) / Math.Pow(10, double.Parse(itemT.Token.Decimals))) : 0),
+                            CoinCount = amount < (double)decimal.MaxValue ? (decimal)amount : 0,
                             Storage = publicKeyEntry.Storage,
                             Blockchain = publicKeyEntry.Blockchain
                         };
@@ -60,8 +62,9 @@ namespace CryptoApp.Services.Services.BlockchainService
             catch (Exception ex)
             {
                 WeakReferenceMessenger.Default.Send(new ErrorMessage(ex, $"Error in PLSService.LoadAddress: {ex.Message}"));
+                // The list can then be partial or empty; no success message follows.
+                return assetList;
             }
-            // Reported even after an error, so the list can be partial or empty.
             WeakReferenceMessenger.Default.Send(new UserMessage($"Load blockchain assets for PLS: Success"));
 
             return assetList;
