@@ -185,6 +185,11 @@ public class MarginToolsShellTests
         vm.OutLevels[1].Price = 100; // edited above 80: the levels are sorted again
         Assert.Equal([20m, 80m, 100m, 160m], vm.OutLevels.Select(l => l.Price));
         Assert.Equal((-2.5m, 2000m), (vm.OutLevels[2].CoinToBuySell, vm.OutLevels[3].GainAtTarget));
+
+        vm.OutLevels[2].Price = 0; // a level edited to zero is dropped, as for buy levels
+        Assert.Equal([20m, 80m, 160m], vm.OutLevels.Select(l => l.Price));
+        Assert.Equal([1, 2, 3], vm.OutLevels.Select(l => l.Level));
+        Assert.Equal(700m, vm.OutLevels[2].PriceMovePercent);
     }
 
     [Fact]

@@ -236,6 +236,7 @@ public class PortfolioJobsTests
             await Pvm.FlipHistoricOrderDirectionCommand.ExecuteAsync(null);
             Assert.Equal(("Buy", 200m, true), (order.Direction, order.UsdChange, order.IsUserAdded));
             Assert.Equal((amountIn + 200, amountOut - 200), (Inv("litecoin").AmountIn, Inv("litecoin").AmountOut));
+            Assert.Same(Inv("litecoin"), Pvm.SelectedInvestment);
 
             await Pvm.FlipHistoricOrderDirectionCommand.ExecuteAsync(null);
             Assert.Equal(("Sell", -200m), (order.Direction, order.UsdChange));
@@ -338,6 +339,7 @@ public class PortfolioJobsTests
                 Assert.False(Popup.IsOpen);
             }
             Assert.Equal((0, 0m), (ltc.AssetTargets.Count, ltc.AllTargetsReachedValue));
+            Assert.Equal((0m, ""), (ltc.XFactor1stTarget, ltc.TargetMessageWarning));
             ltc.SelectedDbAssetTarget = gone;
             var again = await Open<DeleteAssetTargetViewModel>("DeleteAssetTarget");
             await again.ValidateCommand.ExecuteAsync(null);

@@ -477,15 +477,19 @@ public partial class InvestmentViewModel : BaseMvxViewModel
             // already above the target.
             if (AssetTargets.FirstOrDefault().Price != 0 && Price != 0)
                 XFactor1stTarget = AssetTargets.FirstOrDefault().Price / Price;
+            else
+                XFactor1stTarget = 0;
         }
         else
         {
             FirstTargetReachedValue = 0;
             AllTargetsReachedValue = 0;
+            XFactor1stTarget = 0;
         }
 
         // With 10 coins held and targets covering 6, the warning names 4 coins. A negative rest
-        // means the targets sell more than is held. An exact match clears the message.
+        // means the targets sell more than is held. An exact match, or no target at all, clears
+        // the message.
         decimal restToTarget = TotalCoinCount - localTargets.Sum(a => a.CoinCount);
         if (restToTarget > 0 && AssetTargets.Count > 0)
         {
@@ -495,7 +499,7 @@ public partial class InvestmentViewModel : BaseMvxViewModel
         {
             TargetMessageWarning = $"Warning: {restToTarget} Your targets are selling more coins that you have";
         }
-        if (restToTarget == 0)
+        if (restToTarget == 0 || AssetTargets.Count == 0)
         {
             TargetMessageWarning = string.Empty;
         }

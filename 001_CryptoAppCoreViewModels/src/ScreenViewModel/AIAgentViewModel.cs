@@ -91,11 +91,12 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                     return;
                 }
 
-                // Fall back to the default portfolio data when there are no investments yet.
+                // Fall back to the default portfolio data when there are no investments yet. The
+                // database is read under the exclusive lock, as the background loads share it.
                 PortfolioData portfolio = (portfolioViewModel == null || selectPortfolioViewModel == null
                     || portfolioViewModel.TotalInvestments == 0)
                     ? Tools.CreatePortfolioData()
-                    : CreatePortfolioFromViewModels();
+                    : db.RunExclusive(CreatePortfolioFromViewModels);
                 AskAiAgentInput input = new AskAiAgentInput()
                 {
                     Portfolio = portfolio,

@@ -169,14 +169,14 @@ public partial class BankTransactionsViewModel : BaseMvxViewModel
             tokenSource.Cancel(); //cancel any other task running
         }
         tokenSource = new CancellationTokenSource();
+        var token = tokenSource.Token;
 
         IsLoading = true;
-        // The token is only checked once, before the query starts; a load that is cancelled later
-        // still runs to the end and posts its results. The lambda reads the tokenSource field, not
-        // a copy, so a newer LoadTransactions call can make an older task see the newer source.
+        // The token is checked before the query starts and again before the results are posted,
+        // so a load that a newer LoadTransactions call cancelled leaves the newer results in place.
         Task.Run(async () =>
         {
-            if (tokenSource.IsCancellationRequested)
+            if (token.IsCancellationRequested)
             { return; }
             (List<DbBankTransaction> bankTransactions, List<DbBankTransactionCategory> bankTransactionCats) values = await database.RunExclusiveAsync(() =>
             {
@@ -255,17 +255,18 @@ public partial class BankTransactionsViewModel : BaseMvxViewModel
                 transByMonth.Add(trans);
             }
 
-            // Results are assigned back through the dispatcher. A cancelled load that has already
-            // gone past its check can still overwrite newer results if it finishes last.
+            // Results are assigned back through the dispatcher, unless a newer load has started.
             Dispatcher.BeginInvoke(() =>
             {
+                if (token.IsCancellationRequested)
+                { return; }
                 BankTransactions = new ObservableCollection<DbBankTransaction>(bankTransactions);
                 BankTransactionCategories = new ObservableCollection<DbBankTransactionCategory>(bankTransactionCats);
                 TransactionsByMonths = new List<TransactionsByMonth>(transByMonth);
 
                 IsLoading = false;
             });
-        },tokenSource.Token);
+        },token);
     }
 }
 

@@ -57,6 +57,8 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                 // its derived addresses.
                 DbPublicKeyEntry = null;
                 var adddresses = await evneRenWebAppService.LoadXpubAddresses(dbPublicKeyEntry);
+                // A newer load has taken over the panel, so this older answer is dropped.
+                if (XpubDbPublicKeyEntry != dbPublicKeyEntry) return;
                 // Only derived addresses that still hold coins are offered for selection; empty
                 // ones are dropped.
                 XpubAddresses = new ObservableCollection<DbBlockchainAsset>(adddresses.Where(t => t.CoinCount > 0));
@@ -66,6 +68,8 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
             {
                 DbPublicKeyEntry = dbPublicKeyEntry;                
                 var response = await evneRenWebAppService.LoadTransactions<BtcMultiAddrResponse>(DbPublicKeyEntry);             
+                // A newer load has taken over the panel, so this older answer is dropped.
+                if (DbPublicKeyEntry != dbPublicKeyEntry) return;
                 // A null response and an empty transaction list are both reported as "No
                 // transactions found", and the previous Transactions collection is left in place.
                 if (response != null && response.Transactions.Count > 0)

@@ -778,10 +778,10 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                 HistoricOrders = null;
 
                 BaseMvxViewModel.Log.Debug("PortfolioViewModel.Load: tail — assigning SelectedInvestment");
-                // The first assignment loads orders and the chart through the setter. The else branch
-                // reloads orders directly. With no investments, the order lists stay null.
-                if (SelectedInvestment == null) SelectedInvestment = Investments.FirstOrDefault();
-                else LoadOrderList();
+                // The selected investment is taken again from the rebuilt list, or the first one when
+                // none was selected or it is gone, and the setter loads its orders and chart. With
+                // no investments, the order lists stay null.
+                SelectedInvestment = Investments.FirstOrDefault(i => i.DbTrackedAsset.Id == SelectedInvestment?.DbTrackedAsset.Id) ?? Investments.FirstOrDefault();
 
                 RefreshLastPriceUpdate();
                 BaseMvxViewModel.Log.Info($"PortfolioViewModel.Load done (markets={coinMarketlist?.Count ?? 0}, investments={Investments?.Count ?? 0}, {sw.ElapsedMilliseconds}ms, reloadPrice={reloadPrice})");
@@ -1177,7 +1177,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
 
             var lastSnapshotYesterday = snapshotEntries.Where(e =>
                 e.Date.DayOfYear == (DateTime.Today.Subtract(new TimeSpan(1, 0, 0, 0))).DayOfYear
-                && e.Date.Year == DateTime.Today.Year)
+                && e.Date.Year == DateTime.Today.Subtract(new TimeSpan(1, 0, 0, 0)).Year)
                 .FirstOrDefault();
 
 
@@ -1200,7 +1200,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
 
             var lastSnapshotWeek = snapshotEntries.Where(e =>
             e.Date.DayOfYear == DateTime.Today.Subtract(new TimeSpan(((int)DateTime.Today.DayOfWeek + 6) % 7, 0, 0, 0)).DayOfYear
-                && e.Date.Year == DateTime.Today.Year)
+                && e.Date.Year == DateTime.Today.Subtract(new TimeSpan(((int)DateTime.Today.DayOfWeek + 6) % 7, 0, 0, 0)).Year)
                 .FirstOrDefault();
 
             if (lastSnapshotWeek != null)

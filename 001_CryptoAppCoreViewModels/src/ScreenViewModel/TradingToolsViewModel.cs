@@ -141,6 +141,13 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
         {
             if (e.PropertyName == nameof(LevelItem.Price) || e.PropertyName == nameof(LevelItem.OrderSize))
             {
+                // As for buy levels, a level edited to a zero or negative price is dropped before
+                // the recompute, which divides by each level's price.
+                if (sender is LevelItem item && item.Price <= 0)
+                {
+                    OutLevels.Remove(item);
+                }
+
                 RefreshOutLevels(null);
             }
         }

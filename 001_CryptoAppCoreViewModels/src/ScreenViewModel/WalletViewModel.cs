@@ -236,6 +236,8 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                         .Where(p => p.Exchange == exchangeName)
                         .ToList();
                     });
+                    // A newer selection has started its own load, so this older one stops here.
+                    if (SelectedItem != exchangeConnection) return;
 
                     this.SelectedItemAssets = new ObservableCollection<DbAsset>(dbExchangeAssets);
 
@@ -312,6 +314,8 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                 .Where(p => p.Blockchain == publicKeyEntry.Blockchain && p.Address == publicKeyEntry.Address)
                 .ToList();
             });
+            // A newer selection has started its own load, so this older one stops here.
+            if (SelectedItem != publicKeyEntry) return;
 
             this.SelectedItemAssets = new ObservableCollection<DbAsset>(blockchainAssets);
 
