@@ -29,7 +29,10 @@ public class SyncWalletJobsTests
                 new DbExchangeConnection { Name = "Mexc", Key = "mexc-demo-key-2", Secret = "mexc-demo-secret-2" },
                 new DbExchangeConnection { Name = "Bitfinex", Key = "bitfinex-demo-key-1", Secret = "bitfinex-demo-secret-1" },
                 new DbPublicKeyEntry { Blockchain = "ethereum", Address = Eth, Storage = "Metamask" },
-                new DbPublicKeyEntry { Blockchain = "bitcoin", Address = Btc, Storage = "Ledger" });
+                new DbPublicKeyEntry { Blockchain = "bitcoin", Address = Btc, Storage = "Ledger" },
+                // Two rows left for the same position: the sync keeps one, with the found count.
+                new DbBlockchainAsset { Blockchain = "ethereum", Address = Eth, ShortName = "ETH", Storage = "Metamask", CoinCount = 1 },
+                new DbBlockchainAsset { Blockchain = "ethereum", Address = Eth, ShortName = "ETH", Storage = "Metamask", CoinCount = 1 });
             var tracked = await Q(i => i.TrackedAssets.Select(t => t.ShortName.ToLower()).ToList());
             var started = DateTime.Now.AddSeconds(-1);
 
@@ -68,13 +71,17 @@ public class SyncWalletJobsTests
                 Assert.All(expected, s => Assert.Contains(s, trackedNow));
             }
 
-            // A wrong API key: the other connections still sync, and the error popup quotes the exchange.
-            await Add(new DbExchangeConnection { Name = "Kraken", Key = "kraken-demo-key-9", Secret = "kraken-demo-secret-9" });
+            // A wrong API key: the other connections still sync, what an earlier sync stored for that
+            // exchange stays, and the error popup quotes the exchange.
+            var storedKraken = new DbExchangeAsset { Exchange = "Kraken", Context = "Exchange", ShortName = "DOT", CoinCount = 12, CurrentUSDValue = 78 };
+            await Add(new DbExchangeConnection { Name = "Kraken", Key = "kraken-demo-key-9", Secret = "kraken-demo-secret-9" }, storedKraken,
+                new DbPendingOrder { Exchange = "Kraken", Context = "Exchange", Symbol = "DOTEUR", Direction = "Sell", CoinCount = 12, Price = 9 });
             await Sync();
             var error = Assert.IsType<ErrorViewModel>(Popup.PopupDataContext);
             Assert.Contains("Cannot load Kraken exchange. Error message: EAPI:Invalid key", error.ErrorMessage);
             Assert.Single(Shell.ErrorMessages);
             Assert.True(await Q(i => i.ExchangeAssets.Any(a => a.Exchange == "Binance")));
+            Assert.True(await Q(i => i.ExchangeAssets.Any(a => a.Id == storedKraken.Id) && i.PendingOrders.Any(o => o.Exchange == "Kraken" && o.Symbol == "DOTEUR")));
             await error.ValidateCommand.ExecuteAsync(null);
             Assert.False(Popup.IsOpen);
         }

@@ -693,6 +693,9 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                 {
                     SaveProgress = 22;
                     List<Task> tasks = new List<Task>();
+                    // Exchanges whose load returned an error. Their stored assets and pending
+                    // orders are kept as they are during the save below.
+                    var exchangesFailed = new HashSet<string>();
 
                     //load blockchainassets
                     List<DbBlockchainAsset> blockchainAssetsFounds = new List<DbBlockchainAsset>();
@@ -736,7 +739,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                                     if (er.Result != null)
                                     {
                                         var errorMsg = $"Cannot load Bitfinex exchange. Error message: {er.Result.Message} Code: {er.Result.Code} ";
-                                        ErrorMessages.Add(errorMsg);
+                                        lock (ErrorMessages) { ErrorMessages.Add(errorMsg); exchangesFailed.Add(item.Name); }
                                         WeakReferenceMessenger.Default.Send(new LogMessage(errorMsg));
                                     }
                                 });
@@ -749,7 +752,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                                     if (er.Result != null)
                                     {
                                         var errorMsg = $"Cannot load Kraken exchange. Error message: {er.Result.Message} Code: {er.Result.Code} ";
-                                        ErrorMessages.Add(errorMsg);
+                                        lock (ErrorMessages) { ErrorMessages.Add(errorMsg); exchangesFailed.Add(item.Name); }
                                         WeakReferenceMessenger.Default.Send(new LogMessage(errorMsg));
                                     }
                                 });
@@ -762,7 +765,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                                     if (er.Result != null)
                                     {
                                         var errorMsg = $"Cannot load Binance exchange. Error message: {er.Result.Message} Code: {er.Result.Code} ";
-                                        ErrorMessages.Add(errorMsg);
+                                        lock (ErrorMessages) { ErrorMessages.Add(errorMsg); exchangesFailed.Add(item.Name); }
                                         WeakReferenceMessenger.Default.Send(new LogMessage(errorMsg));
                                     }
                                 });
@@ -775,7 +778,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                                     if (er.Result != null)
                                     {
                                         var errorMsg = $"Cannot load Mexc exchange. Error message: {er.Result.Message} Code: {er.Result.Code} ";
-                                        ErrorMessages.Add(errorMsg);
+                                        lock (ErrorMessages) { ErrorMessages.Add(errorMsg); exchangesFailed.Add(item.Name); }
                                         WeakReferenceMessenger.Default.Send(new LogMessage(errorMsg));
                                     }
                                 });
@@ -788,7 +791,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                                     if (er.Result != null)
                                     {
                                         var errorMsg = $"Cannot load Kraken Futur exchange. Error message: {er.Result.Message} Code: {er.Result.Code} ";
-                                        ErrorMessages.Add(errorMsg);
+                                        lock (ErrorMessages) { ErrorMessages.Add(errorMsg); exchangesFailed.Add(item.Name); }
                                         WeakReferenceMessenger.Default.Send(new LogMessage(errorMsg));
                                     }
                                 });
@@ -817,94 +820,109 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                     //Save the exchange data and refresh the portfolio
                     Dispatcher.BeginInvoke((Action)(async () =>
                     {
-                        await database.RunExclusiveAsync(() =>
+                        try
                         {
-                            SynchroniseListOfExchangeAsset(exchangesService.Assets, database.Instance.ExchangeAssets);
-                            // Pending orders are fully replaced each sync rather than merged.
-                            // Orders that have since been filled or cancelled disappear.
-                            database.Instance.PendingOrders.RemoveRange(database.Instance.PendingOrders);
-                            database.Instance.PendingOrders.AddRange(exchangesService.PendingOrders);
-                            database.Instance.SaveChanges();
-                            // Historic orders are merged after the first SaveChanges, so the
-                            // exchange asset and pending order changes are already committed even
-                            // if this merge fails.
-                            MergeHistoricOrderIntoDB(exchangesService.HistoricOrders);
-                            MergeHistoricOrderIntoDB(uniswapService.HistoricOrders);
-                            database.Instance.SaveChanges();
-                        });
-
-                        //Refresh Portfolio 
-                        await PortfolioViewModel.Load(true);
-
-                        //Refresh Wallet
-                        WalletViewModel.Load();
-                        if (MarginTradingViewModel != null && exchangesService.BitfinexMarginPositions != null)
-                        {
-                            MarginTradingViewModel.Load();
-                        }
-
-                        UserMessage = "Full update finished";
-
-                        // Move the progress bar up to 100% over about 3 seconds
-                        if (SaveProgress == 0)
-                            SaveProgress = 1;
-                        // This spreads the remaining progress over about 3000 ms. For example,
-                        // from 22 it gives 3000/78 = 38 ms per step. Integer division truncates,
-                        // so above 97 the delay falls below 1 and becomes 0.
-                        double delay = 3000 / (100 - SaveProgress);
-                        if (delay < 0)
-                            delay = 1;
-                        while (SaveProgress < 100)
-                        {
-                            await Task.Delay((int)delay);
-                            SaveProgress++;
-                        }
-
-                        LastUpdate = DateTime.Now;
-
-                        //Save the last modified date
-
-                        await database.RunExclusiveAsync(() =>
-                        {
-                            var userData = database.Instance.UserDatas
-                            .Where(d => d.Name == "lastUpdate")
-                            .FirstOrDefault();
-                            if (userData == null)
+                            await database.RunExclusiveAsync(() =>
                             {
-                                userData = new DbUserData()
+                                SynchroniseListOfExchangeAsset(exchangesService.Assets, database.Instance.ExchangeAssets, exchangesFailed);
+                                // Pending orders are fully replaced each sync rather than merged.
+                                // Orders that have since been filled or cancelled disappear; those of an
+                                // exchange that failed to load are kept as they were.
+                                database.Instance.PendingOrders.RemoveRange(database.Instance.PendingOrders.Where(o => !exchangesFailed.Contains(o.Exchange)));
+                                database.Instance.PendingOrders.AddRange(exchangesService.PendingOrders.Where(o => !exchangesFailed.Contains(o.Exchange)));
+                                database.Instance.SaveChanges();
+                                // Historic orders are merged after the first SaveChanges, so the
+                                // exchange asset and pending order changes are already committed even
+                                // if this merge fails.
+                                MergeHistoricOrderIntoDB(exchangesService.HistoricOrders);
+                                MergeHistoricOrderIntoDB(uniswapService.HistoricOrders);
+                                database.Instance.SaveChanges();
+                            });
+
+                            //Refresh Portfolio 
+                            await PortfolioViewModel.Load(true);
+
+                            //Refresh Wallet
+                            WalletViewModel.Load();
+                            if (MarginTradingViewModel != null && exchangesService.BitfinexMarginPositions != null)
+                            {
+                                MarginTradingViewModel.Load();
+                            }
+
+                            UserMessage = "Full update finished";
+
+                            // Move the progress bar up to 100% over about 3 seconds
+                            if (SaveProgress == 0)
+                                SaveProgress = 1;
+                            // This spreads the remaining progress over about 3000 ms. For example,
+                            // from 22 it gives 3000/78 = 38 ms per step. Integer division truncates,
+                            // so above 97 the delay falls below 1 and becomes 0.
+                            double delay = 3000 / (100 - SaveProgress);
+                            if (delay < 0)
+                                delay = 1;
+                            while (SaveProgress < 100)
+                            {
+                                await Task.Delay((int)delay);
+                                SaveProgress++;
+                            }
+
+                            LastUpdate = DateTime.Now;
+
+                            //Save the last modified date
+
+                            await database.RunExclusiveAsync(() =>
+                            {
+                                var userData = database.Instance.UserDatas
+                                .Where(d => d.Name == "lastUpdate")
+                                .FirstOrDefault();
+                                if (userData == null)
                                 {
-                                    Name = "lastUpdate",
-                                    Value = DateTime.Now.ToString()
-                                };
-                                database.Instance.UserDatas.Add(userData);
-                            }
-                            else
+                                    userData = new DbUserData()
+                                    {
+                                        Name = "lastUpdate",
+                                        Value = DateTime.Now.ToString()
+                                    };
+                                    database.Instance.UserDatas.Add(userData);
+                                }
+                                else
+                                {
+                                    userData.Value = DateTime.Now.ToString();
+                                }
+                                database.Instance.SaveChanges();
+
+                            });
+                            // Mark as recently updated
+                            IsRecentlyUpdated = true;
+                            SaveProgress = 100;
+                            TimeSinceLastUpdate = "Recently";
+
+                            // The value of 100 is set only briefly before the reset to 0. That hides
+                            // the bar once the update completes.
+                            SaveProgress = 0;
+                            IsUpdating = false;
+                            PortfolioViewModel.Isloading = false;
+
+                            PortfolioViewModel.ActivityLog.Clear();
+                            // Ensure user log message is cleared after update-all
+                            UserMessage = string.Empty;
+                            Tracking.Track("sync_completed", new
                             {
-                                userData.Value = DateTime.Now.ToString();
-                            }
-                            database.Instance.SaveChanges();
-
-                        });
-                        // Mark as recently updated
-                        IsRecentlyUpdated = true;
-                        SaveProgress = 100;
-                        TimeSinceLastUpdate = "Recently";
-
-                        // The value of 100 is set only briefly before the reset to 0. That hides
-                        // the bar once the update completes.
-                        SaveProgress = 0;
-                        IsUpdating = false;
-                        PortfolioViewModel.Isloading = false;
-
-                        PortfolioViewModel.ActivityLog.Clear();
-                        // Ensure user log message is cleared after update-all
-                        UserMessage = string.Empty;
-                        Tracking.Track("sync_completed", new
+                                durationMs = syncSw.ElapsedMilliseconds,
+                                errorCount = ErrorMessages.Count,
+                                investmentCount = PortfolioViewModel.Investments?.Count ?? 0
+                            });
+                        }
+                        catch (Exception ex)
                         {
-                            durationMs = syncSw.ElapsedMilliseconds,
-                            errorCount = ErrorMessages.Count,
-                            investmentCount = PortfolioViewModel.Investments?.Count ?? 0
-                        });
+                            // The catch below does not see a failure in this dispatched step, so
+                            // it is reported and the update flags are reset here.
+                            WeakReferenceMessenger.Default.Send(new ErrorMessage(ex, $"Error in update all {ex.Message}"));
+                            IsUpdating = false;
+                            SaveProgress = 0;
+                            IsRecentlyUpdated = false;
+                            PortfolioViewModel.Isloading = false;
+                            Tracking.Track("sync_failed", new { error = ex.Message, durationMs = syncSw.ElapsedMilliseconds });
+                        }
                     }));
                 }
                 catch (Exception ex)
@@ -913,6 +931,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                     IsUpdating = false; //For the wallet data time update
                     SaveProgress = 0;
                     IsRecentlyUpdated = false;
+                    PortfolioViewModel.Isloading = false;
                     Tracking.Track("sync_failed", new { error = ex.Message, durationMs = syncSw.ElapsedMilliseconds });
                 }
 
@@ -968,8 +987,8 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                 if (srcAsset != null && srcAsset.Address != null && srcAsset.Blockchain != null && srcAsset.ShortName != null)
                 {
                     // Rows are keyed by Address, Blockchain, ShortName and Storage. If two or more
-                    // rows share a key, all of them are removed so the lookup below starts clean
-                    // and the source asset is added again as one new row.
+                    // rows share a key, all of them are removed and saved, so the lookup below
+                    // starts clean and the source asset is added again as one new row.
                     var duplicatesItems = destination.Where(a => a.Address == srcAsset.Address &&
                                                                  a.Blockchain == srcAsset.Blockchain &&
                                                                  a.ShortName == srcAsset.ShortName &&
@@ -979,6 +998,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                     if (duplicatesItems != null && duplicatesItems.Count() > 1)
                     {
                         destination.RemoveRange(duplicatesItems);
+                        database.Instance.SaveChanges();
                     }
                     var dstAsset = destination.FirstOrDefault(a => a.Address == srcAsset.Address &&
                                                                 a.Blockchain == srcAsset.Blockchain &&
@@ -1021,7 +1041,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
             database.Instance.SaveChanges();
         }
 
-        private void SynchroniseListOfExchangeAsset(IEnumerable<DbExchangeAsset> source, Microsoft.EntityFrameworkCore.DbSet<DbExchangeAsset> destination)
+        private void SynchroniseListOfExchangeAsset(IEnumerable<DbExchangeAsset> source, Microsoft.EntityFrameworkCore.DbSet<DbExchangeAsset> destination, HashSet<string> exchangesFailed)
         {
             // Add new or update existing items
             foreach (var srcAsset in source)
@@ -1052,6 +1072,11 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
             var set = new HashSet<(string context, string exchange, string shortname)>(source.Select(s => (s.Context, s.Exchange, s.ShortName)));
             foreach (var item in destination.ToList())
             {
+                // Skip deletion for any exchange that failed to load this cycle, so its stored
+                // assets are kept.
+                if (exchangesFailed.Contains(item.Exchange))
+                    continue;
+
                 if (!set.Contains((item.Context, item.Exchange, item.ShortName)))
                 {
                     destination.Remove(item);
