@@ -89,6 +89,22 @@ public class MarginToolsShellTests
             Assert.Equal(snapshots, vm.Snapshots.Count); // at most one snapshot per 30 minutes
         });
 
+        // A wrong key is reported instead of showing the positions loaded before.
+        await WithBitfinex("bitfinex-demo-key-9", [], async vm =>
+        {
+            await vm.ReLoad();
+            Assert.StartsWith("Cannot load Bitfinex exchange. Error message: ", vm.ErrorMessage);
+            Assert.False(vm.IsLoading);
+        });
+
+        // A short counts at its full value: equity 10,198.50 over 6,600.00 of ETH sold.
+        await WithBitfinex("bitfinex-demo-key-3", [MarginAsset("USD", 10000, 10000)], async vm =>
+        {
+            await vm.ReLoad();
+            Assert.Equal(("$6,600.00", "$10,198.50"), (vm.TotalPositionValueText, vm.EquityText));
+            Assert.Equal(("154.5%", "MediumSeaGreen"), (vm.NetEquityMarginText, vm.MarginHealthColor));
+        });
+
         await WithBitfinex("bitfinex-demo-key-2", [], async vm =>
         {
             await vm.ReLoad();

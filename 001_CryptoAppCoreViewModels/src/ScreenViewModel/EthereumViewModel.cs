@@ -42,6 +42,10 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
             // found" branch.
             var transactionInformation = await this.evneRenWebAppService.LoadTransactions<EthTransactionResponse>(dbPublicKeyEntry);
 
+            // A key selected while this one loaded owns the list now, so this answer is dropped.
+            if (this.DbPublicKeyEntry != dbPublicKeyEntry)
+                return;
+
             if (transactionInformation?.Result != null && transactionInformation.Result.Count > 0)
             {
                 Transactions = new ObservableCollection<TransactionResult>(transactionInformation.Result);

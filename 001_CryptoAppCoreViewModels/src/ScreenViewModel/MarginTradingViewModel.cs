@@ -150,21 +150,36 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
         {
             IsLoading = true;
 
-            var key = db.Instance.ExchangeConnections.Where(ass => ass.Name == "Bitfinex").FirstOrDefault();
-
-            if (key != null)
+            try
             {
-                await exchangesService.LoadBitfinexAssets(key.Key, key.Secret);
+                var key = db.Instance.ExchangeConnections.Where(ass => ass.Name == "Bitfinex").FirstOrDefault();
 
-                var symbols = exchangesService.BitfinexMarginPositions.Select(p => p.Symbol).ToList();
-                BitfinexMarginStats stats = await exchangesService.LoadBitfinexMarginStats(key.Key, key.Secret, symbols);
+                if (key != null)
+                {
+                    var error = await exchangesService.LoadBitfinexAssets(key.Key, key.Secret);
+                    if (error != null)
+                    {
+                        ErrorMessage = $"Cannot load Bitfinex exchange. Error message: {error.Message} Code: {error.Code} ";
+                        return;
+                    }
 
-                await Load(stats);
-                ErrorMessage = string.Empty;
+                    var symbols = exchangesService.BitfinexMarginPositions.Select(p => p.Symbol).ToList();
+                    BitfinexMarginStats stats = await exchangesService.LoadBitfinexMarginStats(key.Key, key.Secret, symbols);
+
+                    await Load(stats);
+                    ErrorMessage = string.Empty;
+                }
+                else ErrorMessage = "Bitfinex API Key not found, please add one in the wallet tab.";
             }
-            else ErrorMessage = "Bitfinex API Key not found, please add one in the wallet tab.";
-
-            IsLoading = false;
+            catch (Exception ex)
+            {
+                Log.Error(ex, $"Error in MarginTradingViewModel.ReLoad {ex.Message}");
+                ErrorMessage = $"Cannot load the margin data. Error message: {ex.Message}";
+            }
+            finally
+            {
+                IsLoading = false;
+            }
         }
 
         internal async Task Load(BitfinexMarginStats stats = null)
@@ -199,7 +214,8 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
             CollateralWarning = BuildCollateralWarning(colaterals, totalCollateralValue);
             CollateralBreakdown = BuildCollateralBreakdown(colaterals, totalCollateralValue);
 
-            decimal totalPositionValue = MarginPositions.Sum(m => m.Quantity * m.BasePrice);
+            // Absolute values, so that shorts add to the position value rather than offsetting longs.
+            decimal totalPositionValue = MarginPositions.Sum(m => Math.Abs(m.Quantity * m.BasePrice));
 
             TotalPositionValueText = Tools.DecToUsd(totalPositionValue);
             PositionSummaryText = $"{MarginPositions.Count} open · {orders.Count} active order{(orders.Count == 1 ? "" : "s")}";
