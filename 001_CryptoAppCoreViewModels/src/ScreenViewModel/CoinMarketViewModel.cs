@@ -99,6 +99,8 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                 // Each page replaces the list instead of appending to it, so page 2 shows coins
                 // 251 to 500.
                 coinListCurrentPage= coinListCurrentPage + 1;
+                // No further page is asked for until this one has come back.
+                canLoadNextPage = false;
                 RefreshCoinList();
             }
         }

@@ -94,6 +94,11 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
 
                 BuildSummary(entries);
             }
+            catch (Exception ex)
+            {
+                Log.Error(ex, $"Error in KrakenViewModel.LoadAsync {ex.Message}");
+                ErrorMessage = $"Cannot load the Kraken ledger. Error message: {ex.Message}";
+            }
             finally
             {
                 IsLoading = false;

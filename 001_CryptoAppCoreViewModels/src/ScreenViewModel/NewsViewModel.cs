@@ -19,7 +19,7 @@ public partial class NewsViewModel : BaseMvxViewModel
     {
         this.cryptoCompareService = cryptoCompareService;
         RefreshCommand = new(async () => {
-            this.Refresh();
+            await this.Refresh();
         });
     }
 
