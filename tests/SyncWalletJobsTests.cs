@@ -46,6 +46,11 @@ public class SyncWalletJobsTests
                 Assert.Contains(i.PendingOrders, o => o.Exchange == "Mexc" && o.Symbol == "SOLUSDT");
                 Assert.Contains(i.HistoricOrders, o => o.Exchange == "Binance" && o.Symbol == "ETHUSDT" && o.ExecutedAmount == 2.5m);
                 Assert.Contains(i.HistoricOrders, o => o.Exchange == "Mexc" && o.Symbol == "DOTUSDT");
+                // An expired order counts with its fill; a Mexc order in both order lists counts once;
+                // a Bitfinex exchange stop-limit trade stays in the exchange context.
+                Assert.Single(i.HistoricOrders, o => o.Exchange == "Binance" && o.Symbol == "SOLUSDT" && o.AvgExecutedPrice == 120 && o.ExecutedAmount == 4);
+                Assert.Single(i.HistoricOrders, o => o.Exchange == "Mexc" && o.Symbol == "SOLUSDT");
+                Assert.Contains(i.HistoricOrders, o => o.Exchange == "Bitfinex" && o.OrderType == "ExchangeStopLimit" && o.Context == "Exchange");
                 Assert.Equal(3, i.HistoricOrders.Count(o => o.Exchange == "UniswapV3" && (o.Symbol == "USDCWETH" || o.Symbol == "WETHUSDC" || o.Symbol == "USDCUNI")));
                 Assert.True(DateTime.Parse(i.UserDatas.First(d => d.Name == "lastUpdate").Value) >= started);
             });
@@ -197,6 +202,12 @@ public class SyncWalletJobsTests
             Assert.StartsWith("Cannot load this exchange. Error message: ", wrong.ErrorMessage);
             Assert.Empty(wrong.Assets);
             await wrong.CancelCommand.ExecuteAsync(null);
+
+            // An orders request that fails is reported, not taken for a full load.
+            var failedOrders = await OpenAddConnection("Mexc", "mexc-demo-key-3", "mexc-demo-secret-3");
+            await failedOrders.LoadAssetsCommand.ExecuteAsync(null);
+            Assert.StartsWith("Cannot load this exchange. Error message: Order does not exist.", failedOrders.ErrorMessage);
+            await failedOrders.CancelCommand.ExecuteAsync(null);
 
             var duplicate = await OpenAddConnection("Mexc", "mexc-demo-key-1", "mexc-demo-secret-1");
             await duplicate.ValidateCommand.ExecuteAsync(null);

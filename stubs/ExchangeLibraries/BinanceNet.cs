@@ -53,6 +53,9 @@ namespace Binance.Net.Objects.Models.Spot
         public OrderStatus Status { get; set; }
         public decimal Price { get; set; }
         public decimal Quantity { get; set; }
+        /// <summary>A filled order is filled in full, any other has no fill, unless the book gives one.</summary>
+        public decimal QuantityFilled { get => quantityFilled ?? (Status == OrderStatus.Filled ? Quantity : 0); set => quantityFilled = value; }
+        decimal? quantityFilled;
         public DateTime? UpdateTime { get; set; }
     }
 }

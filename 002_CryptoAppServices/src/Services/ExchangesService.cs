@@ -83,6 +83,7 @@ public class ExchangesService : Interfaces.IExchangesService
                     return allPrices.Error;
                 }
 
+                Error ordersError = null;
                 foreach (var balance in myBalances)
                 {
                     var availableExchangeAsset = new DataObjects.DbExchangeAsset
@@ -114,7 +115,7 @@ public class ExchangesService : Interfaces.IExchangesService
                         if (symbol != null)
                         {
                             availableExchangeAsset.CurrentUSDValue = availableExchangeAsset.CoinCount * symbol.Price;
-                            await LoadBinanceOrders(client, symbol);
+                            ordersError = await LoadBinanceOrders(client, symbol) ?? ordersError;
                         }
                     }
 
@@ -125,6 +126,11 @@ public class ExchangesService : Interfaces.IExchangesService
                         _assets.Add(availableExchangeAsset);
                     }
 
+                }
+                // An orders error is returned once every balance is added, so the assets stay complete.
+                if (ordersError != null)
+                {
+                    return ordersError;
                 }
             }
 
@@ -140,8 +146,8 @@ public class ExchangesService : Interfaces.IExchangesService
 
     /// <summary>
     /// Sorts every order of one Binance pair. Open or partially filled orders go to PendingOrders,
-    /// and filled or expired orders go to HistoricOrders. Failures are returned as errors, and the
-    /// caller does not check them.
+    /// and filled orders, or expired ones with a fill, go to HistoricOrders with their filled
+    /// quantity. Failures are returned as errors.
     /// </summary>
     private async Task<Error> LoadBinanceOrders(Binance.Net.Clients.BinanceRestClient client, Binance.Net.Objects.Models.Spot.BinancePrice pair)
     {
@@ -164,12 +170,12 @@ public class ExchangesService : Interfaces.IExchangesService
                         _pendingOrders.Add(pendingOrder);
                     }
                     if (order.Status == Binance.Net.Enums.OrderStatus.Filled
-                        || order.Status == Binance.Net.Enums.OrderStatus.Expired)
+                        || order.Status == Binance.Net.Enums.OrderStatus.Expired && order.QuantityFilled > 0)
                     {
                         var historyOrder = new DataObjects.DbHistoricOrder()
                         {
                             AvgExecutedPrice = Tools.RoundPrice(order.Price),
-                            ExecutedAmount = Tools.RoundPrice(order.Quantity),
+                            ExecutedAmount = Tools.RoundPrice(order.QuantityFilled),
                             Symbol = order.Symbol,
                             ExecutedTime = order.UpdateTime.Value,
                             Context = "Exchange",
@@ -845,8 +851,8 @@ public class ExchangesService : Interfaces.IExchangesService
     }
 
     /// <summary>
-    /// Bitfinex order types without the Exchange prefix are margin orders. ExchangeStopLimit is
-    /// also mapped to Margin here, and every other type, including null, maps to Exchange.
+    /// Bitfinex order types without the Exchange prefix are margin orders. Every other type,
+    /// including null, maps to Exchange.
     /// </summary>
     private static string ConvertBitfinexOrderTypeToContext(Bitfinex.Net.Enums.OrderType? orderType)
     {
@@ -857,7 +863,6 @@ public class ExchangesService : Interfaces.IExchangesService
             case Bitfinex.Net.Enums.OrderType.Stop:
             case Bitfinex.Net.Enums.OrderType.StopLimit:
             case Bitfinex.Net.Enums.OrderType.TrailingStop:
-            case Bitfinex.Net.Enums.OrderType.ExchangeStopLimit:
                 return "Margin";
         }
         return "Exchange";
@@ -1024,6 +1029,7 @@ public class ExchangesService : Interfaces.IExchangesService
                     return allPrices.Error;
                 }
 
+                Error ordersError = null;
                 foreach (var balance in myBalances)
                 {
                     var availableExchangeAsset = new DataObjects.DbExchangeAsset
@@ -1047,7 +1053,7 @@ public class ExchangesService : Interfaces.IExchangesService
                         if (pair != null)
                         {
                             availableExchangeAsset.CurrentUSDValue = availableExchangeAsset.CoinCount * pair.Price;
-                            await LoadMexcOrders(client, pair);
+                            ordersError = await LoadMexcOrders(client, pair) ?? ordersError;
                         }
                     }
 
@@ -1055,6 +1061,10 @@ public class ExchangesService : Interfaces.IExchangesService
                     {
                         _assets.Add(availableExchangeAsset);
                     }
+                }
+                if (ordersError != null)
+                {
+                    return ordersError;
                 }
             }
         }
@@ -1104,9 +1114,9 @@ public class ExchangesService : Interfaces.IExchangesService
             }
 
             // One order can appear in both lists, because it comes from GetOrdersAsync and again
-            // from the trade lookup. In that case it is recorded twice.
+            // from the trade lookup. The trade lookup's copy is then left out.
             var allOrders = new List<Mexc.Net.Objects.Models.Spot.MexcOrder>(openOrders.Data);
-            allOrders.AddRange(executedOrders);
+            allOrders.AddRange(executedOrders.Where(e => !openOrders.Data.Any(o => o.OrderId == e.OrderId)));
             foreach (var order in allOrders)
             {
                 if (order.Status == Mexc.Net.Enums.OrderStatus.New || order.Status == Mexc.Net.Enums.OrderStatus.PartiallyFilled)
