@@ -199,7 +199,7 @@ public class MarketNewsJobsTests
     public async Task M5_SearchNeedsTwoLettersKeepsOnlyTheLastKeystrokeAndAsksTheWebApp()
     {
         var search = (await Market()).SearchViewModel;
-        foreach (var (text, names) in new[] { ("bit", new[] { "Bitcoin" }), ("sol", new[] { "Solana" }) })
+        foreach (var (text, names) in new[] { ("bit", new[] { "Bitcoin" }), ("bitcoin & ether", new string[0]), ("sol", new[] { "Solana" }) })
         {
             search.SearchText = text;
             Assert.True(search.IsSearching);

@@ -19,6 +19,11 @@ public class StartTests
         }
         using var reopened = new CryptoDBContext(path);
         Assert.Equal("BTC", Assert.Single(reopened.TrackedAssets).ShortName);
+
+        // A bare file name is a file in the current folder.
+        var bare = Guid.NewGuid().ToString("N") + ".db";
+        try { using (new CryptoDBContext(bare)) { } Assert.True(File.Exists(bare)); }
+        finally { File.Delete(bare); }
     }
 
     [Fact]

@@ -83,7 +83,8 @@ namespace CryptoApp.Services
 
             for (int i = 0; i < sorted.Count; i++)
             {
-                collection.Move(collection.IndexOf(sorted[i]), i);
+                // The search starts at i: an equal element already placed before i must stay there.
+                collection.Move(collection.ToList().IndexOf(sorted[i], i), i);
             }
         }
 

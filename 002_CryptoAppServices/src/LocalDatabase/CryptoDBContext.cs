@@ -53,12 +53,11 @@ namespace CryptoApp.Services.LocalDatabase
         {
             DbPath = (dbPath);
 
-            // Path.GetDirectoryName returns null or empty for a bare file name, and
-            // Directory.Exists then returns false, so a path with no folder part reaches
-            // CreateDirectory.
+            // Path.GetDirectoryName returns null or empty for a bare file name: such a file is in
+            // the current folder, so there is no folder to create.
             string folder = Path.GetDirectoryName(DbPath);
             DbFolder = folder;
-            if (!Directory.Exists(folder))
+            if (!string.IsNullOrEmpty(folder) && !Directory.Exists(folder))
             {
                 Directory.CreateDirectory(folder);
             }

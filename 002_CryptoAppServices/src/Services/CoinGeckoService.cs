@@ -323,7 +323,7 @@ public class CoinGeckoService : ServiceBase, ICoinGeckoService
     {
         try
         {
-            string url = string.Format(RootUrl + "/search?query={0}", search);
+            string url = string.Format(RootUrl + "/search?query={0}", Uri.EscapeDataString(search));
 
             // No retries here, unlike the other requests.
             SearchResult searchResult =

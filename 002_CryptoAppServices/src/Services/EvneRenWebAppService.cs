@@ -303,17 +303,20 @@ namespace CryptoApp.Services.Services
                 }
 
                 var result = SafeDeserialize<AskAiAgentOutput>(body);
-                // Message can legitimately be null if ErrorMessage was set server-side.
+                // Message is null when ErrorMessage was set server-side; that error is passed on.
+                if (result?.Message == null && !string.IsNullOrEmpty(result?.ErrorMessage))
+                {
+                    return new AskAiAgentOutput { ErrorMessage = result.ErrorMessage };
+                }
                 var answer = result?.Message ?? body;
 
                 // Trims any text around an HTML document. When "</html>" is missing, LastIndexOf
-                // gives -1 and htmlEnd becomes 6, so the trim happens only if "<html" starts
-                // before index 6.
+                // gives -1 and the answer is kept as it is.
                 var htmlStart = answer.IndexOf("<html");
-                var htmlEnd = answer.LastIndexOf("</html>") + "</html>".Length;
+                var htmlEnd = answer.LastIndexOf("</html>");
                 if (htmlStart != -1 && htmlEnd > htmlStart)
                 {
-                    answer = answer.Substring(htmlStart, htmlEnd - htmlStart);
+                    answer = answer.Substring(htmlStart, htmlEnd + "</html>".Length - htmlStart);
                 }
 
                 return new AskAiAgentOutput { Message = answer };
@@ -406,9 +409,8 @@ namespace CryptoApp.Services.Services
         {
             try
             {
-                // The search text is put into the query unescaped; characters like & or # would
-                // change the request.
-                var url = $"https://api.coinservice.example/CryptoAsset/Search?search={search}";
+                // The search text is escaped, so characters like & or # stay part of it.
+                var url = $"https://api.coinservice.example/CryptoAsset/Search?search={Uri.EscapeDataString(search)}";
                 return await Tools.ThrottledGetRequest<List<SearchCoin>>(
                     httpClient: httpClient,
                     url: url,

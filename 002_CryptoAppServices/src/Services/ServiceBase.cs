@@ -14,6 +14,6 @@ public class ServiceBase
         httpClient = client;
         // This adds to the shared client's defaults, so every request through this client carries
         // the header.
-        httpClient.DefaultRequestHeaders.Add("Accepts", "application/json");
+        httpClient.DefaultRequestHeaders.Add("Accept", "application/json");
     }
 }

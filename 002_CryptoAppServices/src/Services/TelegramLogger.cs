@@ -31,7 +31,7 @@ namespace CryptoApp.Services.Services
         /// </summary>
         public async Task LogInfo(string message)
         {
-            await _telegramService.SendFormattedMessage($"{_appName} - Info", message, "ℹ️");
+            await _telegramService.SendFormattedMessage($"{_appName} - Info", System.Net.WebUtility.HtmlEncode(message), "ℹ️");
         }
 
         /// <summary>
@@ -39,7 +39,7 @@ namespace CryptoApp.Services.Services
         /// </summary>
         public async Task LogWarning(string message)
         {
-            await _telegramService.SendFormattedMessage($"{_appName} - Warning", message, "⚠️");
+            await _telegramService.SendFormattedMessage($"{_appName} - Warning", System.Net.WebUtility.HtmlEncode(message), "⚠️");
         }
 
         /// <summary>
@@ -47,7 +47,7 @@ namespace CryptoApp.Services.Services
         /// </summary>
         public async Task LogError(string message)
         {
-            await _telegramService.SendFormattedMessage($"{_appName} - Error", message, "❌");
+            await _telegramService.SendFormattedMessage($"{_appName} - Error", System.Net.WebUtility.HtmlEncode(message), "❌");
         }
 
         /// <summary>
@@ -55,7 +55,7 @@ namespace CryptoApp.Services.Services
         /// </summary>
         public async Task LogSuccess(string message)
         {
-            await _telegramService.SendFormattedMessage($"{_appName} - Success", message, "✅");
+            await _telegramService.SendFormattedMessage($"{_appName} - Success", System.Net.WebUtility.HtmlEncode(message), "✅");
         }
 
         /// <summary>
@@ -143,7 +143,7 @@ namespace CryptoApp.Services.Services
             string connectionEmoji = connectionStatus.Contains("Connected") || connectionStatus.Contains("Live") ? "🟢" : "🔴";
             // Here the raw total is printed, so a negative PnL shows as "$-12.50" with no added
             // sign, unlike the closed-position message.
-            var message = $"{connectionEmoji} {connectionStatus} | 📊 {activePositions} | {pnlEmoji} {pnlPrefix}${totalPnl:F2} | 💼 ${totalMargin:F2}";
+            var message = $"{connectionEmoji} {System.Net.WebUtility.HtmlEncode(connectionStatus)} | 📊 {activePositions} | {pnlEmoji} {pnlPrefix}${totalPnl:F2} | 💼 ${totalMargin:F2}";
             await _telegramService.SendFormattedMessage("📊 STATUS UPDATE", message, "");
         }
 

@@ -88,9 +88,9 @@ namespace CryptoApp.Services.Services
 
         public async Task<bool> SendFormattedMessage(string title, string message, string emoji = "📊")
         {
-            // Title is wrapped in bold HTML and the body follows on a new line, e.g. "📊
-            // <b>STATUS</b>\nbody".
-            string formattedMessage = $"{emoji} <b>{title}</b>\n{message}";
+            // Title is escaped and wrapped in bold HTML and the body, already HTML, follows on a
+            // new line, e.g. "📊 <b>STATUS</b>\nbody".
+            string formattedMessage = $"{emoji} <b>{System.Net.WebUtility.HtmlEncode(title)}</b>\n{message}";
             return await SendTelegramDirect(formattedMessage);
         }
         
