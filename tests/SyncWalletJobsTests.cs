@@ -211,8 +211,22 @@ public class SyncWalletJobsTests
                 Assert.Equal(1, i.ExchangeConnections.Count(c => c.Key.StartsWith("mexc-demo") || c.Key.StartsWith("binance-demo")));
                 Assert.DoesNotContain(i.ExchangeAssets, a => a.Exchange == "Binance");
             });
+
+            // A coin the market data does not know gets no blockchain: the save stops with a message
+            // and goes through once that coin is unticked.
+            var book = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "exchange-accounts.json")));
+            book["mexc"]["accounts"]["mexc-demo-key-3"] = System.Text.Json.Nodes.JsonNode.Parse("""{ "secret": "mexc-demo-secret-3", "balances": [{ "asset": "DOT", "total": 10 }, { "asset": "DAI", "total": 50 }] }""");
+            CryptoExchange.Net.Testing.ExchangeBook.Load(book.ToJsonString());
+            var dai = await OpenAddConnection("Mexc", "mexc-demo-key-3", "mexc-demo-secret-3");
+            await dai.LoadAssetsCommand.ExecuteAsync(null);
+            await dai.ValidateCommand.ExecuteAsync(null);
+            Assert.Equal(("No blockchain found for DAI: untick it to save the others.", false), (dai.ErrorMessage, dai.IsLoading));
+            dai.Assets.Single(a => a.Model.ShortName == "DAI").IsSelected = false;
+            await dai.ValidateCommand.ExecuteAsync(null);
+            Assert.Null(dai.ErrorMessage);
+            await Q(i => Assert.Equal((1, 0), (i.ExchangeAssets.Count(a => a.Exchange == "Mexc" && a.ShortName == "DOT" && a.CoinCount == 10), i.ExchangeAssets.Count(a => a.ShortName == "DAI"))));
         }
-        finally { await restore(); }
+        finally { CryptoExchange.Net.Testing.ExchangeBook.Reset(); await restore(); }
     }
 
     [Fact]

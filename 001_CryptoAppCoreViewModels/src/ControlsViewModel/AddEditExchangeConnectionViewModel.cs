@@ -173,9 +173,13 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
 
                         if (string.IsNullOrEmpty(item.Model.Blockchain))
                         {
-                            // A missing blockchain aborts the whole save by throwing; the
-                            // deletions and additions above stay pending unsaved.
-                            throw new Exception("Pas possible il faut une blockchain");
+                            // A missing blockchain stops the save with a message; the deletions
+                            // and additions above stay pending until the user saves again or
+                            // cancels.
+                            ErrorMessage = $"No blockchain found for {item.Model.ShortName}: untick it to save the others.";
+                            IsLoading = false;
+                            SaveProgress = string.Empty;
+                            return;
                         }
 
                         // The cast gives null if the model is not an exchange asset.
