@@ -319,6 +319,22 @@ public class SyncWalletJobsTests
             var stored = await Q(i => i.BlockchainAssets.AsNoTracking().Single(a => a.Id == synced.Id));
             Assert.Equal((61.5m, "uniswap"), (stored.CoinCount, stored.CoingeckoApiId));
 
+            // A synced coin the search does not know is edited with its id kept; a new asset needs a coin.
+            var unknown = new DbBlockchainAsset { Blockchain = "ethereum", Address = Eth, ShortName = "ZZZ", CoingeckoApiId = "zzz-token", CoinCount = 5 };
+            await Add(unknown);
+            await Popup.OpenCrudPopupCommand.ExecuteAsync(unknown);
+            var noCoin = Assert.IsType<AddEditUserAddedAssetViewModel>(Popup.PopupDataContext);
+            TestApp.WaitFor(() => !noCoin.SearchViewModel.IsSearching);
+            noCoin.DbAsset.CoinCount = 6;
+            await noCoin.ValidateCommand.ExecuteAsync(null);
+            stored = await Q(i => i.BlockchainAssets.AsNoTracking().Single(a => a.Id == unknown.Id));
+            Assert.Equal((6m, "zzz-token"), (stored.CoinCount, stored.CoingeckoApiId));
+            await Popup.OpenPopupCommand.ExecuteAsync("AddNewUserAddedAsset");
+            var none = Assert.IsType<AddEditUserAddedAssetViewModel>(Popup.PopupDataContext);
+            await none.ValidateCommand.ExecuteAsync(null);
+            Assert.Equal(("Please select an asset", false), (none.ErrorMessage, none.IsLoading));
+            await none.CancelCommand.ExecuteAsync(null);
+
             Wallet.SelectedUserAddedAsset = doge;
             await Popup.OpenPopupCommand.ExecuteAsync("DeleteUserAddedAsset");
             await Assert.IsType<DeleteUserAddedAssetViewModel>(Popup.PopupDataContext).ValidateCommand.ExecuteAsync(null);

@@ -72,10 +72,19 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
 
             await Task.Delay(1000);
 
-            // The coin id and logo are always overwritten from the current search selection, in
-            // both modes.
-            DbAsset.CoingeckoApiId = SearchViewModel.SelectedCrypto.Id;
-            DbAsset.Logo = SearchViewModel.SelectedCrypto.Picture;
+            // The coin id and logo are overwritten from the current search selection, in both
+            // modes; an edit with no selected coin keeps them, a new asset needs one.
+            if (SearchViewModel.SelectedCrypto != null)
+            {
+                DbAsset.CoingeckoApiId = SearchViewModel.SelectedCrypto.Id;
+                DbAsset.Logo = SearchViewModel.SelectedCrypto.Picture;
+            }
+            else if (CurrentMode == "NewDbUserAddedAsset")
+            {
+                ErrorMessage = "Please select an asset";
+                IsLoading = false;
+                return;
+            }
 
 
             if (CurrentMode == "NewDbUserAddedAsset")
