@@ -494,6 +494,23 @@ public class PortfolioJobsTests
             sp.PortfolioConfig.SelectedPortfolio = original;
             await sp.ValidateCommand.ExecuteAsync(null);
         }
+
+        // The next start selects the list's own entry; an empty or broken config starts from the folder's files.
+        var next = new SelectPortfolioViewModel();
+        Assert.Contains(next.CurrentPortfolio, next.PortfolioConfig.Portfolios);
+        var configPath = Path.Join(App.DbFolder, "PortfolioConfig");
+        var config = File.ReadAllText(configPath);
+        try
+        {
+            foreach (var text in new[] { "", "{ not json" })
+            {
+                File.WriteAllText(configPath, text);
+                next = new SelectPortfolioViewModel();
+                Assert.Contains(next.PortfolioConfig.Portfolios, p => p.DBPath == originalPath);
+                Assert.NotNull(next.CurrentPortfolio);
+            }
+        }
+        finally { File.WriteAllText(configPath, config); }
     }
 
     [Fact]

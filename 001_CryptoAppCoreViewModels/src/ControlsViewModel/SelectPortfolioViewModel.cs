@@ -126,8 +126,15 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
                     string jsonString = System.IO.File.ReadAllText(dbListFilePath);
 
                     // An existing config replaces the whole object, including the saved selection;
-                    // AppFirstStart is true only when no config file was found.
-                    PortfolioConfig = JsonConvert.DeserializeObject<PortfolioConfig>(jsonString);
+                    // AppFirstStart is true only when no config file was found. An empty or
+                    // unreadable file gives an empty list, which the folder scan below fills.
+                    try { PortfolioConfig = JsonConvert.DeserializeObject<PortfolioConfig>(jsonString); }
+                    catch (JsonException ex) { WeakReferenceMessenger.Default.Send(new ErrorMessage(ex, "LoadOrCreateAppConfig: Error while reading AppConfig")); }
+                    PortfolioConfig ??= new PortfolioConfig() { Portfolios = new ObservableCollection<PortfolioItemViewModel>() };
+
+                    // The saved selection is read as a copy of its list entry; the entry itself is
+                    // used, so deleting or renaming the selection acts on the list.
+                    PortfolioConfig.SelectedPortfolio = PortfolioConfig.Portfolios.FirstOrDefault(p => p.DBPath == PortfolioConfig.SelectedPortfolio?.DBPath) ?? PortfolioConfig.SelectedPortfolio;
                 }
 
                 //Populate list with db files not declared in json
