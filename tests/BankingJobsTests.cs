@@ -225,6 +225,8 @@ public class BankingJobsTests
             edit.SelectedCategory = edit.BankTransactionCategories.Single(c => c.Name == travel.Name);
             edit.SelectedCategory.Name = marker + "-Travel";
             edit.SelectedCategory.Color = "Blue";
+            edit.SelectedCategory = null;   // no selection, as after deleting the last category: delete does nothing
+            await edit.DeleteCategoryCommand.ExecuteAsync(null);
             await edit.ValidateCommand.ExecuteAsync(null);
 
             Assert.Equal(new[] { "All", marker + "-Rent", marker + "-Travel" },

@@ -51,10 +51,13 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
 
         /// <summary>
         /// Removes the selected category and saves at once, without waiting for Validate, then
-        /// reloads the list and selects the first remaining category.
+        /// reloads the list and selects the first remaining category. With no selection it does
+        /// nothing.
         /// </summary>
         private async Task DeleteCategory ()
         {
+            if (SelectedCategory == null)
+                return;
             Database.Instance.BankTransactionCategories.Remove(SelectedCategory);
             Database.Instance.SaveChanges();
             this.BankTransactionCategories = new ObservableCollection<DbBankTransactionCategory>(Database.Instance.BankTransactionCategories);
