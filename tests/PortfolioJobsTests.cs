@@ -261,6 +261,13 @@ public class PortfolioJobsTests
             foreach (var id in coins)
             {
                 var dlg = await Open<AddEditTrackedAssetViewModel>("AddNewInvestment");
+                if (id == coins[1])
+                {
+                    // A coin already tracked is refused; the one picked next is the one added.
+                    dlg.SearchViewModel.SelectedCrypto = new SearchCoin { Id = coins[0], Symbol = "X" };
+                    await dlg.ValidateCommand.ExecuteAsync(null);
+                    Assert.Equal("You already added this asset", dlg.ErrorMessage);
+                }
                 dlg.SearchViewModel.SearchText = id;
                 TestApp.WaitFor(() => dlg.SearchViewModel.CryptoList.Any(c => c.Id == id));
                 dlg.SearchViewModel.SelectedCrypto = dlg.SearchViewModel.CryptoList.First(c => c.Id == id);

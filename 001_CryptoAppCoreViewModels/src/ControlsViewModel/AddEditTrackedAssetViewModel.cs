@@ -83,7 +83,13 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
                 await Task.Delay(1000);
 
                 // Only empty fields are filled from the search result, so values set before the
-                // popup opened are kept.
+                // popup opened are kept; another selected coin, e.g. after a refused one, clears
+                // them first.
+                if (SearchViewModel.SelectedCrypto != null && SearchViewModel.SelectedCrypto.Id != DbTrackedAsset.CoingeckoApiId)
+                {
+                    DbTrackedAsset.ShortName = DbTrackedAsset.CoingeckoApiId = DbTrackedAsset.Blockchain = DbTrackedAsset.Name = DbTrackedAsset.Logo = null;
+                }
+
                 if (string.IsNullOrEmpty(DbTrackedAsset.ShortName))
                 {
                     // A "$" in the symbol is stripped before it is stored as the short name.
