@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Reflection;
 using System.Text.Json;
+using CommunityToolkit.Mvvm.Messaging;
 using CryptoApp.Core.ViewModels;
 using CryptoApp.Core.ViewModels.ControlsViewModel;
 using CryptoApp.Core.ViewModels.ScreenViewModel;
@@ -221,6 +222,29 @@ public class MarketNewsJobsTests
         Assert.False(search.IsSearching);
         await Task.Delay(500);
         Assert.Empty(search.CryptoList);
+
+        // Typing on while the web app is asked for the earlier text: only the newer text's answer is
+        // shown, and the search goes on until it comes.
+        var shown = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        PropertyChangedEventHandler seen = (_, e) =>
+        {
+            if (e.PropertyName == nameof(search.CryptoList)) shown.Enqueue(string.Join(",", search.CryptoList.Select(c => c.Name)));
+            if (e.PropertyName == nameof(search.IsSearching)) shown.Enqueue($"searching={search.IsSearching}");
+        };
+        var typist = new object();
+        WeakReferenceMessenger.Default.Register<CryptoApp.Services.Message.UserMessage>(typist, (_, m) => { if (m.Value == "Searching doge") search.SearchText = "sol"; });
+        search.PropertyChanged += seen;
+        try
+        {
+            search.SearchText = "doge";
+            TestApp.WaitFor(() => shown.Contains("Solana") && !search.IsSearching);
+            Assert.Equal(new[] { "searching=True", "Solana", "searching=False" }, shown);
+        }
+        finally
+        {
+            search.PropertyChanged -= seen;
+            WeakReferenceMessenger.Default.UnregisterAll(typist);
+        }
     }
 
     [Fact]

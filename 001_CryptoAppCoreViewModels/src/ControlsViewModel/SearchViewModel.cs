@@ -44,6 +44,7 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
                 tokenSearch.Cancel();
             }
             tokenSearch = new CancellationTokenSource();
+            var token = tokenSearch.Token;
             // Queries of zero or one character clear the list and end the search without calling
             // the service.
             if (string.IsNullOrEmpty(query) || query.Length <= 1)
@@ -59,6 +60,9 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
             if (!tokenSearch.IsCancellationRequested)
             {
                 var searchResults = await evneRenWebAppService.Search(query);
+                // A newer search started meanwhile owns the list and the searching flag.
+                if (token.IsCancellationRequested)
+                    return;
                 if (searchResults != null)
                 {
                     // Replacing the whole collection raises one CryptoList change; a null result
