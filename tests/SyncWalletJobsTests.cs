@@ -192,6 +192,12 @@ public class SyncWalletJobsTests
             Assert.Equal(6, Wallet.SelectedItemAssets.Count);
             await Q(i => Assert.All(new[] { "btc", "usd", "ust" }, s => Assert.Single(i.TrackedAssets.Where(t => t.ShortName.ToLower() == s))));
 
+            // An edit saved without loading the assets again keeps the stored ones.
+            Wallet.SelectedItem = mexc;
+            await Popup.OpenPopupCommand.ExecuteAsync("EditNewExchangeConnection");
+            await Assert.IsType<AddEditExchangeConnectionViewModel>(Popup.PopupDataContext).ValidateCommand.ExecuteAsync(null);
+            Assert.Equal(3, await Q(i => i.ExchangeAssets.Count(a => a.Exchange == "Mexc")));
+
             var wrong = await OpenAddConnection("Binance", "binance-demo-key-9", "binance-demo-secret-9");
             await wrong.LoadAssetsCommand.ExecuteAsync(null);
             Assert.StartsWith("Cannot load this exchange. Error message: ", wrong.ErrorMessage);
@@ -277,6 +283,7 @@ public class SyncWalletJobsTests
             await edit.ValidateCommand.ExecuteAsync(null);
             var saved = await Q(i => i.PublicKeyEntries.AsNoTracking().Single(p => p.Address == Eth));
             Assert.Equal(("ethereum", "Rabby"), (saved.Blockchain, saved.Storage));
+            Assert.Equal(2, await Q(i => i.BlockchainAssets.Count(a => a.Address == Eth)));   // assets not reloaded are kept
 
             Wallet.SelectedItem = await Q(i => i.PublicKeyEntries.Single(p => p.Address == Btc));
             await Popup.OpenPopupCommand.ExecuteAsync("DeletePublicKey");

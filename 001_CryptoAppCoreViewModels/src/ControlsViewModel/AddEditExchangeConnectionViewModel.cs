@@ -153,9 +153,10 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
             }
 
             // All stored assets for this exchange name are replaced, including those from other
-            // connections with the same name.
+            // connections with the same name; with no loaded list they are kept.
             var exchangeAssetsToDelete = db.Instance.ExchangeAssets.Where(b => b.Exchange == DbExchangeConnection.Name);
-            db.Instance.ExchangeAssets.RemoveRange(exchangeAssetsToDelete);
+            if (Assets is not null)
+                db.Instance.ExchangeAssets.RemoveRange(exchangeAssetsToDelete);
 
             if (Assets is not null)
             {

@@ -181,10 +181,10 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
             }
 
             // All earlier assets for this address and chain are removed first, so after saving
-            // only the selected items remain; with no loaded list, the address ends up with no
-            // assets.
+            // only the selected items remain; with no loaded list, the address keeps its assets.
             var oldBlockainAssetsForAddress = db.Instance.BlockchainAssets.Where(b => b.Address == DbPublicKeyEntry.Address && b.Blockchain == DbPublicKeyEntry.Blockchain);
-            db.Instance.BlockchainAssets.RemoveRange(oldBlockainAssetsForAddress);
+            if (this.Assets != null)
+                db.Instance.BlockchainAssets.RemoveRange(oldBlockainAssetsForAddress);
 
             if (this.Assets != null)
             {
