@@ -219,7 +219,9 @@ public class SyncWalletJobsTests
             });
 
             // A coin the market data does not know gets no blockchain: the save stops with a message
-            // and goes through once that coin is unticked.
+            // and goes through once that coin is unticked. First let the reloads the delete started
+            // finish, as a person would before the next click.
+            await Task.Delay(1500);
             var book = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "exchange-accounts.json")));
             book["mexc"]["accounts"]["mexc-demo-key-3"] = System.Text.Json.Nodes.JsonNode.Parse("""{ "secret": "mexc-demo-secret-3", "balances": [{ "asset": "DOT", "total": 10 }, { "asset": "DAI", "total": 50 }] }""");
             CryptoExchange.Net.Testing.ExchangeBook.Load(book.ToJsonString());
