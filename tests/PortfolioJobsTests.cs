@@ -262,6 +262,13 @@ public class PortfolioJobsTests
             foreach (var id in coins)
             {
                 var dlg = await Open<AddEditTrackedAssetViewModel>("AddNewInvestment");
+                if (id == coins[1])
+                {
+                    // A coin already tracked is refused; the one picked next is the one added.
+                    dlg.SearchViewModel.SelectedCrypto = new SearchCoin { Id = coins[0], Symbol = "X" };
+                    await dlg.ValidateCommand.ExecuteAsync(null);
+                    Assert.Equal("You already added this asset", dlg.ErrorMessage);
+                }
                 dlg.SearchViewModel.SearchText = id;
                 TestApp.WaitFor(() => dlg.SearchViewModel.CryptoList.Any(c => c.Id == id));
                 dlg.SearchViewModel.SelectedCrypto = dlg.SearchViewModel.CryptoList.First(c => c.Id == id);
@@ -496,6 +503,23 @@ public class PortfolioJobsTests
             sp.PortfolioConfig.SelectedPortfolio = original;
             await sp.ValidateCommand.ExecuteAsync(null);
         }
+
+        // The next start selects the list's own entry; an empty or broken config starts from the folder's files.
+        var next = new SelectPortfolioViewModel();
+        Assert.Contains(next.CurrentPortfolio, next.PortfolioConfig.Portfolios);
+        var configPath = Path.Join(App.DbFolder, "PortfolioConfig");
+        var config = File.ReadAllText(configPath);
+        try
+        {
+            foreach (var text in new[] { "", "{ not json" })
+            {
+                File.WriteAllText(configPath, text);
+                next = new SelectPortfolioViewModel();
+                Assert.Contains(next.PortfolioConfig.Portfolios, p => p.DBPath == originalPath);
+                Assert.NotNull(next.CurrentPortfolio);
+            }
+        }
+        finally { File.WriteAllText(configPath, config); }
     }
 
     [Fact]

@@ -207,6 +207,12 @@ public class SyncWalletJobsTests
             Assert.Equal(6, Wallet.SelectedItemAssets.Count);
             await Q(i => Assert.All(new[] { "btc", "usd", "ust" }, s => Assert.Single(i.TrackedAssets.Where(t => t.ShortName.ToLower() == s))));
 
+            // An edit saved without loading the assets again keeps the stored ones.
+            Wallet.SelectedItem = mexc;
+            await Popup.OpenPopupCommand.ExecuteAsync("EditNewExchangeConnection");
+            await Assert.IsType<AddEditExchangeConnectionViewModel>(Popup.PopupDataContext).ValidateCommand.ExecuteAsync(null);
+            Assert.Equal(3, await Q(i => i.ExchangeAssets.Count(a => a.Exchange == "Mexc")));
+
             var wrong = await OpenAddConnection("Binance", "binance-demo-key-9", "binance-demo-secret-9");
             await wrong.LoadAssetsCommand.ExecuteAsync(null);
             Assert.StartsWith("Cannot load this exchange. Error message: ", wrong.ErrorMessage);
@@ -232,8 +238,24 @@ public class SyncWalletJobsTests
                 Assert.Equal(1, i.ExchangeConnections.Count(c => c.Key.StartsWith("mexc-demo") || c.Key.StartsWith("binance-demo")));
                 Assert.DoesNotContain(i.ExchangeAssets, a => a.Exchange == "Binance");
             });
+
+            // A coin the market data does not know gets no blockchain: the save stops with a message
+            // and goes through once that coin is unticked. First let the reloads the delete started
+            // finish, as a person would before the next click.
+            await Task.Delay(1500);
+            var book = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "exchange-accounts.json")));
+            book["mexc"]["accounts"]["mexc-demo-key-3"] = System.Text.Json.Nodes.JsonNode.Parse("""{ "secret": "mexc-demo-secret-3", "balances": [{ "asset": "DOT", "total": 10 }, { "asset": "DAI", "total": 50 }] }""");
+            CryptoExchange.Net.Testing.ExchangeBook.Load(book.ToJsonString());
+            var dai = await OpenAddConnection("Mexc", "mexc-demo-key-3", "mexc-demo-secret-3");
+            await dai.LoadAssetsCommand.ExecuteAsync(null);
+            await dai.ValidateCommand.ExecuteAsync(null);
+            Assert.Equal(("No blockchain found for DAI: untick it to save the others.", false), (dai.ErrorMessage, dai.IsLoading));
+            dai.Assets.Single(a => a.Model.ShortName == "DAI").IsSelected = false;
+            await dai.ValidateCommand.ExecuteAsync(null);
+            Assert.Null(dai.ErrorMessage);
+            await Q(i => Assert.Equal((1, 0), (i.ExchangeAssets.Count(a => a.Exchange == "Mexc" && a.ShortName == "DOT" && a.CoinCount == 10), i.ExchangeAssets.Count(a => a.ShortName == "DAI"))));
         }
-        finally { await restore(); }
+        finally { CryptoExchange.Net.Testing.ExchangeBook.Reset(); await restore(); }
     }
 
     [Fact]
@@ -284,6 +306,7 @@ public class SyncWalletJobsTests
             await edit.ValidateCommand.ExecuteAsync(null);
             var saved = await Q(i => i.PublicKeyEntries.AsNoTracking().Single(p => p.Address == Eth));
             Assert.Equal(("ethereum", "Rabby"), (saved.Blockchain, saved.Storage));
+            Assert.Equal(2, await Q(i => i.BlockchainAssets.Count(a => a.Address == Eth)));   // assets not reloaded are kept
 
             Wallet.SelectedItem = await Q(i => i.PublicKeyEntries.Single(p => p.Address == Btc));
             await Popup.OpenPopupCommand.ExecuteAsync("DeletePublicKey");
@@ -325,6 +348,22 @@ public class SyncWalletJobsTests
             Assert.False(Popup.IsOpen);
             var stored = await Q(i => i.BlockchainAssets.AsNoTracking().Single(a => a.Id == synced.Id));
             Assert.Equal((61.5m, "uniswap"), (stored.CoinCount, stored.CoingeckoApiId));
+
+            // A synced coin the search does not know is edited with its id kept; a new asset needs a coin.
+            var unknown = new DbBlockchainAsset { Blockchain = "ethereum", Address = Eth, ShortName = "ZZZ", CoingeckoApiId = "zzz-token", CoinCount = 5 };
+            await Add(unknown);
+            await Popup.OpenCrudPopupCommand.ExecuteAsync(unknown);
+            var noCoin = Assert.IsType<AddEditUserAddedAssetViewModel>(Popup.PopupDataContext);
+            TestApp.WaitFor(() => !noCoin.SearchViewModel.IsSearching);
+            noCoin.DbAsset.CoinCount = 6;
+            await noCoin.ValidateCommand.ExecuteAsync(null);
+            stored = await Q(i => i.BlockchainAssets.AsNoTracking().Single(a => a.Id == unknown.Id));
+            Assert.Equal((6m, "zzz-token"), (stored.CoinCount, stored.CoingeckoApiId));
+            await Popup.OpenPopupCommand.ExecuteAsync("AddNewUserAddedAsset");
+            var none = Assert.IsType<AddEditUserAddedAssetViewModel>(Popup.PopupDataContext);
+            await none.ValidateCommand.ExecuteAsync(null);
+            Assert.Equal(("Please select an asset", false), (none.ErrorMessage, none.IsLoading));
+            await none.CancelCommand.ExecuteAsync(null);
 
             Wallet.SelectedUserAddedAsset = doge;
             await Popup.OpenPopupCommand.ExecuteAsync("DeleteUserAddedAsset");

@@ -153,9 +153,10 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
             }
 
             // All stored assets for this exchange name are replaced, including those from other
-            // connections with the same name.
+            // connections with the same name; with no loaded list they are kept.
             var exchangeAssetsToDelete = db.Instance.ExchangeAssets.Where(b => b.Exchange == DbExchangeConnection.Name);
-            db.Instance.ExchangeAssets.RemoveRange(exchangeAssetsToDelete);
+            if (Assets is not null)
+                db.Instance.ExchangeAssets.RemoveRange(exchangeAssetsToDelete);
 
             if (Assets is not null)
             {
@@ -173,9 +174,13 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
 
                         if (string.IsNullOrEmpty(item.Model.Blockchain))
                         {
-                            // A missing blockchain aborts the whole save by throwing; the
-                            // deletions and additions above stay pending unsaved.
-                            throw new Exception("Pas possible il faut une blockchain");
+                            // A missing blockchain stops the save with a message; the deletions
+                            // and additions above stay pending until the user saves again or
+                            // cancels.
+                            ErrorMessage = $"No blockchain found for {item.Model.ShortName}: untick it to save the others.";
+                            IsLoading = false;
+                            SaveProgress = string.Empty;
+                            return;
                         }
 
                         // The cast gives null if the model is not an exchange asset.
