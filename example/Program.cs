@@ -30,6 +30,7 @@ return 0;
 class SyncDispatcher : IDispatcherHelper
 {
     public bool IsSynchronized => true;
-    public void Invoke(Action action) => action();
-    public void BeginInvoke(Action action) => action();
+    // One at a time, as the window's one UI thread would run them.
+    public void Invoke(Action action) { lock (this) action(); }
+    public void BeginInvoke(Action action) { lock (this) action(); }
 }

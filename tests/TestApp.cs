@@ -40,10 +40,11 @@ public static class TestApp
         }
     }
 
+    /// <summary>Runs each action at once on the calling thread, one at a time, as the window's one UI thread would.</summary>
     private class SyncDispatcher : IDispatcherHelper
     {
         public bool IsSynchronized => true;
-        public void Invoke(Action action) => action();
-        public void BeginInvoke(Action action) => action();
+        public void Invoke(Action action) { lock (this) action(); }
+        public void BeginInvoke(Action action) { lock (this) action(); }
     }
 }
