@@ -25,17 +25,17 @@ namespace CryptoApp.WPF.LoggedInViews
         {           
             foreach (var elem in e.AddedItems)
             {
-                var ert = elem as KrakenLedgerRow;
-                if (ert != null)
-                    totalCashSelected += ert!.Quantity;
+                var row = elem as KrakenLedgerRow;
+                if (row != null)
+                    totalCashSelected += row.Quantity;
             }
             // Adding before subtracting gives the same result either way. For example, selecting
             // 10.50 and 4.25 and then deselecting 4.25 leaves 10.50.
             foreach (var elem in e.RemovedItems)
             {
-                var ert = elem as KrakenLedgerRow;
-                if (ert != null)
-                    totalCashSelected -= ert!.Quantity;
+                var row = elem as KrakenLedgerRow;
+                if (row != null)
+                    totalCashSelected -= row.Quantity;
             }
 
             // When the sum returns to zero, the label is cleared.
