@@ -64,14 +64,14 @@ namespace CryptoApp.WPF.LoggedInViews
         {
             foreach (var item in e.AddedItems)
             {
-                CashItemViewModel tmp = item as CashItemViewModel;
-                totalCashSelected += tmp.ValueInUsd;
+                CashItemViewModel cashItem = item as CashItemViewModel;
+                totalCashSelected += cashItem.ValueInUsd;
             }
 
             foreach (var item in e.RemovedItems)
             {
-                CashItemViewModel tmp = item as CashItemViewModel;
-                totalCashSelected -= tmp.ValueInUsd;
+                CashItemViewModel cashItem = item as CashItemViewModel;
+                totalCashSelected -= cashItem.ValueInUsd;
             }
 
             // The percentage is taken against the sum of all cash items; a zero total or zero
@@ -95,14 +95,14 @@ namespace CryptoApp.WPF.LoggedInViews
         {
             foreach (var item in e.AddedItems)
             {
-                SimpleItemViewModel tmp = item as SimpleItemViewModel;
-                totalCoinSelected += tmp.ValueNumeric;
+                SimpleItemViewModel coinItem = item as SimpleItemViewModel;
+                totalCoinSelected += coinItem.ValueNumeric;
             }
 
             foreach (var item in e.RemovedItems)
             {
-                SimpleItemViewModel tmp = item as SimpleItemViewModel;
-                totalCoinSelected -= tmp.ValueNumeric;
+                SimpleItemViewModel coinItem = item as SimpleItemViewModel;
+                totalCoinSelected -= coinItem.ValueNumeric;
             }
             TotalCoinSelectedTb.DataContext = $"Total coin selected: {totalCoinSelected.ToString("N2")}";
         }
@@ -117,9 +117,9 @@ namespace CryptoApp.WPF.LoggedInViews
             decimal totalCoin = 0;
             foreach (var item in AssetTargetsDataGrid.SelectedItems)
             {
-                DbAssetTarget tmp = item as DbAssetTarget;
-                totalValue += tmp.Value;
-                totalCoin += tmp.CoinCount;
+                DbAssetTarget target = item as DbAssetTarget;
+                totalValue += target.Value;
+                totalCoin += target.CoinCount;
             }
             InvestmentViewModel selectedInvestment = (DataContext as PortfolioViewModel).SelectedInvestment;
             // Shown only when an investment is selected and both the selected coin count and that
@@ -141,8 +141,8 @@ namespace CryptoApp.WPF.LoggedInViews
             decimal totalValue = 0;
             foreach (var item in InvestmentsDataGrid.SelectedItems)
             {
-                InvestmentViewModel tmp = item as InvestmentViewModel;
-                totalValue += tmp.CurrentValue;
+                InvestmentViewModel investment = item as InvestmentViewModel;
+                totalValue += investment.CurrentValue;
             }
             PortfolioViewModel vm = DataContext as PortfolioViewModel;
             if (vm is not null && vm.TotalInvestments != 0)
@@ -158,8 +158,8 @@ namespace CryptoApp.WPF.LoggedInViews
             decimal totalValue = 0;
             foreach (var item in PendingOrdersDatagrid.SelectedItems)
             {
-                DbPendingOrder tmp = item as DbPendingOrder;
-                totalValue += tmp.ValueInUSD;
+                DbPendingOrder order = item as DbPendingOrder;
+                totalValue += order.ValueInUSD;
             }
             // A zero selected value clears the text, even when rows are selected.
             if (totalValue != 0)
@@ -180,13 +180,13 @@ namespace CryptoApp.WPF.LoggedInViews
             decimal sellValue = 0;
             foreach (var item in HistoricOrdersDatagrid.SelectedItems)
             {
-                DbHistoricOrder tmp = item as DbHistoricOrder;
-                if (tmp.Direction == "Buy")
+                DbHistoricOrder order = item as DbHistoricOrder;
+                if (order.Direction == "Buy")
                 {
-                    buyValue += Math.Abs(tmp.UsdChange);
+                    buyValue += Math.Abs(order.UsdChange);
                 }
                 else
-                    sellValue += Math.Abs(tmp.UsdChange);
+                    sellValue += Math.Abs(order.UsdChange);
                 
             }
             
