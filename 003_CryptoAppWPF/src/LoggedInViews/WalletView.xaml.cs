@@ -29,13 +29,13 @@ namespace CryptoApp.WPF.LoggedInViews
         /// </summary>
         private void PublicKeysDataGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if(DataContext is WalletViewModel walleVM)
+            if(DataContext is WalletViewModel walletVM)
             {
                 // Clearing the other grid raises its own SelectionChanged with a null item; this
                 // check stops that handler from undoing the selection.
                 if (PublicKeysDataGrid.SelectedItem is not null)
                 {
-                    walleVM.SelectedItem = PublicKeysDataGrid.SelectedItem;
+                    walletVM.SelectedItem = PublicKeysDataGrid.SelectedItem;
                     ExchangeConnDataGrid.SelectedItem = null;
                     ExchangeConnDataGrid.UnselectAllCells();
                 }
@@ -44,11 +44,11 @@ namespace CryptoApp.WPF.LoggedInViews
 
         private void ExchangeConnDataGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (DataContext is WalletViewModel walleVM)
+            if (DataContext is WalletViewModel walletVM)
             {
                 if(ExchangeConnDataGrid.SelectedItem is not null)
                 {
-                    walleVM.SelectedItem = ExchangeConnDataGrid.SelectedItem;
+                    walletVM.SelectedItem = ExchangeConnDataGrid.SelectedItem;
                     PublicKeysDataGrid.SelectedItem = null;
                     PublicKeysDataGrid.UnselectAllCells();
                 }
@@ -71,9 +71,9 @@ namespace CryptoApp.WPF.LoggedInViews
 
         private void Bitcoin_Loaded(object sender, RoutedEventArgs e)
         {
-            BitcoinView tmp = sender as BitcoinView;
-            tmp.ListView.PreviewMouseWheel += mousewheel;
-            tmp.XpubAddressesList.PreviewMouseWheel += mousewheel;
+            BitcoinView bitcoinView = sender as BitcoinView;
+            bitcoinView.ListView.PreviewMouseWheel += mousewheel;
+            bitcoinView.XpubAddressesList.PreviewMouseWheel += mousewheel;
         }
 
         private void Ethereum_Loaded(object sender, RoutedEventArgs e)
@@ -87,13 +87,13 @@ namespace CryptoApp.WPF.LoggedInViews
         /// </summary>
         private void CopyAddress_Click(object sender, RoutedEventArgs e)
         {
-            var tmp = sender as Button;
-            if(tmp is not null)
+            var button = sender as Button;
+            if(button is not null)
             {
-                var addrs = tmp.DataContext as DbPublicKeyEntry;
-                if (addrs is not null)
+                var publicKey = button.DataContext as DbPublicKeyEntry;
+                if (publicKey is not null)
                 {
-                    Clipboard.SetText(addrs.Address);
+                    Clipboard.SetText(publicKey.Address);
                 }
             }
         }
