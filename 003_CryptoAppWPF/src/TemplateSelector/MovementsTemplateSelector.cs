@@ -23,13 +23,13 @@ namespace CryptoApp.WPF.TemplateSelector
         {
             if(item is DbExchangeConnection)
             {
-                DbExchangeConnection tmp = item as DbExchangeConnection;
-                if (tmp.Name == "Bitfinex")
+                DbExchangeConnection connection = item as DbExchangeConnection;
+                if (connection.Name == "Bitfinex")
                 {
                     return BitfinexTemplate;
                 }
 
-                if (tmp.Name == "Kraken")
+                if (connection.Name == "Kraken")
                 {
                     return KrakenTemplate;
                 }
@@ -37,15 +37,15 @@ namespace CryptoApp.WPF.TemplateSelector
 
             if(item is DbPublicKeyEntry) 
             {
-                DbPublicKeyEntry tmp = item as DbPublicKeyEntry;
-                if (tmp.Blockchain == "bitcoin")
+                DbPublicKeyEntry publicKey = item as DbPublicKeyEntry;
+                if (publicKey.Blockchain == "bitcoin")
                 {
                     return BitcoinTemplate;
                 }
 
                 // These chains share the Ethereum template; any other blockchain falls back to the
                 // normal template.
-                if (tmp.Blockchain == "ethereum" || tmp.Blockchain == "polygon" || tmp.Blockchain == "arbitrum" || tmp.Blockchain == "pulsechain")
+                if (publicKey.Blockchain == "ethereum" || publicKey.Blockchain == "polygon" || publicKey.Blockchain == "arbitrum" || publicKey.Blockchain == "pulsechain")
                 {
                     return EthereumTemplate;
                 }

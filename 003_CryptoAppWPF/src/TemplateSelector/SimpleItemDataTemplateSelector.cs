@@ -22,16 +22,16 @@ namespace CryptoApp.WPF.TemplateSelector
             {
                 if(item is SimpleItemViewModel)
                 {
-                    SimpleItemViewModel tmp = item as SimpleItemViewModel;
-                    if(tmp.Style == "Title")
+                    SimpleItemViewModel simpleItem = item as SimpleItemViewModel;
+                    if(simpleItem.Style == "Title")
                     {
                         return TitleTemplate;
                     }
-                    if(tmp.Style == "Warning")
+                    if(simpleItem.Style == "Warning")
                     {
                         return WarningTemplate;
                     }
-                    if(tmp.Style == "StakedHex")
+                    if(simpleItem.Style == "StakedHex")
                     {
                         return StakedHexTemplate;
                     }
