@@ -43,13 +43,13 @@ namespace CryptoApp.WPF.UserControls
 
                 // Point 0 is treated as the crypto series and point 1 as the cash series. Fewer
                 // than two points under the cursor throws here.
-                double Amount = (value.Points[0].ChartPoint.Instance as DateTimePoint).Value;
+                double cryptoAmount = (value.Points[0].ChartPoint.Instance as DateTimePoint).Value;
                 // A sum of zero shows shares of 0% instead of NaN.
-                CryptoText = $"{value.Points[0].Series.Title}: ${Math.Round(Amount,0)} {Math.Round((sum == 0 ? 0 : Amount / sum) * 100,2)}%";
+                CryptoText = $"{value.Points[0].Series.Title}: ${Math.Round(cryptoAmount,0)} {Math.Round((sum == 0 ? 0 : cryptoAmount / sum) * 100,2)}%";
                 CryptoColor = value.Points[0].Series.Stroke;
 
-                double Amount2 = (value.Points[1].ChartPoint.Instance as DateTimePoint).Value;
-                CashText = $"{value.Points[1].Series.Title}: ${Math.Round(Amount2,0)} {Math.Round((sum == 0 ? 0 : Amount2 / sum) * 100,2)}%";
+                double cashAmount = (value.Points[1].ChartPoint.Instance as DateTimePoint).Value;
+                CashText = $"{value.Points[1].Series.Title}: ${Math.Round(cashAmount,0)} {Math.Round((sum == 0 ? 0 : cashAmount / sum) * 100,2)}%";
                 CashColor = value.Points[1].Series.Stroke;
             }
         }
