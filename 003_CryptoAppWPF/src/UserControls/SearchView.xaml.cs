@@ -61,7 +61,7 @@ namespace CryptoApp.WPF.UserControls
         //get what the user have selected from the popup 
         public object SelectedItem
         {
-            get { return (object)GetValue(SelectedItemProperty); }
+            get { return GetValue(SelectedItemProperty); }
             set { SetValue(SelectedItemProperty, value); }
         }
 
@@ -97,23 +97,23 @@ namespace CryptoApp.WPF.UserControls
         /// </summary>
         private static void ItemsSourceChangedCallBack(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            SearchView obj = (SearchView)d;
+            SearchView searchView = (SearchView)d;
 
             var newVal = e.NewValue as IEnumerable<object>;
 
-            obj.ResultListView.ItemsSource = newVal;
+            searchView.ResultListView.ItemsSource = newVal;
 
             //if _suggestions is null or the _suggestions does not have any items
             //close the popup
             if (newVal is null || newVal.Count() == 0)
-                obj.Popup.IsPopupOpen = false;
+                searchView.Popup.IsPopupOpen = false;
 
             //if there is at least one item in the _suggestions open popup
-            else obj.Popup.IsPopupOpen = true;
+            else searchView.Popup.IsPopupOpen = true;
 
             //keep the focus in the search box
-            if (!obj.SearchTb.IsFocused)
-                obj.SearchTb.Focus();
+            if (!searchView.SearchTb.IsFocused)
+                searchView.SearchTb.Focus();
         }
 
 
