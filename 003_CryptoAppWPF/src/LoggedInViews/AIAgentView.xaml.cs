@@ -26,7 +26,7 @@ namespace CryptoApp.WPF.LoggedInViews
             InitializeComponent();
 
             // Subscribe to DataContext changes
-            DataContextChanged += MainWindow_DataContextChanged;
+            DataContextChanged += AIAgentView_DataContextChanged;
 
             // Initialize WebView2
             InitializeWebView();
@@ -89,7 +89,7 @@ namespace CryptoApp.WPF.LoggedInViews
         }
 
         // Method to handle DataContext change
-        private void MainWindow_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        private void AIAgentView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             // Remove handler from old ViewModel if exists
             if (e.OldValue is AIAgentViewModel oldViewModel)
