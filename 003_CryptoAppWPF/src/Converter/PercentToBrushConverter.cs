@@ -81,21 +81,21 @@ public class PercentToBrushConverter : IValueConverter
 
   private SolidColorBrush ConvertDecimal(decimal value, string[] parameters)
   {
-    double prPerc = double.Parse(parameters[0], System.Globalization.CultureInfo.InvariantCulture);
-    double nrPerc = double.Parse(parameters[1], System.Globalization.CultureInfo.InvariantCulture);
+    double lossPerc = double.Parse(parameters[0], System.Globalization.CultureInfo.InvariantCulture);
+    double gainPerc = double.Parse(parameters[1], System.Globalization.CultureInfo.InvariantCulture);
 
     double curValue = decimal.ToDouble(value);
 
     if (curValue > 0)
     {
       // With "-10|10", a gain of 5 gives 0.5; over 10 gives full Green.
-      double percentageValue = GetPercentValue(0, nrPerc, curValue);
+      double percentageValue = GetPercentValue(0, gainPerc, curValue);
       return new SolidColorBrush(ColorInterp(Colors.LightGreen, Colors.Green, percentageValue));
     }
     else if (curValue < 0)
     {
       // Loss and bound are both negative: -5 against -10 also gives 0.5.
-      double percentageValue = GetPercentValue(prPerc, 0, curValue);
+      double percentageValue = GetPercentValue(lossPerc, 0, curValue);
       return new SolidColorBrush(ColorInterp(Colors.LightPink, Colors.Red, percentageValue));
     }
     return new SolidColorBrush(Colors.Transparent);
