@@ -25,7 +25,7 @@ internal class DispatcherHelper : IDispatcherHelper
 	/// <summary>
 	/// Blocks until the action has run; BeginInvoke queues it and returns at once.
 	/// </summary>
-	public void Invoke(System.Action action) => _dispatcher.Invoke((System.Action?)action);
+	public void Invoke(System.Action action) => _dispatcher.Invoke(action);
 
 	public void BeginInvoke(System.Action action) => _dispatcher.BeginInvoke(action);
 }
