@@ -164,7 +164,7 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
                 {
                     // Progress is the share of items already passed: with 4 items the third shows
                     // "50%"; it never reaches 100 inside the loop.
-                    SaveProgress = $"{double.Round((double)Assets.IndexOf(item) / (double)Assets.Count * 100, 0)}%";
+                    SaveProgress = $"{double.Round((double)Assets.IndexOf(item) / Assets.Count * 100, 0)}%";
 
                     if (item.IsSelected)
                     {

@@ -48,7 +48,7 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
                 if (await _evneRenWebAppService.CheckIfMustUpdate(App.AppName, App.Version))
                 {
                     Message = "A new version is available. Please install the update from the Microsoft store";
-                    ValidateButtonText = string.Format("Open the app store page");
+                    ValidateButtonText = "Open the app store page";
                     return true;
                 }
             }

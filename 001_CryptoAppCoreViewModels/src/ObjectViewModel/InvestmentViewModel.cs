@@ -523,7 +523,7 @@ public partial class InvestmentViewModel : BaseMvxViewModel
     {
         AssetChartLoading = true;
 
-        Dispatcher?.BeginInvoke(new Action(async () =>
+        Dispatcher?.BeginInvoke(async () =>
         {
             if (CoinMarketModel == null)
             {
@@ -546,7 +546,7 @@ public partial class InvestmentViewModel : BaseMvxViewModel
                 };
             }
             AssetChartLoading = false;
-        }));
+        });
     }
 
 }

@@ -82,7 +82,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
             // no dispatcher, they are applied directly.
             if (Dispatcher != null && !Dispatcher.IsSynchronized)
             {
-                Dispatcher.BeginInvoke((Action)(apply));
+                Dispatcher.BeginInvoke(apply);
             }
             else
             {
@@ -183,7 +183,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                 {
                     // The message may arrive on a worker thread, so the counters and log are
                     // updated on the UI thread.
-                    Dispatcher.BeginInvoke((Action)(async () =>
+                    Dispatcher.BeginInvoke(async () =>
                     {
                         RequestCount++;
                         SaveProgress += 1;
@@ -208,7 +208,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                                 // The task was canceled, do nothing
                             }
                         }
-                    }));
+                    });
                 });
                 Navigator.SelectedTabIndex = 0;
 
@@ -295,10 +295,10 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                 
 
                 //Display initializing on the log area
-                Dispatcher.BeginInvoke((Action)(() =>
+                Dispatcher.BeginInvoke(() =>
                 {
                     PortfolioViewModel.ActivityLog.Add($"Initializing portfolio");
-                }));
+                });
 
                 //Load Portfolio
                 Log.Debug("InitialiseApp: PortfolioViewModel.Load starting");
@@ -314,11 +314,11 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                 await Task.Delay(3000);
 
                 //Hide loading
-                Dispatcher.BeginInvoke((Action)(() =>
+                Dispatcher.BeginInvoke(() =>
                 {
                     PortfolioViewModel.Isloading = false;
                     PortfolioViewModel.IsInitialising = false;
-                }));
+                });
 
                 Log.Debug("InitialiseApp: awaiting globalDataTask");
                 // Global data is awaited last so that its paced display does not hold back the
@@ -330,12 +330,12 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                 //Display selectportfolio popup
                 if (SelectPortfolioViewModel.AppFirstStart)
                 {
-                    Dispatcher.BeginInvoke((Action)(() =>
+                    Dispatcher.BeginInvoke(() =>
                     {
                         // Open the popup that contains the SelectPortfolio usercontrol
                         MainPopupViewModel.DisplayPopup(SelectPortfolioViewModel);
 
-                    }));
+                    });
                 }
                 else if (App.IsPackaged)
                 {
@@ -343,11 +343,11 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                     // picker is not being shown first.
                     if (await AppUpdateViewModel.CheckForRequiredUpdate())
                     {
-                        Dispatcher.BeginInvoke((Action)(() =>
+                        Dispatcher.BeginInvoke(() =>
                         {
                             // Open the popup that contains the AppUpdate usercontrol
                             MainPopupViewModel.DisplayPopup(AppUpdateViewModel);
-                        }));
+                        });
                     }
                 }
 
@@ -361,14 +361,14 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
             finally
             {
                 // Safety net: always drop the loading state, even if the init body threw.
-                Dispatcher.BeginInvoke((Action)(() =>
+                Dispatcher.BeginInvoke(() =>
                 {
                     if (PortfolioViewModel != null)
                     {
                         PortfolioViewModel.Isloading = false;
                         PortfolioViewModel.IsInitialising = false;
                     }
-                }));
+                });
             }
         }
 
@@ -416,7 +416,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                 var itemsList = new List<SimpleItemViewModel>();
                 // This indexes the "usd", "btc" and "eth" keys directly. A response missing any of
                 // them throws.
-                var totalMarketCapFormated = Tools.ToKMB((decimal)glob.data.total_market_cap["usd"]);
+                var totalMarketCapFormated = Tools.ToKMB(glob.data.total_market_cap["usd"]);
                 itemsList.Add(new SimpleItemViewModel("Total market cap", totalMarketCapFormated));
                 itemsList.Add(new SimpleItemViewModel("BTC dominance", Math.Round(glob.data.market_cap_percentage["btc"], 1) + "%"));
                 itemsList.Add(new SimpleItemViewModel("ETH dominance", Math.Round(glob.data.market_cap_percentage["eth"], 1) + "%"));
@@ -427,7 +427,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                 {
                     if (token.IsCancellationRequested)
                         return;
-                    Dispatcher.Invoke((Action)(() => GlobalDataInfos.Add(item)));
+                    Dispatcher.Invoke(() => GlobalDataInfos.Add(item));
                     // Items appear one every 500 ms. Cancelling during the delay throws
                     // TaskCanceledException, which propagates to the awaiting caller.
                     await Task.Delay(500, token);
@@ -491,10 +491,10 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                 while (!tokenSource.IsCancellationRequested)
                 {
                     RefreshLastUpdateText();
-                    Dispatcher.BeginInvoke((Action)(() =>
+                    Dispatcher.BeginInvoke(() =>
                     {
                         PortfolioViewModel.RefreshLastPriceUpdate();
-                    }));
+                    });
 					try
 					{
 						// The last update text and the price age are refreshed every 30 seconds.
@@ -818,7 +818,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                         .DistinctBy(a => a.ShortName.ToLowerInvariant()).ToList();
 
                     //Save the exchange data and refresh the portfolio
-                    Dispatcher.BeginInvoke((Action)(async () =>
+                    Dispatcher.BeginInvoke(async () =>
                     {
                         try
                         {
@@ -923,7 +923,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                             PortfolioViewModel.Isloading = false;
                             Tracking.Track("sync_failed", new { error = ex.Message, durationMs = syncSw.ElapsedMilliseconds });
                         }
-                    }));
+                    });
                 }
                 catch (Exception ex)
                 {
@@ -941,10 +941,10 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                 {
                     //Open the error popup
                     var popUpVM = new ErrorViewModel(ErrorMessages);
-                    popUpVM.OnClose += (EventHandler<bool>)((s, e) =>
+                    popUpVM.OnClose += (s, e) =>
                     {
                         MainPopupViewModel.HidePopup();
-                    });
+                    };
                     MainPopupViewModel.DisplayPopup(popUpVM);
                 }
                 else if (newAssets.Count > 0)
