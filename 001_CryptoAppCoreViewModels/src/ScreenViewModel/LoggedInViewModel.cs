@@ -673,7 +673,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
 
             // All four reads run inside a single exclusive database call, so they see the same
             // state before the network work starts.
-            var (publicKeyEntries, coinGeckoIdList, exchangeConnections, ethAddressesForUniswapV3) = await database.RunExclusiveAsync(() => {
+            var (publicKeyEntries, knownShortNames, exchangeConnections, ethAddressesForUniswapV3) = await database.RunExclusiveAsync(() => {
                 return (
                     database.Instance.PublicKeyEntries.ToList(),
                     database.Instance.TrackedAssets.Select(t => t.ShortName.ToLowerInvariant()).ToList(),
@@ -682,8 +682,8 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                 );
             });
 
-            // Stablecoin ids are appended to the tracked-asset ids.
-            coinGeckoIdList.AddRange(Tools.StableCoinList);
+            // Stablecoin symbols are appended to the tracked-asset short names.
+            knownShortNames.AddRange(Tools.StableCoinList);
             List<DbAsset> newAssets = new List<DbAsset>();
 
             await Task.Run(async () =>
@@ -760,7 +760,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                         }
                         if (item.Name == "Binance")
                         {
-                            Task krakenTask = exchangesService.LoadBinanceAssets(item.Key, item.Secret)
+                            Task binanceTask = exchangesService.LoadBinanceAssets(item.Key, item.Secret)
                                 .ContinueWith(er => {
                                     if (er.Result != null)
                                     {
@@ -769,11 +769,11 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                                         WeakReferenceMessenger.Default.Send(new LogMessage(errorMsg));
                                     }
                                 });
-                            tasks.Add(krakenTask);
+                            tasks.Add(binanceTask);
                         }
                         if (item.Name == "Mexc")
                         {
-                            Task krakenTask = exchangesService.LoadMexcAssets(item.Key, item.Secret)
+                            Task mexcTask = exchangesService.LoadMexcAssets(item.Key, item.Secret)
                                 .ContinueWith(er => {
                                     if (er.Result != null)
                                     {
@@ -782,11 +782,11 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                                         WeakReferenceMessenger.Default.Send(new LogMessage(errorMsg));
                                     }
                                 });
-                            tasks.Add(krakenTask);
+                            tasks.Add(mexcTask);
                         }
                         if (item.Name == "Kraken Futur")
                         {
-                            Task krakenTask = exchangesService.LoadKrakenFuturAssets(item.Key, item.Secret)
+                            Task krakenFuturTask = exchangesService.LoadKrakenFuturAssets(item.Key, item.Secret)
                                 .ContinueWith(er => {
                                     if (er.Result != null)
                                     {
@@ -795,7 +795,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                                         WeakReferenceMessenger.Default.Send(new LogMessage(errorMsg));
                                     }
                                 });
-                            tasks.Add(krakenTask);
+                            tasks.Add(krakenFuturTask);
                         }
 
                     }
@@ -814,7 +814,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                     // Found assets whose short name is neither tracked nor a stablecoin are offered
                     // in the NewAssetsFound popup below.
                     newAssets = blockchainAssetsFounds.Concat<DbAsset>(exchangesService.Assets)
-                        .Where(a => a?.ShortName != null && !coinGeckoIdList.Contains(a.ShortName.ToLowerInvariant()))
+                        .Where(a => a?.ShortName != null && !knownShortNames.Contains(a.ShortName.ToLowerInvariant()))
                         .DistinctBy(a => a.ShortName.ToLowerInvariant()).ToList();
 
                     //Save the exchange data and refresh the portfolio
