@@ -110,7 +110,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                     // selection do not stack up overlapping loads. The chart helper gets 10 here
                     // but 2 when only the time frame changes.
                     spamProofOrderList.CallSpamProofAsyncAction(async p => await LoadOrderList(p));
-                    spamProofAssetChart.CallSpamProofAsyncAction(async p => await LoadAssertChart(p), 10);
+                    spamProofAssetChart.CallSpamProofAsyncAction(async p => await LoadAssetChart(p), 10);
                 }
             }
         }
@@ -120,7 +120,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
         /// months" gives "91" and "1 week" gives "8". A label not listed here leaves the period
         /// empty.
         /// </summary>
-        public async Task LoadAssertChart(CancellationTokenSource can)
+        public async Task LoadAssetChart(CancellationTokenSource tokenSource)
         {
             string period = string.Empty;
             if (SelectedAssetChartDateTimeFrames == "4 years")
@@ -156,16 +156,16 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
             // WaitAsync only stops waiting when the token is cancelled. The chart load itself
             // keeps running.
             if (SelectedInvestment != null)
-                await SelectedInvestment.LoadAssetChart(period).WaitAsync(can.Token);
+                await SelectedInvestment.LoadAssetChart(period).WaitAsync(tokenSource.Token);
         }
 
-        public async Task LoadOrderList(CancellationTokenSource can)
+        public async Task LoadOrderList(CancellationTokenSource tokenSource)
         {
             // The unfiltered lists do not depend on the selected investment, so a selection change
             // reloads only while filtering by investment or before the lists exist.
             if (OrderFilterBySelectedInvest || PendingOrders == null || HistoricOrders == null)
             {
-                await LoadOrderList().WaitAsync(can.Token);
+                await LoadOrderList().WaitAsync(tokenSource.Token);
             }
         }
 
@@ -310,7 +310,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                 {
                     selectedInvestment.AssetChartLoading = true;
                     SelectedInvestment.ChartData = null;
-                    spamProofAssetChart.CallSpamProofAsyncAction(p => LoadAssertChart(p), 2);
+                    spamProofAssetChart.CallSpamProofAsyncAction(p => LoadAssetChart(p), 2);
                 }
             }
         }
@@ -1067,7 +1067,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
         private List<SimpleItemViewModel> GetPortfolioAllocByStorageList(
             List<InvestmentViewModel> investmentlist)
         {
-            var portfolioAllocByCat = new List<SimpleItemViewModel>();
+            var portfolioAllocByStorage = new List<SimpleItemViewModel>();
 
             var exchangeIncomngs = investmentlist.Sum(i => i.CoinCountEchangeValue);
             var blockchainIncomngs = investmentlist.Sum(i => i.CoinCountBlockchainValue);
@@ -1076,20 +1076,20 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
             // Storage buckets with no positive value are left out.
             if (exchangeIncomngs > 0)
             {
-                portfolioAllocByCat.Add(new SimpleItemViewModel("Exchange", exchangeIncomngs, "$" + exchangeIncomngs.ToString(), null, "Exchange"));
+                portfolioAllocByStorage.Add(new SimpleItemViewModel("Exchange", exchangeIncomngs, "$" + exchangeIncomngs.ToString(), null, "Exchange"));
             }
 
             if (blockchainIncomngs > 0)
             {
-                portfolioAllocByCat.Add(new SimpleItemViewModel("Blockchain", blockchainIncomngs, "$" + blockchainIncomngs.ToString(), null, "Blockchain"));
+                portfolioAllocByStorage.Add(new SimpleItemViewModel("Blockchain", blockchainIncomngs, "$" + blockchainIncomngs.ToString(), null, "Blockchain"));
             }
 
             if (otherIncomings > 0)
             {
-                portfolioAllocByCat.Add(new SimpleItemViewModel("Other", otherIncomings, "$" + otherIncomings.ToString(), null, "UserAdded"));
+                portfolioAllocByStorage.Add(new SimpleItemViewModel("Other", otherIncomings, "$" + otherIncomings.ToString(), null, "UserAdded"));
             }
 
-            return portfolioAllocByCat;
+            return portfolioAllocByStorage;
         }
 
         private List<SimpleItemViewModel> GetPortfolioAllocByAssetList(
@@ -1110,12 +1110,12 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
             {
                 if (investment.CurrentValue != 0 && totalValueInUSD != 0)
                 {
-                    var p = investment.CurrentValue / totalValueInUSD * 100;
-                    investment.PercentOfTotalinUSD = p;
+                    var percent = investment.CurrentValue / totalValueInUSD * 100;
+                    investment.PercentOfTotalinUSD = percent;
 
                     // For example, in a 100,000 total, a coin worth 1,500 is 1.5% and goes into
                     // dust. The dust percentage is recomputed from the running dust sum each time.
-                    if (p < 2)
+                    if (percent < 2)
                     {
                         dust = dust + investment.CurrentValue;
                         dustPercent = dust / totalValueInUSD * 100;
@@ -1184,14 +1184,14 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
             if (lastSnapshotYesterday != null)
             {
                 // A matching snapshot exists, so the list is not empty and lastSnapshot is set.
-                var d = lastSnapshot.PortfolioValue - lastSnapshotYesterday.PortfolioValue;
-                var yesterdayDifferencePercent = lastSnapshot.PortfolioValue != 0 && lastSnapshotYesterday.PortfolioValue != 0 ? decimal.Round(d / (lastSnapshotYesterday.PortfolioValue) * 100, 1) : 0;
+                var difference = lastSnapshot.PortfolioValue - lastSnapshotYesterday.PortfolioValue;
+                var yesterdayDifferencePercent = lastSnapshot.PortfolioValue != 0 && lastSnapshotYesterday.PortfolioValue != 0 ? decimal.Round(difference / (lastSnapshotYesterday.PortfolioValue) * 100, 1) : 0;
                 // Periods with exactly 0% change are not listed.
                 if (yesterdayDifferencePercent != 0)
                 {
                     PastPerformances.Add(
                         new SimpleItemViewModel("Since yesterday", yesterdayDifferencePercent,
-                            Tools.DecToUsd(Tools.RoundPrice(d), true), "Since yesterday",
+                            Tools.DecToUsd(Tools.RoundPrice(difference), true), "Since yesterday",
                             yesterdayDifferencePercent > 0 ? "ArrowUp" : "ArrowDown"));
                 }
             }
@@ -1205,13 +1205,13 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
 
             if (lastSnapshotWeek != null)
             {
-                var d = lastSnapshot.PortfolioValue - lastSnapshotWeek.PortfolioValue;
-                var currentWeekDifferencePercent = lastSnapshot.PortfolioValue != 0 && lastSnapshotWeek.PortfolioValue != 0 ? decimal.Round(Tools.RoundPrice(d) / (lastSnapshotWeek.PortfolioValue) * 100, 1) : 0;
+                var difference = lastSnapshot.PortfolioValue - lastSnapshotWeek.PortfolioValue;
+                var currentWeekDifferencePercent = lastSnapshot.PortfolioValue != 0 && lastSnapshotWeek.PortfolioValue != 0 ? decimal.Round(Tools.RoundPrice(difference) / (lastSnapshotWeek.PortfolioValue) * 100, 1) : 0;
                 if (currentWeekDifferencePercent != 0)
                 {
                     PastPerformances.Add(
                         new SimpleItemViewModel("Current week", currentWeekDifferencePercent,
-                            Tools.DecToUsd(Tools.RoundPrice(d), true), "This week",
+                            Tools.DecToUsd(Tools.RoundPrice(difference), true), "This week",
                             currentWeekDifferencePercent > 0 ? "ArrowUp" : "ArrowDown"));
                 }
             }
@@ -1227,12 +1227,12 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
 
             if (lastSnapshotMonth != null)
             {
-                var d = lastSnapshot.PortfolioValue - lastSnapshotMonth.PortfolioValue;
-                var currentMonthDifferencePercent = lastSnapshot.PortfolioValue != 0 && lastSnapshotMonth.PortfolioValue != 0 ? decimal.Round(Tools.RoundPrice(d) / (lastSnapshotMonth.PortfolioValue) * 100, 1) : 0;
+                var difference = lastSnapshot.PortfolioValue - lastSnapshotMonth.PortfolioValue;
+                var currentMonthDifferencePercent = lastSnapshot.PortfolioValue != 0 && lastSnapshotMonth.PortfolioValue != 0 ? decimal.Round(Tools.RoundPrice(difference) / (lastSnapshotMonth.PortfolioValue) * 100, 1) : 0;
                 if (currentMonthDifferencePercent != 0)
                 {
                     PastPerformances.Add(new SimpleItemViewModel("Current month",
-                        currentMonthDifferencePercent, Tools.DecToUsd(Tools.RoundPrice(d), true),
+                        currentMonthDifferencePercent, Tools.DecToUsd(Tools.RoundPrice(difference), true),
                         "This month", currentMonthDifferencePercent > 0 ? "ArrowUp" : "ArrowDown"
                     ));
                 }
