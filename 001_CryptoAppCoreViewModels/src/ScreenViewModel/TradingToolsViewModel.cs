@@ -98,8 +98,6 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                 {
                     priceLevel = highestPrice * (1 + (GapGridOutPercent / 100));
                 }
-
-                var orderLevel = OutLevels.Where(l => l.Price == highestPrice).FirstOrDefault();
             }
 
             var item = new LevelItem { Price = priceLevel, OrderSize = orderSize };
