@@ -60,9 +60,9 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
         /// <summary>
         /// Whatever object is passed becomes the popup's data context, then the popup opens.
         /// </summary>
-        internal void DisplayPopup(object addNewTrackedAssetViewModel)
+        internal void DisplayPopup(object viewModel)
         {
-            PopupDataContext = addNewTrackedAssetViewModel;
+            PopupDataContext = viewModel;
             IsOpen = true;
         }
 

@@ -413,10 +413,10 @@ public partial class InvestmentViewModel : BaseMvxViewModel
 
         foreach (var storage in alls.Distinct().ToList())
         {
-            decimal val1 = assets.Where(a => a.Storage == storage).Sum(a => a.CoinCount);
-            decimal val2 = exassets.Where(a => a.Exchange == storage).Sum(a => a.CoinCount);
-            decimal val3 = uassets.Where(a => a.Storage == storage).Sum(a => a.CoinCount);
-            decimal val = Math.Round(val1 + val2 + val3, 2);
+            decimal blockchainCount = assets.Where(a => a.Storage == storage).Sum(a => a.CoinCount);
+            decimal exchangeCount = exassets.Where(a => a.Exchange == storage).Sum(a => a.CoinCount);
+            decimal userAddedCount = uassets.Where(a => a.Storage == storage).Sum(a => a.CoinCount);
+            decimal val = Math.Round(blockchainCount + exchangeCount + userAddedCount, 2);
             SimpleItemViewModel ssvmLine = new SimpleItemViewModel(storage, val, val.ToString("N2"));
             if (ssvmLine.ValueNumeric != 0)
                 AssetStorageAllocation.Add(ssvmLine);

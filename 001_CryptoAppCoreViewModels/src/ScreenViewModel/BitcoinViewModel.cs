@@ -56,12 +56,12 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                 // Clearing the single address entry makes the view show only the extended key and
                 // its derived addresses.
                 DbPublicKeyEntry = null;
-                var adddresses = await evneRenWebAppService.LoadXpubAddresses(dbPublicKeyEntry);
+                var addresses = await evneRenWebAppService.LoadXpubAddresses(dbPublicKeyEntry);
                 // A newer load has taken over the panel, so this older answer is dropped.
                 if (XpubDbPublicKeyEntry != dbPublicKeyEntry) return;
                 // Only derived addresses that still hold coins are offered for selection; empty
                 // ones are dropped.
-                XpubAddresses = new ObservableCollection<DbBlockchainAsset>(adddresses.Where(t => t.CoinCount > 0));
+                XpubAddresses = new ObservableCollection<DbBlockchainAsset>(addresses.Where(t => t.CoinCount > 0));
                 ErrorMessage = string.Empty;
             }
             else

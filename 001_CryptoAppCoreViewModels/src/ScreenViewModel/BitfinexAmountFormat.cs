@@ -9,10 +9,10 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
 			// Three precisions by size: 1234.5 gives "1,234.50", 1.5 gives "1.50", 0.00012 gives
 			// "0.00012".
 			decimal abs = Math.Abs(value);
-			string text = ((abs >= 1000m) ? "#,##0.00" : ((abs >= 1m) ? "#,##0.00##" : "#,##0.########"));
+			string format = ((abs >= 1000m) ? "#,##0.00" : ((abs >= 1m) ? "#,##0.00##" : "#,##0.########"));
 			// The sign is placed by hand on the absolute value, so negatives always show "-" and
 			// "+" appears only when sign is true and the value is not negative.
-			return (value < 0m) ? ("-" + abs.ToString(text)) : (((!sign) ? string.Empty : "+") + abs.ToString(text));
+			return (value < 0m) ? ("-" + abs.ToString(format)) : (((!sign) ? string.Empty : "+") + abs.ToString(format));
 		}
 	}
 }

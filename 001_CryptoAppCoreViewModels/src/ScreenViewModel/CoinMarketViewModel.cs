@@ -249,11 +249,11 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
             }
         }
 
-        public async Task RefreshSelectedCoin(string id, CancellationTokenSource p)
+        public async Task RefreshSelectedCoin(string id, CancellationTokenSource tokenSource)
         {
             // WaitAsync only stops waiting on cancellation; it throws OperationCanceledException,
             // so the loading flag is not reset on that path.
-            var coinFullData = await coinGeckoService.GetAllCoinDataWithId(id, App.cachingTimeForCoinData).WaitAsync(p.Token);
+            var coinFullData = await coinGeckoService.GetAllCoinDataWithId(id, App.cachingTimeForCoinData).WaitAsync(tokenSource.Token);
             // A null result keeps the previous details but still ends the loading state.
             if(coinFullData != null)
                 SelectedCoinFullData = coinFullData;

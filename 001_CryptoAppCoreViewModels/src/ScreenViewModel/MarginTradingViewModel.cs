@@ -152,11 +152,11 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
 
             try
             {
-                var key = db.Instance.ExchangeConnections.Where(ass => ass.Name == "Bitfinex").FirstOrDefault();
+                var connection = db.Instance.ExchangeConnections.Where(c => c.Name == "Bitfinex").FirstOrDefault();
 
-                if (key != null)
+                if (connection != null)
                 {
-                    var error = await exchangesService.LoadBitfinexAssets(key.Key, key.Secret);
+                    var error = await exchangesService.LoadBitfinexAssets(connection.Key, connection.Secret);
                     if (error != null)
                     {
                         ErrorMessage = $"Cannot load Bitfinex exchange. Error message: {error.Message} Code: {error.Code} ";
@@ -164,7 +164,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                     }
 
                     var symbols = exchangesService.BitfinexMarginPositions.Select(p => p.Symbol).ToList();
-                    BitfinexMarginStats stats = await exchangesService.LoadBitfinexMarginStats(key.Key, key.Secret, symbols);
+                    BitfinexMarginStats stats = await exchangesService.LoadBitfinexMarginStats(connection.Key, connection.Secret, symbols);
 
                     await Load(stats);
                     ErrorMessage = string.Empty;
