@@ -62,10 +62,10 @@ namespace CryptoApp.Core.ViewModels
                 if (value is not null)
                 {
                     value.OnNavigated();
-                    var item = value.GetType().Name;
-                    Log.Debug($"Navigation to {item}");
+                    var pageName = value.GetType().Name;
+                    Log.Debug($"Navigation to {pageName}");
                     // The page name is the runtime type name, e.g. "CoinMarketViewModel".
-                    Core.Tracking.Track("page_viewed", new { page = item } );
+                    Core.Tracking.Track("page_viewed", new { page = pageName } );
                 }                
             }
         }
@@ -74,16 +74,16 @@ namespace CryptoApp.Core.ViewModels
         /// Accepts a keyword string, a URL, or an entity. The checks below are independent, so
         /// every one that matches runs. Null input returns at once.
         /// </summary>
-        public async Task OpenLink(object? obj)
+        public async Task OpenLink(object? target)
         {
-            if (obj is null)
+            if (target is null)
                 return;
 
-            var item = obj.ToString();
-            Log.Debug("OpenLink: " + item);
+            var link = target.ToString();
+            Log.Debug("OpenLink: " + link);
 
             // Keywords map to fixed App links. Unknown strings fall through to the checks below.
-            switch (item)
+            switch (link)
             {
                 case "openDbFolder":
                     NavigateToExternalLink(App.DbFolder);
@@ -115,43 +115,43 @@ namespace CryptoApp.Core.ViewModels
                         
             // Any object whose text starts with "http" in any case is passed on. NavigateToWebLink
             // then opens it only if it is an absolute http(s) URI.
-            if (item!.ToLower().StartsWith("http"))
-                NavigateToWebLink(item);
+            if (link!.ToLower().StartsWith("http"))
+                NavigateToWebLink(link);
 
-            if (obj is DbPublicKeyEntry)
+            if (target is DbPublicKeyEntry)
             {
-                var publicKeyDb = (DbPublicKeyEntry)obj;
+                var publicKeyDb = (DbPublicKeyEntry)target;
                 OpenBlockchainAddress(publicKeyDb.Blockchain, publicKeyDb.Address);
             }
 
-            if (obj is DbBlockchainAsset)
+            if (target is DbBlockchainAsset)
             {
-                var blockchainAsset = (DbBlockchainAsset)obj;
+                var blockchainAsset = (DbBlockchainAsset)target;
                 OpenBlockchainAddress(blockchainAsset.Blockchain, blockchainAsset.Address);
             }
 
-            if (obj is NewsData)
+            if (target is NewsData)
             {
-                NavigateToWebLink((obj as NewsData)!.url);
+                NavigateToWebLink((target as NewsData)!.url);
             }
 
-            if (obj is Transaction)
+            if (target is Transaction)
             {
-                var tx = (Transaction)obj;
+                var tx = (Transaction)target;
                 // "bitcoinHash" is not a chain. OpenBlockchainAddress maps it to the transaction
                 // explorer.
                 OpenBlockchainAddress("bitcoinHash", tx.Hash);
             }
 
-            if (obj is Output)
+            if (target is Output)
             {
-                var tx = (Output)obj;
-                OpenBlockchainAddress("bitcoin", tx.Address);
+                var output = (Output)target;
+                OpenBlockchainAddress("bitcoin", output.Address);
             }
-            if (obj is BtcInput)
+            if (target is BtcInput)
             {
-                var tx = (BtcInput)obj;
-                OpenBlockchainAddress("bitcoin", tx.Address);
+                var input = (BtcInput)target;
+                OpenBlockchainAddress("bitcoin", input.Address);
             }
         }
 
