@@ -30,10 +30,10 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
 
             NewAssets = new ObservableCollection<SimpleItemViewModel>();
 
-            foreach (DbAsset a in newAssets)
+            foreach (DbAsset asset in newAssets)
             {
                 SimpleItemViewModel item = new SimpleItemViewModel();
-                item.Model = a;
+                item.Model = asset;
                 item.IsSelected = false;
                 NewAssets.Add(item);
             }
@@ -65,20 +65,20 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
 
             IsLoading = true;
 
-            foreach (SimpleItemViewModel a in NewAssets.Where(n => n.IsSelected))
+            foreach (SimpleItemViewModel item in NewAssets.Where(n => n.IsSelected))
             {
                 // Assets without a CoinGecko id are completed first, so the tracked asset copies
                 // the filled id, short name and blockchain.
-                if (string.IsNullOrEmpty(a.Model.CoingeckoApiId))
+                if (string.IsNullOrEmpty(item.Model.CoingeckoApiId))
                 {
-                    await coinGeckoService.FillAssetMissingFields(a.Model, App.cachingTimeForCoinData);
+                    await coinGeckoService.FillAssetMissingFields(item.Model, App.cachingTimeForCoinData);
                 }
 
                     DbTrackedAsset trackedAsset = new DbTrackedAsset()
                     {
-                        ShortName = a.Model.ShortName,
-                        CoingeckoApiId = a.Model.CoingeckoApiId,
-                        Blockchain = a.Model.Blockchain,
+                        ShortName = item.Model.ShortName,
+                        CoingeckoApiId = item.Model.CoingeckoApiId,
+                        Blockchain = item.Model.Blockchain,
                     };
                     db.Instance.TrackedAssets.Add(trackedAsset);
 

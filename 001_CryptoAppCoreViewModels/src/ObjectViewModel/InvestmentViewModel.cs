@@ -111,9 +111,9 @@ public partial class InvestmentViewModel : BaseMvxViewModel
     /// </summary>
     internal void RecalculateWhatIf()
     {
-        decimal p = WhatIfPrice ?? Price;
-        decimal c = WhatIfCoinCount ?? TotalCoinCount;
-        WhatIfValue = Math.Round(c * p, 0);
+        decimal effectivePrice = WhatIfPrice ?? Price;
+        decimal effectiveCoinCount = WhatIfCoinCount ?? TotalCoinCount;
+        WhatIfValue = Math.Round(effectiveCoinCount * effectivePrice, 0);
 
         if (WhatIfPrice is not null && Price != 0)
         {
@@ -373,10 +373,8 @@ public partial class InvestmentViewModel : BaseMvxViewModel
         {
             if (ass.CoinCount != 0)
             {
-                string additional = string.Empty;
-
                 // Address needs at least 8 characters. A shorter or null address throws here.
-                var simple = new SimpleItemViewModel($"{ass.Storage} ...{ass.Address.Substring(ass.Address.Length - 8, 8)}", ass.CoinCount, ass.CoinCount.ToString("N2"), additional, "Blockchain");
+                var simple = new SimpleItemViewModel($"{ass.Storage} ...{ass.Address.Substring(ass.Address.Length - 8, 8)}", ass.CoinCount, ass.CoinCount.ToString("N2"), string.Empty, "Blockchain");
                 simple.Model = ass;
                 StorageDetailList.Add(simple);
             }

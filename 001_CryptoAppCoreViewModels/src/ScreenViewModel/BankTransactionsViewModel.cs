@@ -76,7 +76,7 @@ public partial class BankTransactionsViewModel : BaseMvxViewModel
         MainPopupViewModel = mainPopupViewModel;
         MainPopupViewModel.OpenPopupRequested += MainPopupViewModel_OpenPopupRequested;
 
-        SelectedTransactionChangedCommand = new AsyncRelayCommand<object>((a) => OnSelectedTransactionChanged(a));
+        SelectedTransactionChangedCommand = new AsyncRelayCommand<object>((parameter) => OnSelectedTransactionChanged(parameter));
 
         // The default custom range is the last 60 days up to the moment the model is created.
         startDateFilter = DateTime.Now.Subtract(new TimeSpan(60, 0, 0, 0, 0));
@@ -110,7 +110,7 @@ public partial class BankTransactionsViewModel : BaseMvxViewModel
     }
 
     public AsyncRelayCommand<object> SelectedTransactionChangedCommand { get; protected set; }
-    private async Task OnSelectedTransactionChanged(object a)
+    private async Task OnSelectedTransactionChanged(object parameter)
     {
         // Saving and checking for changes run under the exclusive database lock. The list is only
         // reloaded when something was actually saved.
