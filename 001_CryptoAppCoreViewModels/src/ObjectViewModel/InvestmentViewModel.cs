@@ -111,9 +111,9 @@ public partial class InvestmentViewModel : BaseMvxViewModel
     /// </summary>
     internal void RecalculateWhatIf()
     {
-        decimal p = WhatIfPrice ?? Price;
-        decimal c = WhatIfCoinCount ?? TotalCoinCount;
-        WhatIfValue = Math.Round(c * p, 0);
+        decimal effectivePrice = WhatIfPrice ?? Price;
+        decimal effectiveCoinCount = WhatIfCoinCount ?? TotalCoinCount;
+        WhatIfValue = Math.Round(effectiveCoinCount * effectivePrice, 0);
 
         if (WhatIfPrice is not null && Price != 0)
         {
@@ -373,10 +373,8 @@ public partial class InvestmentViewModel : BaseMvxViewModel
         {
             if (ass.CoinCount != 0)
             {
-                string additional = string.Empty;
-
                 // Address needs at least 8 characters. A shorter or null address throws here.
-                var simple = new SimpleItemViewModel($"{ass.Storage} ...{ass.Address.Substring(ass.Address.Length - 8, 8)}", ass.CoinCount, ass.CoinCount.ToString("N2"), additional, "Blockchain");
+                var simple = new SimpleItemViewModel($"{ass.Storage} ...{ass.Address.Substring(ass.Address.Length - 8, 8)}", ass.CoinCount, ass.CoinCount.ToString("N2"), string.Empty, "Blockchain");
                 simple.Model = ass;
                 StorageDetailList.Add(simple);
             }
@@ -413,10 +411,10 @@ public partial class InvestmentViewModel : BaseMvxViewModel
 
         foreach (var storage in alls.Distinct().ToList())
         {
-            decimal val1 = assets.Where(a => a.Storage == storage).Sum(a => a.CoinCount);
-            decimal val2 = exassets.Where(a => a.Exchange == storage).Sum(a => a.CoinCount);
-            decimal val3 = uassets.Where(a => a.Storage == storage).Sum(a => a.CoinCount);
-            decimal val = Math.Round(val1 + val2 + val3, 2);
+            decimal blockchainCount = assets.Where(a => a.Storage == storage).Sum(a => a.CoinCount);
+            decimal exchangeCount = exassets.Where(a => a.Exchange == storage).Sum(a => a.CoinCount);
+            decimal userAddedCount = uassets.Where(a => a.Storage == storage).Sum(a => a.CoinCount);
+            decimal val = Math.Round(blockchainCount + exchangeCount + userAddedCount, 2);
             SimpleItemViewModel ssvmLine = new SimpleItemViewModel(storage, val, val.ToString("N2"));
             if (ssvmLine.ValueNumeric != 0)
                 AssetStorageAllocation.Add(ssvmLine);
@@ -523,7 +521,7 @@ public partial class InvestmentViewModel : BaseMvxViewModel
     {
         AssetChartLoading = true;
 
-        Dispatcher?.BeginInvoke(new Action(async () =>
+        Dispatcher?.BeginInvoke(async () =>
         {
             if (CoinMarketModel == null)
             {
@@ -546,7 +544,7 @@ public partial class InvestmentViewModel : BaseMvxViewModel
                 };
             }
             AssetChartLoading = false;
-        }));
+        });
     }
 
 }
