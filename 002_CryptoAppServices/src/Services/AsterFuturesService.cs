@@ -1858,9 +1858,9 @@ namespace CryptoApp.Services.Services
                 if (accountElement.TryGetProperty("P", out var positionsElement))
                 {
                     var positions = new List<PositionData>();
-                    // Despite its name, this set holds the symbols that are still open, and it
+                    // This set holds the symbols that are still open, and it
                     // becomes the mark-price subscription list.
-                    var closedPositionDirs = new HashSet<string>(); // Track symbols that still have open positions
+                    var openPositionSymbols = new HashSet<string>(); // Track symbols that still have open positions
                     var closedPairs = new List<string>(); // Track NAME_PS pairs closed for targeted refresh
 
                     foreach (var p in positionsElement.EnumerateArray())
@@ -1872,7 +1872,7 @@ namespace CryptoApp.Services.Services
                         {
                             if (Math.Abs(amt) > 0)
                             {
-                                closedPositionDirs.Add(symbol); // Mark as still open
+                                openPositionSymbols.Add(symbol); // Mark as still open
                                 var entryPriceStr = p.GetProperty("ep").GetString() ?? "0";
                                 var unrealStr = p.GetProperty("up").GetString() ?? "0";
                                 var pSide = p.GetProperty("ps").GetString() ?? "BOTH";
@@ -1918,7 +1918,7 @@ namespace CryptoApp.Services.Services
                         PositionUpdated?.Invoke(positions);
                         // Every account update with open positions reconnects the market-data
                         // stream, replacing the previous stream; reconnects run one at a time.
-                        _ = SubscribeToMarketDataAsync(closedPositionDirs.ToList());
+                        _ = SubscribeToMarketDataAsync(openPositionSymbols.ToList());
                     }
 
                     // Always fire PositionUpdated for closed positions to force UI update
