@@ -82,11 +82,10 @@ namespace CryptoApp.Services.Services
         /// </summary>
         public async Task LogPositionOpened(string symbol, string side, decimal quantity, decimal entryPrice)
         {
-            // Despite its name this holds an icon: only a case-insensitive "Long" gets the up
-            // chart, everything else the down chart.
-            string sideUpper = side.Equals("Long", StringComparison.OrdinalIgnoreCase) ? "📈" : "📉";
+            // Only a case-insensitive "Long" gets the up chart, everything else the down chart.
+            string sideIcon = side.Equals("Long", StringComparison.OrdinalIgnoreCase) ? "📈" : "📉";
             decimal value = quantity * entryPrice;
-            var message = $"{sideUpper} <b>{side.ToUpper()}</b>\n" +
+            var message = $"{sideIcon} <b>{side.ToUpper()}</b>\n" +
                          $"━━━━━━━━━━━━━━━━\n" +
                          $"💎 <b>{symbol}</b>\n" +
                          $"💵 Entry: <code>${entryPrice:F2}</code>\n" +
@@ -99,12 +98,12 @@ namespace CryptoApp.Services.Services
         /// </summary>
         public async Task LogPositionIncreased(string symbol, string side, decimal addedQuantity, decimal entryPrice, decimal newTotalQuantity)
         {
-            string sideUpper = side.Equals("Long", StringComparison.OrdinalIgnoreCase) ? "📈" : "📉";
+            string sideIcon = side.Equals("Long", StringComparison.OrdinalIgnoreCase) ? "📈" : "📉";
             decimal addedValue = addedQuantity * entryPrice;
             // Total value is priced at this fill's entry price, not an average entry, e.g. 3 units
             // total at 100 shows 300.00 even if earlier units cost more.
             decimal totalValue = newTotalQuantity * entryPrice;
-            var message = $"{sideUpper} <b>{side.ToUpper()}</b> {symbol}: +${addedValue:F2} → Total: <b>${totalValue:F2}</b> @ ${entryPrice:F2}";
+            var message = $"{sideIcon} <b>{side.ToUpper()}</b> {symbol}: +${addedValue:F2} → Total: <b>${totalValue:F2}</b> @ ${entryPrice:F2}";
             await _telegramService.SendFormattedMessage("🔼 POSITION INCREASED", message, "");
         }
 
@@ -117,7 +116,7 @@ namespace CryptoApp.Services.Services
             string pnlEmoji = pnl >= 0 ? "💰" : "📉";
             string pnlPrefix = pnl >= 0 ? "+" : "";
             string sideIcon = side.Equals("Long", StringComparison.OrdinalIgnoreCase) ? "📈" : "📉";
-            string statusEmoji = pnl >= 0 ? "PROFIT" : "LOSS";
+            string statusLabel = pnl >= 0 ? "PROFIT" : "LOSS";
             decimal value = quantity * entryPrice;
             // The sign is written by hand and the amount printed as an absolute value, so a loss
             // of -12.5 shows as "$12.50" under LOSS with no minus.
@@ -127,7 +126,7 @@ namespace CryptoApp.Services.Services
                          $"💰 Value: <code>${value:F2}</code>\n" +
                          $"📥 Entry: <code>${entryPrice:F2}</code>\n" +
                          $"📤 Exit: <code>${exitPrice:F2}</code>\n" +
-                         $"{pnlEmoji} {statusEmoji}: <b>{pnlPrefix}${Math.Abs(pnl):F2}</b>";
+                         $"{pnlEmoji} {statusLabel}: <b>{pnlPrefix}${Math.Abs(pnl):F2}</b>";
             await _telegramService.SendFormattedMessage("🔴 POSITION CLOSED", message, "");
         }
 
