@@ -11,13 +11,13 @@ namespace CryptoApp.Services.Interfaces;
 /// </summary>
 public interface IEvneRenWebAppService
 {
-    Task<List<DbBlockchainAsset>> LoadBlockchainAssets(DbPublicKeyEntry publicKeyEntries);
+    Task<List<DbBlockchainAsset>> LoadBlockchainAssets(DbPublicKeyEntry publicKeyEntry);
     /// <summary>
     /// T is the shape the transaction payload is deserialized into; null means nothing was
     /// returned.
     /// </summary>
-    Task<T?> LoadTransactions<T>(DbPublicKeyEntry publicKeyEntries);
-    Task<List<DbBlockchainAsset>> LoadXpubAddresses(DbPublicKeyEntry publicKeyEntries);
+    Task<T?> LoadTransactions<T>(DbPublicKeyEntry publicKeyEntry);
+    Task<List<DbBlockchainAsset>> LoadXpubAddresses(DbPublicKeyEntry publicKeyEntry);
     Task<GlobalData> GetGlobalData();
     Task<List<CoinList>> GetCoinList();
     Task<AskAiAgentOutput?> AskAIAgentToReviewPortfolio(AskAiAgentInput input);

@@ -65,16 +65,16 @@ namespace CryptoApp.Services.Services
         /// Returns null on any failure, including when Blockchain or Address is empty, because the
         /// check throws inside the try.
         /// </summary>
-        public async Task<List<DbBlockchainAsset>> LoadBlockchainAssets(DbPublicKeyEntry publicKeyEntries)
+        public async Task<List<DbBlockchainAsset>> LoadBlockchainAssets(DbPublicKeyEntry publicKeyEntry)
         {
             try
             {
-                if (string.IsNullOrEmpty(publicKeyEntries.Blockchain) || string.IsNullOrEmpty(publicKeyEntries.Address))
+                if (string.IsNullOrEmpty(publicKeyEntry.Blockchain) || string.IsNullOrEmpty(publicKeyEntry.Address))
                 {
                     throw new Exception("You must specify Blockchain and Address");
                 }
 
-                var url = $"{WebServiceBaseAddress}Blockchain/LoadBlockchainAssets?blockchain={publicKeyEntries.Blockchain}&address={publicKeyEntries.Address}";
+                var url = $"{WebServiceBaseAddress}Blockchain/LoadBlockchainAssets?blockchain={publicKeyEntry.Blockchain}&address={publicKeyEntry.Address}";
                 // Only one retry with a short delay, unlike LoadTransactions, which retries five
                 // times.
                 var result = await Tools.ThrottledGetRequest<List<DbBlockchainAsset>>(
@@ -82,7 +82,7 @@ namespace CryptoApp.Services.Services
                     url: url,
                     maxRetryCount: 1,
                     retryDelay: TimeSpan.FromSeconds(2),
-                    message: "Loading " + publicKeyEntries.Blockchain + " address=" + publicKeyEntries.Address);
+                    message: "Loading " + publicKeyEntry.Blockchain + " address=" + publicKeyEntry.Address);
 
                 // Assets the service returns without a storage inherit the storage of the key
                 // entry; null entries are skipped and kept in the list.
@@ -92,7 +92,7 @@ namespace CryptoApp.Services.Services
                     {
                         if (string.IsNullOrEmpty(asset.Storage))
                         {
-                            asset.Storage = publicKeyEntries.Storage;
+                            asset.Storage = publicKeyEntry.Storage;
                         }
                     }
                 }
@@ -109,22 +109,22 @@ namespace CryptoApp.Services.Services
         /// Returns default(T) on failure. Only a BtcMultiAddrResponse result is post-processed;
         /// other types pass through unchanged.
         /// </summary>
-        public async Task<T> LoadTransactions<T>(DbPublicKeyEntry publicKeyEntries)
+        public async Task<T> LoadTransactions<T>(DbPublicKeyEntry publicKeyEntry)
         {
             try
             {
-                if (string.IsNullOrEmpty(publicKeyEntries.Blockchain) || string.IsNullOrEmpty(publicKeyEntries.Address))
+                if (string.IsNullOrEmpty(publicKeyEntry.Blockchain) || string.IsNullOrEmpty(publicKeyEntry.Address))
                 {
                     throw new Exception("You must specify Blockchain and Address");
                 }
 
-                var url = $"{WebServiceBaseAddress}Blockchain/LoadTransactions?blockchain={publicKeyEntries.Blockchain}&address={publicKeyEntries.Address}";
+                var url = $"{WebServiceBaseAddress}Blockchain/LoadTransactions?blockchain={publicKeyEntry.Blockchain}&address={publicKeyEntry.Address}";
                 var result = await Tools.ThrottledGetRequest<T>(
                     httpClient: httpClient,
                     url: url,
                     maxRetryCount: 5,
                     retryDelay: TimeSpan.FromSeconds(5),
-                    message: "Loading " + publicKeyEntries.Blockchain + " address=" + publicKeyEntries.Address);
+                    message: "Loading " + publicKeyEntry.Blockchain + " address=" + publicKeyEntry.Address);
 
                 if (result is BtcMultiAddrResponse transactions)
                 {
@@ -135,8 +135,8 @@ namespace CryptoApp.Services.Services
                         transaction.FormattedHash = "..." + transaction.Hash.Substring(transaction.Hash.Length - 12);
                         // Send and receive are decided only by exact string equality with the
                         // entry's address.
-                        bool isSend = transaction.Inputs.Any(input => input.PreviousOutput.Address == publicKeyEntries.Address);
-                        bool isReceive = transaction.Outputs.Any(output => output.Address == publicKeyEntries.Address);
+                        bool isSend = transaction.Inputs.Any(input => input.PreviousOutput.Address == publicKeyEntry.Address);
+                        bool isReceive = transaction.Outputs.Any(output => output.Address == publicKeyEntry.Address);
 
                         if (isSend && isReceive)
                         {
@@ -164,7 +164,7 @@ namespace CryptoApp.Services.Services
                         // Format input values
                         foreach (var input in transaction.Inputs)
                         {
-                            input.IsTheAddress = input.PreviousOutput.Address == publicKeyEntries.Address;
+                            input.IsTheAddress = input.PreviousOutput.Address == publicKeyEntry.Address;
                             // Values are in satoshi, divided by 100,000,000 to get BTC: 150000000
                             // gives "1.5 BTC".
                             input.FormattedValue = $"{input.PreviousOutput.Value / 100000000m} BTC";
@@ -180,7 +180,7 @@ namespace CryptoApp.Services.Services
                         // Format output values
                         foreach (var output in transaction.Outputs)
                         {
-                            output.IsTheAddress = output.Address == publicKeyEntries.Address;
+                            output.IsTheAddress = output.Address == publicKeyEntry.Address;
                             output.FormattedValue = $"{output.Value / 100000000m} BTC";
                             if (output.IsTheAddress)
                             {
@@ -190,7 +190,7 @@ namespace CryptoApp.Services.Services
                     }
                 }
                 // Sent even when the result is not a BtcMultiAddrResponse or is null.
-                WeakReferenceMessenger.Default.Send(new UserMessage("Loading transactions for " + publicKeyEntries.FormattedShortAddress + ": Success"));
+                WeakReferenceMessenger.Default.Send(new UserMessage("Loading transactions for " + publicKeyEntry.FormattedShortAddress + ": Success"));
 
                 return result;
             }
@@ -380,23 +380,23 @@ namespace CryptoApp.Services.Services
             return false;
         }
 
-        public async Task<List<DbBlockchainAsset>> LoadXpubAddresses(DbPublicKeyEntry publicKeyEntries)
+        public async Task<List<DbBlockchainAsset>> LoadXpubAddresses(DbPublicKeyEntry publicKeyEntry)
         {
             try
             {
-                if (string.IsNullOrEmpty(publicKeyEntries.Blockchain) || string.IsNullOrEmpty(publicKeyEntries.Address))
+                if (string.IsNullOrEmpty(publicKeyEntry.Blockchain) || string.IsNullOrEmpty(publicKeyEntry.Address))
                 {
                     throw new Exception("You must specify Blockchain and Address");
                 }
 
                 // The entry's Address is sent as the xpubAddress parameter.
-                var url = $"{WebServiceBaseAddress}Blockchain/LoadXpubAddresses?blockchain={publicKeyEntries.Blockchain}&xpubAddress={publicKeyEntries.Address}";
+                var url = $"{WebServiceBaseAddress}Blockchain/LoadXpubAddresses?blockchain={publicKeyEntry.Blockchain}&xpubAddress={publicKeyEntry.Address}";
                 return await Tools.ThrottledGetRequest<List<DbBlockchainAsset>>(
                     httpClient: httpClient,
                     url: url,
                     maxRetryCount: maxRetryCount,
                     retryDelay: retryDelay,
-                    message: "Loading " + publicKeyEntries.Blockchain + " address=" + publicKeyEntries.Address);
+                    message: "Loading " + publicKeyEntry.Blockchain + " address=" + publicKeyEntry.Address);
             }
             catch (Exception ex)
             {
