@@ -456,9 +456,9 @@ namespace CryptoApp.Services.LocalDatabase
         /// amounts 1, 1, 3, 2 give changes +2 (new 3) and -1 (new 2). With fewer than two records
         /// the list is empty.
         /// </summary>
-        public List<AssetChange> GetCoinChangesForCrypto(string CoingeckoApiId)
+        public List<AssetChange> GetCoinChangesForCrypto(string coingeckoApiId)
         {
-            List<DbCoinHistoryEntry> entries = CoinHistoryEntries.Where(ch => ch.CoingeckoApiId == CoingeckoApiId).OrderBy(ch => ch.RecordDate).ToList();
+            List<DbCoinHistoryEntry> entries = CoinHistoryEntries.Where(ch => ch.CoingeckoApiId == coingeckoApiId).OrderBy(ch => ch.RecordDate).ToList();
 
             List<AssetChange> changes = new List<AssetChange>();
 
@@ -469,7 +469,7 @@ namespace CryptoApp.Services.LocalDatabase
 
                 AssetChange change = new AssetChange
                 {
-                    CoingeckoApiId = CoingeckoApiId,
+                    CoingeckoApiId = coingeckoApiId,
                     Date = current.RecordDate,
                     NewAmount = current.Amount,
                     AmountChanged = current.Amount - previous.Amount

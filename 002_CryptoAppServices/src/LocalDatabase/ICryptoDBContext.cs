@@ -49,7 +49,7 @@ public interface ICryptoDBContext
     /// </summary>
     bool HasUnsavedChanges();
     /// <summary>
-    /// Returns the recorded changes for the coin with this short name.
+    /// Returns the recorded changes for the coin with this CoinGecko id.
     /// </summary>
-    List<AssetChange> GetCoinChangesForCrypto(string shortName);
+    List<AssetChange> GetCoinChangesForCrypto(string coingeckoApiId);
 }
