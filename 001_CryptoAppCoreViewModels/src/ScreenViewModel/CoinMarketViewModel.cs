@@ -265,7 +265,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
             Isloading = true;
             var categoryId = SelectedCategory == null ? null : SelectedCategory.Category_id;
             var list = await coinGeckoService.GetCoinMarkets(priceChange: "24h,7d,30d",category: categoryId, vsCurrency: "usd", order: "market_cap_desc", perPage: 250,
-                page: coinListCurrentPage, sparkline: false, shortNameList: null, cachingTime: App.cachingTimeForPrice);
+                page: coinListCurrentPage, sparkline: false, ids: null, cachingTime: App.cachingTimeForPrice);
             // 250 must match the perPage value above, or paging would stop early or never stop.
             canLoadNextPage=list!=null && list.Count == 250;
             if (list != null)

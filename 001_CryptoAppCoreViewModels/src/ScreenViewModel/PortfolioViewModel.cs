@@ -600,7 +600,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                         perPage: 250,
                         page: 1,
                         sparkline: false,
-                        shortNameList: trackedIds,
+                        ids: trackedIds,
                         category: null,
                         priceChange: "24h,7d,30d",
                         cachingTime: TimeSpan.FromSeconds(61));

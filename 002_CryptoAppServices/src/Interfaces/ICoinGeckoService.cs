@@ -23,7 +23,7 @@ public interface ICoinGeckoService
         int perPage,
         int page,
         bool sparkline,
-        string[] shortNameList,
+        string[] ids,
         string category,
         string priceChange,
         TimeSpan? cachingTime);

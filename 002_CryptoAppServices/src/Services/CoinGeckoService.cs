@@ -152,7 +152,7 @@ public class CoinGeckoService : ServiceBase, ICoinGeckoService
                         string[] ids = symbolMatches.Select(c => c.Id).ToArray();
 
                         List<CoinMarketModel> marketData = await GetCoinMarkets(vsCurrency: "usd", order: "market_cap_desc",
-                            perPage: 250, page: 1, sparkline: false, shortNameList: ids, category: null, priceChange: "24h", cachingTime: cachingTime);
+                            perPage: 250, page: 1, sparkline: false, ids: ids, category: null, priceChange: "24h", cachingTime: cachingTime);
                         CoinMarketModel best = marketData?
                             .Where(m => m.MarketCap.HasValue && m.MarketCap.Value > 0)
                             .OrderByDescending(m => m.MarketCap.Value)
@@ -235,12 +235,12 @@ public class CoinGeckoService : ServiceBase, ICoinGeckoService
         return url;
     }
 
-    public async Task<List<CoinMarketModel>> GetCoinMarkets(string vsCurrency, string order, int perPage, int page, bool sparkline, string[] shortNameList, string category, string priceChange, TimeSpan? cachingTime)
+    public async Task<List<CoinMarketModel>> GetCoinMarkets(string vsCurrency, string order, int perPage, int page, bool sparkline, string[] ids, string category, string priceChange, TimeSpan? cachingTime)
     {
         try
         {
             string urlWS = RootUrl + "/coins/markets";
-            string url = GenerateUrlForCoinMarkets(urlWS, vsCurrency, order, perPage, page, sparkline, shortNameList, category, priceChange);
+            string url = GenerateUrlForCoinMarkets(urlWS, vsCurrency, order, perPage, page, sparkline, ids, category, priceChange);
 
             List<CoinMarketModel> coinMarketModels =
                 await Tools.ThrottledGetRequest<List<CoinMarketModel>>(httpClient, url, maxRetryCount, retryDelay, cachingTime, "Get coin markets", null, "Get coin markets: Success");
