@@ -31,7 +31,7 @@ public interface ICoinGeckoService
     /// <summary>
     /// Unlike Search, takes no cachingTime.
     /// </summary>
-    Task<SearchResult> Search2(string search);
+    Task<SearchResult> SearchCachedCoinNames(string search);
     Task<List<TrendingCoin>> GetTrendingSearch(TimeSpan? cachingTime);
     Task FillAssetMissingFields(DbAsset asset, TimeSpan? cachingTime);
     /// <summary>

@@ -341,7 +341,7 @@ public class CoinGeckoService : ServiceBase, ICoinGeckoService
     /// Prefix match on cached coin names, ignoring case, with no request beyond the coin list.
     /// Picture is always null and no rank is set.
     /// </summary>
-    public async Task<SearchResult> Search2(string search)
+    public async Task<SearchResult> SearchCachedCoinNames(string search)
     {
         try
         {
