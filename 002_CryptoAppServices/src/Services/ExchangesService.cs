@@ -226,12 +226,12 @@ public class ExchangesService : Interfaces.IExchangesService
             }))
             {
                 //Balance
-                var risk = await client.FuturesApi.Account.GetBalancesAsync();
-                if (risk.Error != null)
+                var balances = await client.FuturesApi.Account.GetBalancesAsync();
+                if (balances.Error != null)
                 {
-                    return risk.Error;
+                    return balances.Error;
                 }
-                foreach (var info in risk.Data.MultiCollateralMarginAccount.Currencies)
+                foreach (var info in balances.Data.MultiCollateralMarginAccount.Currencies)
                 {
                     if (info.Value.Value != 0)
                     {
@@ -385,21 +385,21 @@ public class ExchangesService : Interfaces.IExchangesService
                         OrderType = order.Value.Type.ToString(),
                         Exchange = "Kraken"
                     };
-                    var t = string.Empty;
+                    var quoteCurrency = string.Empty;
                     foreach (var symbol in stableFiatList)
                     {
                         if (order.Value.Symbol.ToUpper().EndsWith(symbol.ToUpper()))
                         {
-                            t = symbol.ToUpper();
+                            quoteCurrency = symbol.ToUpper();
                             break;
                         }
                     }
                     // When no stable or fiat suffix matches, fromUsd stays 0, so the trade's
                     // UsdChange comes out as 0.
                     var fromUsd = 0m;
-                    if (t != string.Empty)
+                    if (quoteCurrency != string.Empty)
                     {
-                        fromUsd = await ConvertToUsdValue(client, t, 1);
+                        fromUsd = await ConvertToUsdValue(client, quoteCurrency, 1);
                     }
 
                     switch (order.Value.Side)
@@ -558,23 +558,23 @@ public class ExchangesService : Interfaces.IExchangesService
                     // The wallet type is only available on the Bitfinex-specific source object.
                     // When the cast fails or the type is some other kind, Context stays empty.
                     var info = (wallet.SourceObject as Bitfinex.Net.Objects.Models.BitfinexWallet);
-                    var t = string.Empty;
+                    var walletContext = string.Empty;
                     if (info != null)
                     {
                         if (info.Type == Bitfinex.Net.Enums.WalletType.Margin)
                         {
-                            t = "Margin";
+                            walletContext = "Margin";
                         }
                         if (info.Type == Bitfinex.Net.Enums.WalletType.Exchange)
                         {
-                            t = "Exchange";
+                            walletContext = "Exchange";
                         }
                         if (info.Type == Bitfinex.Net.Enums.WalletType.Funding)
                         {
-                            t = "Funding";
+                            walletContext = "Funding";
                         }
                     }
-                    availableExchangeAsset.Context = t;
+                    availableExchangeAsset.Context = walletContext;
                     var assetPrice = GetAssetUsdPrice(tickersList, wallet.Asset);
                     availableExchangeAsset.CurrentUSDValue = assetPrice * availableExchangeAsset.CoinCount;
                     if (availableExchangeAsset.ShortName == "BCHN")
@@ -675,9 +675,9 @@ public class ExchangesService : Interfaces.IExchangesService
                         Symbol = userTrades.Data.Where(t => t.OrderId == (orderId)).FirstOrDefault().Symbol,
                         ExecutedTime = userTrades.Data.Where(t => t.OrderId == (orderId)).FirstOrDefault().Timestamp,
                     };
-                    var type = userTrades.Data.Where(t => t.OrderId == (orderId)).FirstOrDefault();
-                    historyOrder.Context = ConvertBitfinexOrderTypeToContext(type.OrderType);
-                    historyOrder.OrderType = ConvertBitfinexOrderTypeToString(type.OrderType);
+                    var firstTrade = userTrades.Data.Where(t => t.OrderId == (orderId)).FirstOrDefault();
+                    historyOrder.Context = ConvertBitfinexOrderTypeToContext(firstTrade.OrderType);
+                    historyOrder.OrderType = ConvertBitfinexOrderTypeToString(firstTrade.OrderType);
                     historyOrder.Exchange = "Bitfinex";
 
                     // Bitfinex reports sell quantities as negative numbers, so the sign of the
