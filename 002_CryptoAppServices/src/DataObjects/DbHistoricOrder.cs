@@ -21,7 +21,7 @@ public class DbHistoricOrder
     {
         get
         {
-            var x = Tools.RoundPrice(Math.Abs(ExecutedAmount * AvgExecutedPrice) * Tools.ConvertOrderDirectionToInt(Direction));
+            var signedValue = Tools.RoundPrice(Math.Abs(ExecutedAmount * AvgExecutedPrice) * Tools.ConvertOrderDirectionToInt(Direction));
 
             // First tries a three-letter quote such as usd; if that is neither a stablecoin nor a
             // fiat, it takes four letters, so "ETHUSDT" gives "usdt".
@@ -34,9 +34,9 @@ public class DbHistoricOrder
             // Only a plain "usd" quote is shown as dollars; every other quote has its name
             // appended to the number.
             if (secondCurrency == "usd")
-                return Tools.DecToUsd(x);
+                return Tools.DecToUsd(signedValue);
             else
-                return x + secondCurrency;
+                return signedValue + secondCurrency;
         }
     }
     public string Symbol { get; set; }

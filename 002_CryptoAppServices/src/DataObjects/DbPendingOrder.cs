@@ -165,12 +165,12 @@ public class DbPendingOrder
         {
             // The quote currency is the last three characters, compared case-sensitively, so only
             // an exact "USD" shows as dollars.
-            var x = Tools.RoundPrice((CoinCount * Price) * Tools.ConvertOrderDirectionToInt(Direction));
+            var signedValue = Tools.RoundPrice((CoinCount * Price) * Tools.ConvertOrderDirectionToInt(Direction));
             var secondCurrency = Symbol.Substring(Symbol.Length - 3);
             if(secondCurrency == "USD")
-                return Tools.DecToUsd(x);
+                return Tools.DecToUsd(signedValue);
             else
-                return x + secondCurrency;
+                return signedValue + secondCurrency;
 
         }
     }
