@@ -30,16 +30,16 @@ namespace CryptoApp.Services.Services.BlockchainService
                     response.EnsureSuccessStatusCode();
                     // content is in SAToshi
                     var res = await response.Content.ReadFromJsonAsync<List<HasKoinXpubUnSpentResult>>();
-                    decimal res2 = 0;
+                    decimal satoshiTotal = 0;
                     foreach(var re in res){
                         // A null list or null unspent entry throws and is reported as an error
                         // with a default asset returned.
-                        res2 += re.unSpent.value;
+                        satoshiTotal += re.unSpent.value;
                     }
                     newBCAsset.Address = publicKeyEntry.Address;
                     newBCAsset.ShortName = "BCH";
                     // Satoshi to coin, e.g. 150000000 satoshi gives 1.5 BCH.
-                    newBCAsset.CoinCount = res2 / 100000000; // convert to BCH
+                    newBCAsset.CoinCount = satoshiTotal / 100000000; // convert to BCH
                     newBCAsset.Storage = publicKeyEntry.Storage;
                     newBCAsset.Blockchain = publicKeyEntry.Blockchain;
                     return newBCAsset;

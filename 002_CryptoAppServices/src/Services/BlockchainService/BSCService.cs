@@ -48,13 +48,13 @@ namespace CryptoApp.Services.Services.BlockchainService
 
                 // Only the balance field is read from the response; a missing field leaves it at
                 // zero, and a null body makes the next block throw into the catch below.
-                var d = JsonConvert.DeserializeObject<TatumBSCBalance>(reqResult);
+                var bnbBalance = JsonConvert.DeserializeObject<TatumBSCBalance>(reqResult);
 
                 DbBlockchainAsset nativeToken = new DbBlockchainAsset()
                 {
                     ShortName = "BNB",
                     Address = publicKeyEntry.Address,
-                    CoinCount = (decimal)d.balance,
+                    CoinCount = (decimal)bnbBalance.balance,
                     Storage = publicKeyEntry.Storage,
                     Blockchain = publicKeyEntry.Blockchain
                 };
@@ -71,16 +71,16 @@ namespace CryptoApp.Services.Services.BlockchainService
                 response2.EnsureSuccessStatusCode();
                 var reqResult2 = await response2.Content.ReadAsStringAsync();
 
-                var d2 = JsonConvert.DeserializeObject<TatumBSCBalance>(reqResult2);
-                DbBlockchainAsset nativeToken2 = new DbBlockchainAsset()
+                var usdBalance = JsonConvert.DeserializeObject<TatumBSCBalance>(reqResult2);
+                DbBlockchainAsset usdToken = new DbBlockchainAsset()
                 {
                     ShortName = "BSCUSD",
                     Address = publicKeyEntry.Address,
-                    CoinCount = (decimal)(d2.balance / (Math.Pow(10, 18))),
+                    CoinCount = (decimal)(usdBalance.balance / (Math.Pow(10, 18))),
                     Storage = publicKeyEntry.Storage,
                     Blockchain = publicKeyEntry.Blockchain
                 };
-                assetList.Add(nativeToken2);
+                assetList.Add(usdToken);
             }
             catch (Exception e)
             {
