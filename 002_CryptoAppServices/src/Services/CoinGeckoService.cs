@@ -37,9 +37,8 @@ public class CoinGeckoService : ServiceBase, ICoinGeckoService
         {
             string url = RootUrl + "/global";
 
-            GlobalData globalData = await Tools
+            return await Tools
                 .ThrottledGetRequest<GlobalData>(httpClient, url, maxRetryCount, retryDelay, cachingTime, "Get global data from Coingecko", null, "Get global data from Coingecko: Success");
-            return globalData;
         }
         catch (Exception ex)
         {
@@ -88,10 +87,8 @@ public class CoinGeckoService : ServiceBase, ICoinGeckoService
         {
             string url = RootUrl + "/coins/categories";
 
-            List<Category> categoriesResult = await Tools
+            return await Tools
                 .ThrottledGetRequest<List<Category>>(httpClient, url, maxRetryCount, retryDelay, cachingTime, "Get category list from Coingecko", null, "Get category list from Coingecko: Success");
-            
-            return categoriesResult;
         }
         catch (Exception ex)
         {
@@ -326,9 +323,7 @@ public class CoinGeckoService : ServiceBase, ICoinGeckoService
             string url = string.Format(RootUrl + "/search?query={0}", Uri.EscapeDataString(search));
 
             // No retries here, unlike the other requests.
-            SearchResult searchResult =
-                await Tools.ThrottledGetRequest<SearchResult>(httpClient, url, 0, TimeSpan.FromSeconds(2), cachingTime, $"Search {search} in coingecko", null, string.Empty);
-            return searchResult;
+            return await Tools.ThrottledGetRequest<SearchResult>(httpClient, url, 0, TimeSpan.FromSeconds(2), cachingTime, $"Search {search} in coingecko", null, string.Empty);
         }
         catch (Exception ex)
         {
