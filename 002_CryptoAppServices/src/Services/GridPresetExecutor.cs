@@ -191,7 +191,7 @@ namespace CryptoApp.Services.Services
                 Console.WriteLine($"  → [MARKET] {preset.Side} {quantity} " + 
                                 $"(~${order.SizeUsd}) {(string.IsNullOrWhiteSpace(order.Note) ? "" : $"[{order.Note}]")}");
 
-                var error = await _futuresService.PlaceOrderAsync(
+                return await _futuresService.PlaceOrderAsync(
                     preset.Symbol,
                     preset.Side,
                     quantity,
@@ -200,8 +200,6 @@ namespace CryptoApp.Services.Services
                     false,
                     null,
                     ct);
-
-                return error;
             }
             catch (Exception ex)
             {
@@ -229,7 +227,7 @@ namespace CryptoApp.Services.Services
                 Console.WriteLine($"  → [LIMIT] {preset.Side} {quantity} @ ${roundedPrice} " +
                                 $"(${order.SizeUsd}) {(string.IsNullOrWhiteSpace(order.Note) ? "" : $"[{order.Note}]")}");
 
-                var error = await _futuresService.PlaceOrderAsync(
+                return await _futuresService.PlaceOrderAsync(
                     preset.Symbol,
                     preset.Side,
                     quantity,
@@ -238,8 +236,6 @@ namespace CryptoApp.Services.Services
                     false,
                     null,
                     ct);
-
-                return error;
             }
             catch (Exception ex)
             {
