@@ -163,8 +163,7 @@ namespace CryptoApp.Services.Services.BlockchainService
 
 
 
-                var d = JsonSerializer.Deserialize<List<BtcTransactionResponse>>(await response.Content.ReadAsStringAsync(), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-                return d;
+                return JsonSerializer.Deserialize<List<BtcTransactionResponse>>(await response.Content.ReadAsStringAsync(), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
             }
             catch (Exception e)
             {
@@ -385,8 +384,7 @@ namespace CryptoApp.Services.Services.BlockchainService
                 PropertyNameCaseInsensitive = true,
                 PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
             };
-            var result = JsonSerializer.Deserialize<BtcMultiAddrResponse>(responseBody, jsonOptions);
-            return result;
+            return JsonSerializer.Deserialize<BtcMultiAddrResponse>(responseBody, jsonOptions);
         }
 
         public async Task<BtcMultiAddrResponse> LoadTransactions(DbPublicKeyEntry dbPublicKeyEntry)
