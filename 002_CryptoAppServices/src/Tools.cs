@@ -469,9 +469,8 @@ namespace CryptoApp.Services
         public static int GetWeekNumber()
         {
             CultureInfo ciCurr = CultureInfo.CurrentCulture;
-            int weekNum = ciCurr.Calendar.GetWeekOfYear(DateTime.Now, CalendarWeekRule.FirstFourDayWeek,
+            return ciCurr.Calendar.GetWeekOfYear(DateTime.Now, CalendarWeekRule.FirstFourDayWeek,
                                                         DayOfWeek.Monday);
-            return weekNum;
         }
 
         public static async Task<string> GetInternetIp(HttpClient httpClient)

@@ -118,7 +118,7 @@ namespace CryptoApp.Services.Services
             var cashCrypto = $"Cash: {portfolio.CashPercent}%\nCrypto: {portfolio.CryptoPercent}%";
             // The date is inserted from the local clock in the current culture's short format. The
             // reply is expected to be a full HTML document in the given colours.
-            var prompt = $@"
+            return $@"
 I own a cryptocurrency portfolio and would like your opinion on it. Here are the details of my portfolio:
 
 - Details for each crypto:
@@ -146,8 +146,6 @@ Keep in mind that it's a portfolio 100% crypto. Do not mention things unrelated 
 
 Please format the response in HTML with the text in light gray and the background is #1D1F25, #5F98B4 for titles and subtitles. Only return the HTML content, make sure that your answer start by <!DOCTYPE html> and ends with </html>, don t pu any /n in the content..
 ";
-
-            return prompt;
         }
     }
 }
