@@ -229,7 +229,7 @@ namespace CryptoApp.Services.LocalDatabase
 
             try
             {
-                var test = Database.ExecuteSqlRaw("SELECT * FROM BankTransactionCategories", "").ToString();
+                Database.ExecuteSqlRaw("SELECT * FROM BankTransactionCategories", "").ToString();
             }
             catch (Exception ex)
             {
@@ -250,7 +250,7 @@ namespace CryptoApp.Services.LocalDatabase
             }
             try
             {
-                var test = Database.ExecuteSqlRaw("SELECT * FROM BankTransactions", "").ToString();
+                Database.ExecuteSqlRaw("SELECT * FROM BankTransactions", "").ToString();
             }
             catch (Exception ex)
             {
@@ -273,7 +273,7 @@ namespace CryptoApp.Services.LocalDatabase
             }
             try
             {
-                var test = Database.ExecuteSqlRaw("SELECT * FROM CoinHistoryEntries", "").ToString();
+                Database.ExecuteSqlRaw("SELECT * FROM CoinHistoryEntries", "").ToString();
             }
             catch (Exception ex)
             {
