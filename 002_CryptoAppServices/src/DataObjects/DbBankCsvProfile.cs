@@ -22,7 +22,7 @@ public class DbBankCsvProfile
             if (string.IsNullOrEmpty(Config))
                 return -1;
             // For example, Config "0,2,3,4,5,6,1" gives DateColumn 0 and CurrencyColumn 1.
-            return int.Parse(Config.Split(',')[0].ToString());
+            return int.Parse(Config.Split(',')[0]);
         }
     }
     public int DescriptionColumn
@@ -31,7 +31,7 @@ public class DbBankCsvProfile
         {
             if (string.IsNullOrEmpty(Config))
                 return -1;
-            return int.Parse(Config.Split(',')[1].ToString());
+            return int.Parse(Config.Split(',')[1]);
         }
     }
     public int AmountColumn
@@ -40,7 +40,7 @@ public class DbBankCsvProfile
         {
             if (string.IsNullOrEmpty(Config))
                 return -1;
-            return int.Parse(Config.Split(',')[2].ToString());
+            return int.Parse(Config.Split(',')[2]);
         }
     }
     public int CategoryColumn
@@ -49,7 +49,7 @@ public class DbBankCsvProfile
         {
             if (string.IsNullOrEmpty(Config))
                 return -1;
-            return int.Parse(Config.Split(',')[3].ToString());
+            return int.Parse(Config.Split(',')[3]);
         }
     }
     public int NotesColumn
@@ -58,7 +58,7 @@ public class DbBankCsvProfile
         {
             if (string.IsNullOrEmpty(Config))
                 return -1;
-            return int.Parse(Config.Split(',')[4].ToString());
+            return int.Parse(Config.Split(',')[4]);
         }
     }
     public int BankColumn
@@ -67,7 +67,7 @@ public class DbBankCsvProfile
         {
             if (string.IsNullOrEmpty(Config))
                 return -1;
-            return int.Parse(Config.Split(',')[5].ToString());
+            return int.Parse(Config.Split(',')[5]);
         }
     }
     public int CurrencyColumn
@@ -76,7 +76,7 @@ public class DbBankCsvProfile
         {
             if (string.IsNullOrEmpty(Config))
                 return -1;
-            return int.Parse(Config.Split(',')[6].ToString());
+            return int.Parse(Config.Split(',')[6]);
         }
     }
 }
