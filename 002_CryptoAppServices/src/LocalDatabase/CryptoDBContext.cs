@@ -51,7 +51,7 @@ namespace CryptoApp.Services.LocalDatabase
 
         public CryptoDBContext(string dbPath)
         {
-            DbPath = (dbPath);
+            DbPath = dbPath;
 
             // Path.GetDirectoryName returns null or empty for a bare file name: such a file is in
             // the current folder, so there is no folder to create.

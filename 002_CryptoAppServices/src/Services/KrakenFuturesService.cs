@@ -723,7 +723,7 @@ public sealed class KrakenFuturesService : IFuturesService, IDisposable
             // The balance update is read by reflection through FlexFutures, then Currencies, then
             // each entry's Quantity. If any step is missing or null, the event still fires, with
             // an empty dictionary.
-            var flexFuturesProp = ((object)data).GetType().GetProperty("FlexFutures");
+            var flexFuturesProp = data.GetType().GetProperty("FlexFutures");
             if (flexFuturesProp != null)
             {
                 var flexFutures = flexFuturesProp.GetValue(data);
