@@ -212,7 +212,7 @@ public class CoinGeckoService : ServiceBase, ICoinGeckoService
         string orderStr = string.Format("&order={0}", order);
         string perPageStr = string.Format("&per_page={0}", perPage);
         string pageStr = string.Format("&page={0}", page);
-        string sparklineStr = string.Format("&sparkline={0}", sparkline && true ? "true" : "false");
+        string sparklineStr = string.Format("&sparkline={0}", sparkline ? "true" : "false");
         string categoryStr = string.Format("&category={0}", category);
         string priceChangeStr = string.Format("&price_change_percentage={0}", priceChange);
 
