@@ -11,7 +11,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using Number = System.Decimal;
 
 namespace CryptoApp.Services.Services
 {
