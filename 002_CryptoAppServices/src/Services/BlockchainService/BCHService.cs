@@ -53,8 +53,8 @@ namespace CryptoApp.Services.Services.BlockchainService
                 {
                     // Parsed with the current culture; a locale with a comma decimal separator may
                     // misread or reject the response.
-                    var d = double.Parse(value) / 100000000;
-                    newBCAsset.CoinCount = (decimal)d; // convert to BCH
+                    var coinCount = double.Parse(value) / 100000000;
+                    newBCAsset.CoinCount = (decimal)coinCount; // convert to BCH
                 }
                 newBCAsset.Address = publicKeyEntry.Address; 
                 newBCAsset.ShortName = "BCH";

@@ -83,15 +83,15 @@ namespace CryptoApp.Services.Services.BlockchainService
                 else
                 {
                     var result = await GetBalancesAndTransactionsAsync(new List<string>() { publicKeyEntry.Address });
-                    // If the service returns no addresses, d is null and the next line throws into
-                    // the catch, which returns null.
-                    var d = result.Addresses.FirstOrDefault();
+                    // If the service returns no addresses, addressInfo is null and the next line throws
+                    // into the catch, which returns null.
+                    var addressInfo = result.Addresses.FirstOrDefault();
 
                     return new DbBlockchainAsset()
                     {
                         Address = publicKeyEntry.Address,
                         ShortName = "BTC",
-                        CoinCount = (decimal)d.FinalBalance/100000000,
+                        CoinCount = (decimal)addressInfo.FinalBalance/100000000,
                         Storage = publicKeyEntry.Storage,
                         Blockchain = publicKeyEntry.Blockchain
                     };
@@ -123,10 +123,10 @@ namespace CryptoApp.Services.Services.BlockchainService
                 var response = await httpClient.SendAsync(reqMessage);
                 response.EnsureSuccessStatusCode();
                 reqResult = await response.Content.ReadAsStringAsync();
-                var d = JsonSerializer.Deserialize<TaTumBTCBalanceResult>(reqResult, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                var balanceResult = JsonSerializer.Deserialize<TaTumBTCBalanceResult>(reqResult, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
                 // The balance is incoming minus outgoing, e.g. 1.5 in and 0.4 out gives 1.1 BTC.
-                var count = (d.incoming - d.outgoing);
+                var count = (balanceResult.incoming - balanceResult.outgoing);
 
                 var result = new DbBlockchainAsset
                 {
