@@ -270,10 +270,10 @@ namespace CryptoApp.Services
             var hs = new HexStake();
 
             var timestamp = HttpUtility.ParseQueryString(data).Get("timestamp");
-            long i = 0;
-            long.TryParse(timestamp, out i);
+            long unixSeconds = 0;
+            long.TryParse(timestamp, out unixSeconds);
 
-            hs.StartDate = DateTime.UnixEpoch.AddSeconds(i).ToLocalTime();
+            hs.StartDate = DateTime.UnixEpoch.AddSeconds(unixSeconds).ToLocalTime();
             int days = 0;
             int.TryParse(HttpUtility.ParseQueryString(data).Get("stakedDays"), out days);
             hs.EndDate = hs.StartDate.AddDays(days);
@@ -423,9 +423,9 @@ namespace CryptoApp.Services
 
         public static PortfolioData CreatePortfolioData()
         {
-            PortfolioData wd = new() { PortfolioName = "Test Portfolio", CashPercent = 5.0m, CryptoPercent = 95.0m };
+            PortfolioData portfolioData = new() { PortfolioName = "Test Portfolio", CashPercent = 5.0m, CryptoPercent = 95.0m };
 
-            wd.InvestmentDatas = new List<InvestmentData>
+            portfolioData.InvestmentDatas = new List<InvestmentData>
         {
             new InvestmentData { CoinName = "Bitcoin", CointCount = 1.5m, CoinPrice = 30000m},
             new InvestmentData { CoinName = "Ethereum", CointCount = 10.0m, CoinPrice = 2000m},
@@ -442,14 +442,14 @@ namespace CryptoApp.Services
             new InvestmentData { CoinName = "Monero", CointCount = 80.0m, CoinPrice = 150m}
         };
             // Calculate total value of investments
-            decimal total = wd.InvestmentDatas.Sum(x => x.CointCount * x.CoinPrice);
+            decimal total = portfolioData.InvestmentDatas.Sum(x => x.CointCount * x.CoinPrice);
 
-            foreach (var item in wd.InvestmentDatas)
+            foreach (var item in portfolioData.InvestmentDatas)
             {
                 item.PercentOfPortfolio = Math.Round(item.CoinPrice * item.CointCount / total * 100, 1);
             }
             // Storage
-            wd.Storage = new List<Storage>
+            portfolioData.Storage = new List<Storage>
         {
             new Storage { Value = 60000m, StorageType = "Ledger", Name = "Ledger Nano S" },
             new Storage { Value = 90000m, StorageType = "Exchange", Name = "Binance" },
@@ -457,13 +457,13 @@ namespace CryptoApp.Services
             new Storage { Value = 30000m, StorageType = "Text File", Name = "Backup Text File" }
         };
 
-            decimal totalStorage = wd.Storage.Sum(s => s.Value);
-            foreach (var item in wd.Storage)
+            decimal totalStorage = portfolioData.Storage.Sum(s => s.Value);
+            foreach (var item in portfolioData.Storage)
             {
                 item.PercentOfPortfolio = Math.Round(item.Value / totalStorage * 100, 1);
             }
 
-            return wd;
+            return portfolioData;
         }
 
         public static int GetWeekNumber()
@@ -478,10 +478,10 @@ namespace CryptoApp.Services
             string ip;
             try
             {
-                string ipAddress = await httpClient.GetStringAsync("http://checkip.dyndns.org/");
-                int i1 = ipAddress.IndexOf("Address: ") + 9;
-                int i2 = ipAddress.LastIndexOf("</body>");
-                ip = ipAddress.Substring(i1, i2 - i1);
+                string page = await httpClient.GetStringAsync("http://checkip.dyndns.org/");
+                int start = page.IndexOf("Address: ") + 9;
+                int end = page.LastIndexOf("</body>");
+                ip = page.Substring(start, end - start);
             }
             catch (Exception ex)
             {
