@@ -1205,7 +1205,7 @@ namespace CryptoApp.Services.Services
                             // TRUST AST API PERFECTLY: Do not use notional math for Realized PnL.
                             var closedQty = Math.Min(Math.Abs(netQty), Math.Abs(prevPosition));
 
-                            // Fix Cost Basis: USE AVERAGE COST LOGIC for Return on Cost calculations
+                            // USE AVERAGE COST LOGIC for Return on Cost calculations
                             var averageEntryAtClose = Math.Abs(prevPosition) > 0
                                 ? Math.Abs(positionWeightedEntryNotional / prevPosition)
                                 : 0m;
