@@ -23,7 +23,7 @@ public interface ICoinGeckoService
         int perPage,
         int page,
         bool sparkline,
-        string[] shortNameList,
+        string[] ids,
         string category,
         string priceChange,
         TimeSpan? cachingTime);
@@ -31,7 +31,7 @@ public interface ICoinGeckoService
     /// <summary>
     /// Unlike Search, takes no cachingTime.
     /// </summary>
-    Task<SearchResult> Search2(string search);
+    Task<SearchResult> SearchCachedCoinNames(string search);
     Task<List<TrendingCoin>> GetTrendingSearch(TimeSpan? cachingTime);
     Task FillAssetMissingFields(DbAsset asset, TimeSpan? cachingTime);
     /// <summary>

@@ -51,7 +51,7 @@ namespace CryptoApp.Services.LocalDatabase
 
         public CryptoDBContext(string dbPath)
         {
-            DbPath = (dbPath);
+            DbPath = dbPath;
 
             // Path.GetDirectoryName returns null or empty for a bare file name: such a file is in
             // the current folder, so there is no folder to create.
@@ -229,7 +229,7 @@ namespace CryptoApp.Services.LocalDatabase
 
             try
             {
-                var test = Database.ExecuteSqlRaw("SELECT * FROM BankTransactionCategories", "").ToString();
+                Database.ExecuteSqlRaw("SELECT * FROM BankTransactionCategories", "").ToString();
             }
             catch (Exception ex)
             {
@@ -250,7 +250,7 @@ namespace CryptoApp.Services.LocalDatabase
             }
             try
             {
-                var test = Database.ExecuteSqlRaw("SELECT * FROM BankTransactions", "").ToString();
+                Database.ExecuteSqlRaw("SELECT * FROM BankTransactions", "").ToString();
             }
             catch (Exception ex)
             {
@@ -273,7 +273,7 @@ namespace CryptoApp.Services.LocalDatabase
             }
             try
             {
-                var test = Database.ExecuteSqlRaw("SELECT * FROM CoinHistoryEntries", "").ToString();
+                Database.ExecuteSqlRaw("SELECT * FROM CoinHistoryEntries", "").ToString();
             }
             catch (Exception ex)
             {
@@ -456,9 +456,9 @@ namespace CryptoApp.Services.LocalDatabase
         /// amounts 1, 1, 3, 2 give changes +2 (new 3) and -1 (new 2). With fewer than two records
         /// the list is empty.
         /// </summary>
-        public List<AssetChange> GetCoinChangesForCrypto(string CoingeckoApiId)
+        public List<AssetChange> GetCoinChangesForCrypto(string coingeckoApiId)
         {
-            List<DbCoinHistoryEntry> entries = CoinHistoryEntries.Where(ch => ch.CoingeckoApiId == CoingeckoApiId).OrderBy(ch => ch.RecordDate).ToList();
+            List<DbCoinHistoryEntry> entries = CoinHistoryEntries.Where(ch => ch.CoingeckoApiId == coingeckoApiId).OrderBy(ch => ch.RecordDate).ToList();
 
             List<AssetChange> changes = new List<AssetChange>();
 
@@ -469,7 +469,7 @@ namespace CryptoApp.Services.LocalDatabase
 
                 AssetChange change = new AssetChange
                 {
-                    CoingeckoApiId = CoingeckoApiId,
+                    CoingeckoApiId = coingeckoApiId,
                     Date = current.RecordDate,
                     NewAmount = current.Amount,
                     AmountChanged = current.Amount - previous.Amount

@@ -37,9 +37,8 @@ public class CoinGeckoService : ServiceBase, ICoinGeckoService
         {
             string url = RootUrl + "/global";
 
-            GlobalData globalData = await Tools
+            return await Tools
                 .ThrottledGetRequest<GlobalData>(httpClient, url, maxRetryCount, retryDelay, cachingTime, "Get global data from Coingecko", null, "Get global data from Coingecko: Success");
-            return globalData;
         }
         catch (Exception ex)
         {
@@ -88,10 +87,8 @@ public class CoinGeckoService : ServiceBase, ICoinGeckoService
         {
             string url = RootUrl + "/coins/categories";
 
-            List<Category> categoriesResult = await Tools
+            return await Tools
                 .ThrottledGetRequest<List<Category>>(httpClient, url, maxRetryCount, retryDelay, cachingTime, "Get category list from Coingecko", null, "Get category list from Coingecko: Success");
-            
-            return categoriesResult;
         }
         catch (Exception ex)
         {
@@ -152,7 +149,7 @@ public class CoinGeckoService : ServiceBase, ICoinGeckoService
                         string[] ids = symbolMatches.Select(c => c.Id).ToArray();
 
                         List<CoinMarketModel> marketData = await GetCoinMarkets(vsCurrency: "usd", order: "market_cap_desc",
-                            perPage: 250, page: 1, sparkline: false, shortNameList: ids, category: null, priceChange: "24h", cachingTime: cachingTime);
+                            perPage: 250, page: 1, sparkline: false, ids: ids, category: null, priceChange: "24h", cachingTime: cachingTime);
                         CoinMarketModel best = marketData?
                             .Where(m => m.MarketCap.HasValue && m.MarketCap.Value > 0)
                             .OrderByDescending(m => m.MarketCap.Value)
@@ -215,7 +212,7 @@ public class CoinGeckoService : ServiceBase, ICoinGeckoService
         string orderStr = string.Format("&order={0}", order);
         string perPageStr = string.Format("&per_page={0}", perPage);
         string pageStr = string.Format("&page={0}", page);
-        string sparklineStr = string.Format("&sparkline={0}", sparkline && true ? "true" : "false");
+        string sparklineStr = string.Format("&sparkline={0}", sparkline ? "true" : "false");
         string categoryStr = string.Format("&category={0}", category);
         string priceChangeStr = string.Format("&price_change_percentage={0}", priceChange);
 
@@ -235,12 +232,12 @@ public class CoinGeckoService : ServiceBase, ICoinGeckoService
         return url;
     }
 
-    public async Task<List<CoinMarketModel>> GetCoinMarkets(string vsCurrency, string order, int perPage, int page, bool sparkline, string[] shortNameList, string category, string priceChange, TimeSpan? cachingTime)
+    public async Task<List<CoinMarketModel>> GetCoinMarkets(string vsCurrency, string order, int perPage, int page, bool sparkline, string[] ids, string category, string priceChange, TimeSpan? cachingTime)
     {
         try
         {
             string urlWS = RootUrl + "/coins/markets";
-            string url = GenerateUrlForCoinMarkets(urlWS, vsCurrency, order, perPage, page, sparkline, shortNameList, category, priceChange);
+            string url = GenerateUrlForCoinMarkets(urlWS, vsCurrency, order, perPage, page, sparkline, ids, category, priceChange);
 
             List<CoinMarketModel> coinMarketModels =
                 await Tools.ThrottledGetRequest<List<CoinMarketModel>>(httpClient, url, maxRetryCount, retryDelay, cachingTime, "Get coin markets", null, "Get coin markets: Success");
@@ -326,9 +323,7 @@ public class CoinGeckoService : ServiceBase, ICoinGeckoService
             string url = string.Format(RootUrl + "/search?query={0}", Uri.EscapeDataString(search));
 
             // No retries here, unlike the other requests.
-            SearchResult searchResult =
-                await Tools.ThrottledGetRequest<SearchResult>(httpClient, url, 0, TimeSpan.FromSeconds(2), cachingTime, $"Search {search} in coingecko", null, string.Empty);
-            return searchResult;
+            return await Tools.ThrottledGetRequest<SearchResult>(httpClient, url, 0, TimeSpan.FromSeconds(2), cachingTime, $"Search {search} in coingecko", null, string.Empty);
         }
         catch (Exception ex)
         {
@@ -341,7 +336,7 @@ public class CoinGeckoService : ServiceBase, ICoinGeckoService
     /// Prefix match on cached coin names, ignoring case, with no request beyond the coin list.
     /// Picture is always null and no rank is set.
     /// </summary>
-    public async Task<SearchResult> Search2(string search)
+    public async Task<SearchResult> SearchCachedCoinNames(string search)
     {
         try
         {
