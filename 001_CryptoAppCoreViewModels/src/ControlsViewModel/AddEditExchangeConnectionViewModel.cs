@@ -155,11 +155,10 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
             // All stored assets for this exchange name are replaced, including those from other
             // connections with the same name; with no loaded list they are kept.
             var exchangeAssetsToDelete = db.Instance.ExchangeAssets.Where(b => b.Exchange == DbExchangeConnection.Name);
-            if (Assets is not null)
-                db.Instance.ExchangeAssets.RemoveRange(exchangeAssetsToDelete);
 
             if (Assets is not null)
             {
+                db.Instance.ExchangeAssets.RemoveRange(exchangeAssetsToDelete);
                 foreach (var item in Assets)
                 {
                     // Progress is the share of items already passed: with 4 items the third shows

@@ -183,11 +183,10 @@ namespace CryptoApp.Core.ViewModels.ControlsViewModel
             // All earlier assets for this address and chain are removed first, so after saving
             // only the selected items remain; with no loaded list, the address keeps its assets.
             var oldBlockainAssetsForAddress = db.Instance.BlockchainAssets.Where(b => b.Address == DbPublicKeyEntry.Address && b.Blockchain == DbPublicKeyEntry.Blockchain);
-            if (this.Assets != null)
-                db.Instance.BlockchainAssets.RemoveRange(oldBlockainAssetsForAddress);
 
             if (this.Assets != null)
             {
+                db.Instance.BlockchainAssets.RemoveRange(oldBlockainAssetsForAddress);
                 foreach (var item in this.Assets)
                 {
                     // Progress is the item's position over the total, e.g. item 3 of 4 shows 50%;
