@@ -686,6 +686,17 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
             knownShortNames.AddRange(Tools.StableCoinList);
             List<DbAsset> newAssets = new List<DbAsset>();
 
+            // Reports a failed update and resets its flags.
+            void SyncFailed(Exception ex)
+            {
+                WeakReferenceMessenger.Default.Send(new ErrorMessage(ex, $"Error in update all {ex.Message}"));
+                IsUpdating = false; //For the wallet data time update
+                SaveProgress = 0;
+                IsRecentlyUpdated = false;
+                PortfolioViewModel.Isloading = false;
+                Tracking.Track("sync_failed", new { error = ex.Message, durationMs = syncSw.ElapsedMilliseconds });
+            }
+
             await Task.Run(async () =>
             {
                 SaveProgress = 11;
@@ -915,24 +926,14 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
                         catch (Exception ex)
                         {
                             // The catch below does not see a failure in this dispatched step, so
-                            // it is reported and the update flags are reset here.
-                            WeakReferenceMessenger.Default.Send(new ErrorMessage(ex, $"Error in update all {ex.Message}"));
-                            IsUpdating = false;
-                            SaveProgress = 0;
-                            IsRecentlyUpdated = false;
-                            PortfolioViewModel.Isloading = false;
-                            Tracking.Track("sync_failed", new { error = ex.Message, durationMs = syncSw.ElapsedMilliseconds });
+                            // it is reported here the same way.
+                            SyncFailed(ex);
                         }
                     });
                 }
                 catch (Exception ex)
                 {
-                    WeakReferenceMessenger.Default.Send(new ErrorMessage(ex, $"Error in update all {ex.Message}"));
-                    IsUpdating = false; //For the wallet data time update
-                    SaveProgress = 0;
-                    IsRecentlyUpdated = false;
-                    PortfolioViewModel.Isloading = false;
-                    Tracking.Track("sync_failed", new { error = ex.Message, durationMs = syncSw.ElapsedMilliseconds });
+                    SyncFailed(ex);
                 }
 
                 // ErrorMessages is filled by the exchange continuations that finished before
