@@ -1176,8 +1176,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
             // Yesterday
 
             var lastSnapshotYesterday = snapshotEntries.Where(e =>
-                e.Date.DayOfYear == (DateTime.Today.Subtract(new TimeSpan(1, 0, 0, 0))).DayOfYear
-                && e.Date.Year == DateTime.Today.Subtract(new TimeSpan(1, 0, 0, 0)).Year)
+                e.Date.Date == DateTime.Today.Subtract(new TimeSpan(1, 0, 0, 0)))
                 .FirstOrDefault();
 
 
@@ -1199,8 +1198,7 @@ namespace CryptoApp.Core.ViewModels.ScreenViewModel
             // Current week
 
             var lastSnapshotWeek = snapshotEntries.Where(e =>
-            e.Date.DayOfYear == DateTime.Today.Subtract(new TimeSpan(((int)DateTime.Today.DayOfWeek + 6) % 7, 0, 0, 0)).DayOfYear
-                && e.Date.Year == DateTime.Today.Subtract(new TimeSpan(((int)DateTime.Today.DayOfWeek + 6) % 7, 0, 0, 0)).Year)
+            e.Date.Date == DateTime.Today.Subtract(new TimeSpan(((int)DateTime.Today.DayOfWeek + 6) % 7, 0, 0, 0)))
                 .FirstOrDefault();
 
             if (lastSnapshotWeek != null)
